@@ -10,7 +10,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using SensorPulse.ConfigViewModels;
 using PixelFormat = System.Drawing.Imaging.PixelFormat;
 using Color = System.Drawing.Color;
 using Pen = System.Drawing.Pen;

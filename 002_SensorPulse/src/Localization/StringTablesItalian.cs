@@ -3,11 +3,11 @@ using System.Collections.Generic;
 namespace SensorPulse.Localization
 {
     /// <summary>
-    /// Italian UI strings.
+    /// Italian UI strings, layered over English: a key missing here shows its English text.
     /// </summary>
     internal static class StringTablesItalian
     {
-        public static IReadOnlyDictionary<string, string> All { get; } = new Dictionary<string, string>
+        public static IReadOnlyDictionary<string, string> All { get; } = StringTableMerge.Overlay(StringTablesEnglish.All, new Dictionary<string, string>
         {
             ["App.Title"] = "SensorPulse",
             ["App.Error.Unknown"] = "Errore sconosciuto.",
@@ -2109,6 +2109,6 @@ namespace SensorPulse.Localization
             ["Hub.Status.RefreshedOne"] = "Aggiornato: {0}",
             ["Hub.Status.RefreshingAll"] = "Aggiornamento di tutti i PC…",
             ["Hub.Status.RefreshingOne"] = "Aggiornamento {0}…",
-            ["Hub.Status.Scanning"] = "Scansione rete in corso" };
+            ["Hub.Status.Scanning"] = "Scansione rete in corso" });
     }
 }

@@ -12,7 +12,7 @@ namespace SensorPulse.Localization
     /// </summary>
     internal static class StringTablesPolish
     {
-        public static IReadOnlyDictionary<string, string> All { get; } = new Dictionary<string, string>
+        public static IReadOnlyDictionary<string, string> All { get; } = StringTableMerge.Overlay(StringTablesEnglish.All, new Dictionary<string, string>
         {
             ["App.Title"] = "SensorPulse",
             ["App.Error.Unknown"] = "Unknown error.",
@@ -2128,6 +2128,6 @@ namespace SensorPulse.Localization
             ["Hub.Status.RefreshingAll"] = "Odświeżanie wszystkich PC…",
             ["Hub.Status.RefreshingOne"] = "Odświeżanie {0}…",
             ["Hub.Status.Scanning"] = "Skanowanie sieci w toku"
-        };
+        });
     }
 }

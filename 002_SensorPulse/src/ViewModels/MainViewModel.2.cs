@@ -1,11 +1,7 @@
 using SensorPulse.Controls;
-using SensorPulse.Database;
 using SensorPulse.Helpers;
 using SensorPulse.Models;
-using SensorPulse.Mvvm;
-using SensorPulse.Pages;
 using SensorPulse.Services;
-using SensorPulse.Windows;
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
