@@ -618,16 +618,16 @@ namespace SensorPulse.Setup.ViewModels
 
                 // The returned executable path is needed later by both shortcut calls and by
                 // Finish when it launches the app.
-                _installedExecutablePath = Services.InstallService.InstallFromZip(tempZipPath, installFolder);
+                _installedExecutablePath = await Task.Run(() => Services.InstallService.InstallFromZip(tempZipPath, installFolder)).ConfigureAwait(true);
 
                 StatusText = Localization.SetupLoc.Get("Setup.Status.InstallingPawnIo");
                 Progress = 0.85d;
                 // The installer path is relative to the folder just extracted, so this call must
                 // come after InstallFromZip.
-                Shared.PawnIoSilentInstall.TryRun(
+                await Task.Run(() => Shared.PawnIoSilentInstall.TryRun(
                     Path.Combine(installFolder, "Redist", "PawnIO_setup.exe"),
                     true,
-                    120_000);
+                    120_000)).ConfigureAwait(true);
 
                 StatusText = Localization.SetupLoc.Get("Setup.Status.CreatingShortcuts");
                 Progress = 0.92d;
