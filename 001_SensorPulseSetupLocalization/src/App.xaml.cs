@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Windows;
 using SensorPulse.Setup.Localization;
 using SensorPulse.Setup.Services;
@@ -19,7 +18,7 @@ namespace SensorPulse.Setup
         {
             try
             {
-                _viewModel = new SetupWizardViewModel(IsOfflineStart(e.Args) ? SetupMode.Offline : SetupMode.Online);
+                _viewModel = new SetupWizardViewModel(SetupMode.Online);
                 var mainWindow = new MainWindow { DataContext = _viewModel };
                 MainWindow = mainWindow;
                 mainWindow.Show();
@@ -38,17 +37,6 @@ namespace SensorPulse.Setup
         private void OnExit(object sender, ExitEventArgs e)
         {
             _viewModel?.Dispose();
-        }
-
-        /// <summary>
-        /// The offline texts are used when the setup is started with --offline or /offline, or when
-        /// its file name says "offline".
-        /// </summary>
-        private static bool IsOfflineStart(string[] args)
-        {
-            return args.Any(arg => string.Equals(arg, "--offline", StringComparison.OrdinalIgnoreCase)
-                    || string.Equals(arg, "/offline", StringComparison.OrdinalIgnoreCase))
-                || AppDomain.CurrentDomain.FriendlyName.IndexOf("offline", StringComparison.OrdinalIgnoreCase) >= 0;
         }
     }
 }
