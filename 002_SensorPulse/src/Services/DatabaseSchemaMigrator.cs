@@ -697,6 +697,14 @@ namespace SensorPulse.Services
                 return true;
             }
 
+            // The benchmark tables are tagged too, so a newly created file has the same columns as
+            // an upgraded one and tables copy between the two.
+            foreach (var table in new[] { "benchmark_runs", "benchmark_score_snapshots" })
+            {
+                if (TableExists(connection, table) && !ColumnExists(connection, table, "InstallationId"))
+                    return true;
+            }
+
             return false;
         }
 
@@ -1017,11 +1025,12 @@ CREATE TABLE IF NOT EXISTS benchmark_score_snapshots (
                 read.Transaction = transaction;
                 using (var reader = read.ExecuteReader())
                 using (var insert = new SQLiteCommand(
-                    "INSERT INTO \"" + temp + "\" (Id, SensorIdentifier, SensorName, TileTitle, HardwareName, SensorType, Unit, Value, DisplayValue, Severity, Timestamp) VALUES " +
-                    "(@id, @sid, @name, @title, @hw, @type, @unit, @val, @display, @sev, @ts);", connection))
+                    "INSERT INTO \"" + temp + "\" (Id, InstallationId, SensorIdentifier, SensorName, TileTitle, HardwareName, SensorType, Unit, Value, DisplayValue, Severity, Timestamp) VALUES " +
+                    "(@id, @iid, @sid, @name, @title, @hw, @type, @unit, @val, @display, @sev, @ts);", connection))
                 {
                     insert.Transaction = transaction;
                     insert.Parameters.Add("@id", System.Data.DbType.Int64);
+                    insert.Parameters.Add("@iid", System.Data.DbType.String);
                     insert.Parameters.Add("@sid", System.Data.DbType.String);
                     insert.Parameters.Add("@name", System.Data.DbType.String);
                     insert.Parameters.Add("@title", System.Data.DbType.String);
@@ -1038,6 +1047,7 @@ CREATE TABLE IF NOT EXISTS benchmark_score_snapshots (
                         // versions. TryReadOptionalString turns missing or NULL metadata columns
                         // into empty strings.
                         insert.Parameters["@id"].Value = reader.GetInt64(reader.GetOrdinal("Id"));
+                        insert.Parameters["@iid"].Value = InstallationIdOrCurrent(reader);
                         insert.Parameters["@sid"].Value = reader.GetString(reader.GetOrdinal("SensorIdentifier"));
                         insert.Parameters["@name"].Value = TryReadOptionalString(reader, "SensorName");
                         insert.Parameters["@title"].Value = TryReadOptionalString(reader, "TileTitle");
@@ -1072,6 +1082,7 @@ CREATE TABLE IF NOT EXISTS benchmark_score_snapshots (
             Execute(connection, transaction, @"
 CREATE TABLE ""alerts__v7tmp"" (
     Id               INTEGER PRIMARY KEY AUTOINCREMENT,
+    InstallationId   TEXT    NOT NULL,
     SensorIdentifier TEXT    NOT NULL,
     SensorName       TEXT,
     HardwareName     TEXT,
@@ -1086,11 +1097,12 @@ CREATE TABLE ""alerts__v7tmp"" (
                 read.Transaction = transaction;
                 using (var reader = read.ExecuteReader())
                 using (var insert = new SQLiteCommand(
-                    "INSERT INTO \"alerts__v7tmp\" (Id, SensorIdentifier, SensorName, HardwareName, Value, Unit, Severity, Message, Timestamp) VALUES " +
-                    "(@id, @sid, @name, @hw, @val, @unit, @sev, @msg, @ts);", connection))
+                    "INSERT INTO \"alerts__v7tmp\" (Id, InstallationId, SensorIdentifier, SensorName, HardwareName, Value, Unit, Severity, Message, Timestamp) VALUES " +
+                    "(@id, @iid, @sid, @name, @hw, @val, @unit, @sev, @msg, @ts);", connection))
                 {
                     insert.Transaction = transaction;
                     insert.Parameters.Add("@id", System.Data.DbType.Int64);
+                    insert.Parameters.Add("@iid", System.Data.DbType.String).Value = InstallationIdentity.Id;
                     insert.Parameters.Add("@sid", System.Data.DbType.String);
                     insert.Parameters.Add("@name", System.Data.DbType.String);
                     insert.Parameters.Add("@hw", System.Data.DbType.String);
@@ -1145,11 +1157,12 @@ CREATE TABLE ""alerts__v7tmp"" (
                 using (var reader = read.ExecuteReader())
                 using (var insert = new SQLiteCommand(
                     "INSERT INTO \"installed_apps__v7tmp\" " +
-                    "(Id, Name, LaunchPath, ExePath, CategoryKey, IsGame, Publisher, Version, InstallDate, DiskBytes, ScannedAt) VALUES " +
-                    "(@id, @name, @launch, @exe, @category, @game, @publisher, @version, @install, @disk, @scanned);", connection))
+                    "(Id, InstallationId, Name, LaunchPath, ExePath, CategoryKey, IsGame, Publisher, Version, InstallDate, DiskBytes, ScannedAt) VALUES " +
+                    "(@id, @iid, @name, @launch, @exe, @category, @game, @publisher, @version, @install, @disk, @scanned);", connection))
                 {
                     insert.Transaction = transaction;
                     insert.Parameters.Add("@id", System.Data.DbType.Int64);
+                    insert.Parameters.Add("@iid", System.Data.DbType.String);
                     insert.Parameters.Add("@name", System.Data.DbType.String);
                     insert.Parameters.Add("@launch", System.Data.DbType.String);
                     insert.Parameters.Add("@exe", System.Data.DbType.String);
@@ -1163,6 +1176,7 @@ CREATE TABLE ""alerts__v7tmp"" (
                     while (reader.Read())
                     {
                         insert.Parameters["@id"].Value = reader.GetInt64(reader.GetOrdinal("Id"));
+                        insert.Parameters["@iid"].Value = InstallationIdOrCurrent(reader);
                         insert.Parameters["@name"].Value = reader.GetString(reader.GetOrdinal("Name"));
                         insert.Parameters["@launch"].Value = TryReadOptionalString(reader, "LaunchPath");
                         insert.Parameters["@exe"].Value = TryReadOptionalString(reader, "ExePath");
@@ -1196,6 +1210,16 @@ CREATE TABLE ""alerts__v7tmp"" (
 
             Execute(connection, transaction, "DROP TABLE installed_apps;");
             Execute(connection, transaction, "ALTER TABLE \"installed_apps__v7tmp\" RENAME TO installed_apps;");
+        }
+
+        /// <summary>
+        /// The rebuilt tables require InstallationId: a source row without one (every layout before
+        /// v13) is tagged with this installation's id.
+        /// </summary>
+        private static string InstallationIdOrCurrent(SQLiteDataReader reader)
+        {
+            var installationId = TryReadOptionalString(reader, "InstallationId");
+            return installationId.Length > 0 ? installationId : InstallationIdentity.Id;
         }
 
         /// <summary>

@@ -1048,7 +1048,7 @@ namespace SensorPulse.Services
                     sql.Append(
                         "SELECT a.Id, a.SensorIdentifier, a.SensorName, a.HardwareName, a.Value, a.Unit, a.Severity, a.Message, a.Timestamp " +
                         "FROM alerts a INNER JOIN alerts_fts fts ON fts.rowid = a.Id " +
-                        "WHERE fts MATCH @match AND a.Timestamp >= @since");
+                        "WHERE alerts_fts MATCH @match AND a.Timestamp >= @since");
                 }
                 else
                 {
@@ -1594,12 +1594,11 @@ namespace SensorPulse.Services
                 using (var transaction = connection.BeginTransaction())
                 {
                     // All statements share one transaction, so a failed CREATE rolls back the DROP
-                    // before it and leaves the old object in place.
-                    foreach (var statement in SplitSchemaStatements(sql))
-                    {
-                        using (var command = new SQLiteCommand(statement, connection, transaction))
-                            command.ExecuteNonQuery();
-                    }
+                    // before it and leaves the old object in place. SQLite parses the script
+                    // statement by statement, so a trigger body (BEGIN ...; END) or a literal
+                    // holding ';' stays whole.
+                    using (var command = new SQLiteCommand(sql, connection, transaction))
+                        command.ExecuteNonQuery();
 
                     transaction.Commit();
                 }
@@ -1640,19 +1639,6 @@ namespace SensorPulse.Services
             catch
             {
                 // ANALYZE is advisory; the index change itself already succeeded.
-            }
-        }
-
-        private static System.Collections.Generic.IEnumerable<string> SplitSchemaStatements(string sql)
-        {
-            // A plain split on ';' breaks statements that contain semicolons, such as a trigger
-            // body with BEGIN ... END or a string literal.
-            var parts = sql.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
-            foreach (var part in parts)
-            {
-                var trimmed = part.Trim();
-                if (trimmed.Length > 0)
-                    yield return trimmed + ";";
             }
         }
 
@@ -1922,10 +1908,11 @@ namespace SensorPulse.Services
                     }
 
                     using (var insertCommand = new SQLiteCommand(
-                        "INSERT INTO installed_apps (Name, LaunchPath, ExePath, CategoryKey, IsGame, Publisher, Version, InstallDate, DiskBytes, ScannedAt) " +
-                        "VALUES (@name, @launch, @exe, @category, @game, @publisher, @version, @install, @disk, @scanned);", connection))
+                        "INSERT INTO installed_apps (InstallationId, Name, LaunchPath, ExePath, CategoryKey, IsGame, Publisher, Version, InstallDate, DiskBytes, ScannedAt) " +
+                        "VALUES (@iid, @name, @launch, @exe, @category, @game, @publisher, @version, @install, @disk, @scanned);", connection))
                     {
                         insertCommand.Transaction = transaction;
+                        insertCommand.Parameters.Add("@iid", DbType.String).Value = InstallationIdentity.Id;
                         insertCommand.Parameters.Add("@name", DbType.String);
                         insertCommand.Parameters.Add("@launch", DbType.String);
                         insertCommand.Parameters.Add("@exe", DbType.String);
@@ -1943,7 +1930,11 @@ namespace SensorPulse.Services
                                 continue;
 
                             insertCommand.Parameters["@name"].Value = app.Name;
-                            insertCommand.Parameters["@launch"].Value = app.LaunchPath ?? string.Empty;
+                            // A missing launch path is stored as NULL, which the unique
+                            // (InstallationId, LaunchPath) index accepts any number of times.
+                            insertCommand.Parameters["@launch"].Value = string.IsNullOrEmpty(app.LaunchPath)
+                                ? (object)DBNull.Value
+                                : app.LaunchPath;
                             insertCommand.Parameters["@exe"].Value = app.ExePath ?? string.Empty;
                             insertCommand.Parameters["@category"].Value = app.CategoryKey ?? string.Empty;
                             insertCommand.Parameters["@game"].Value = app.IsGame ? 1 : 0;
@@ -2191,9 +2182,9 @@ namespace SensorPulse.Services
         {
             injectedRowLimit = false;
             // A LIMIT anywhere in the text, even inside a string literal, a column name or a
-            // subquery, counts as user-supplied, and no cap is then injected. Non-read statements
-            // are returned unchanged.
-            if (!SqlAdminPolicy.IsReadQuery(sql) || AdminSqlHasLimit(sql))
+            // subquery, counts as user-supplied, and no cap is then injected. Non-read statements and
+            // PRAGMAs (which take no LIMIT) are returned unchanged.
+            if (!SqlAdminPolicy.IsReadQuery(sql) || AdminSqlHasLimit(sql) || SqlAdminPolicy.IsPragma(sql))
                 return sql;
 
             injectedRowLimit = true;

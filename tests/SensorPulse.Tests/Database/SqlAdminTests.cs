@@ -1,0 +1,52 @@
+using System;
+using System.Linq;
+using SensorPulse.Models;
+using Xunit;
+
+namespace SensorPulse.Tests.Database
+{
+    public class SqlAdminTests
+    {
+        [Fact]
+        public void AdminSql_RunsAllowedStatementsAndRefusesTheRest()
+        {
+            using (var db = TestDatabase.Create(out _))
+            {
+                db.SaveReadings(new[] { new SensorReading { SensorIdentifier = "/amdcpu/0/load/0", HardwareType = "Cpu", Value = 7, Timestamp = DateTime.Now } });
+
+                Assert.Equal(7.0, db.ExecuteAdminSql("SELECT Value FROM readings_cpu -- DROP TABLE x").ResultTable.Rows[0][0]);
+                Assert.Equal("cpu", db.ExecuteAdminSql("/* @SensorPulse AllSensorReadings limit=5 */").ResultTable.Rows[0]["Component"]);
+                Assert.Contains(db.ExecuteAdminSql("PRAGMA table_info(alerts)").ResultTable.Rows.Cast<System.Data.DataRow>(), r => (string)r["name"] == "Message");
+                Assert.Equal(1, db.ExecuteAdminSql("UPDATE readings_cpu SET Unit = 'x;y'").RowsAffected);
+
+                Assert.Contains("(DROP)", db.ExecuteAdminSql("drop table alerts").ErrorMessage);
+                Assert.Contains("protected", db.ExecuteAdminSql("INSERT INTO \"settings\" (InstallationId, Key) VALUES ('a', 'b')").ErrorMessage);
+                Assert.Contains("UNION", db.ExecuteAdminSql("SELECT 1 UNION SELECT 2").ErrorMessage);
+                Assert.Contains("PRAGMA", db.ExecuteAdminSql("PRAGMA journal_mode = DELETE").ErrorMessage);
+                Assert.False(db.ExecuteAdminSql("SELECT 1; DELETE FROM alerts").Success);
+                Assert.False(db.ExecuteAdminSql("WITH x AS (SELECT 1) DELETE FROM alerts").Success);
+            }
+        }
+
+        [Fact]
+        public void SchemaTab_AppliesATriggerWithABodyAndGuardsSystemObjects()
+        {
+            using (var db = TestDatabase.Create(out var path))
+            {
+                var applied = db.ApplySchemaTrigger("trg_unit", "CREATE TRIGGER \"trg_unit\" AFTER INSERT ON readings_cpu BEGIN UPDATE readings_cpu SET Unit = '%;' WHERE Id = new.Id; END;");
+                Assert.True(applied.Success, applied.ErrorMessage);
+                db.SaveReadings(new[] { new SensorReading { SensorIdentifier = "/amdcpu/0/load/0", HardwareType = "Cpu", Value = 7, Timestamp = DateTime.Now } });
+                Assert.Equal("%;", TestDatabase.Scalar(path, "SELECT Unit FROM readings_cpu;"));
+
+                Assert.True(db.ApplySchemaIndex("CREATE INDEX \"ix_cpu_value\" ON \"readings_cpu\" (Value)").Success);
+                Assert.Contains(db.GetTableStructure("readings_cpu").Indexes, i => i.Name == "ix_cpu_value" && i.Columns == "Value");
+                Assert.True(db.DropSchemaIndex("ix_cpu_value").Success);
+
+                Assert.False(db.DropSchemaTrigger("alerts_fts_ai").Success);
+                Assert.False(db.ApplySchemaIndex("CREATE INDEX \"ix_s\" ON \"settings\" (Value)").Success);
+                Assert.False(db.ApplySchemaView("v_x", "CREATE VIEW v_x AS SELECT 1; DROP TABLE alerts").Success);
+                Assert.Equal(1L, TestDatabase.Count(path, "SELECT COUNT(*) FROM sqlite_master WHERE name = 'alerts_fts_ai';"));
+            }
+        }
+    }
+}
