@@ -76,11 +76,18 @@ namespace SensorPulse.Helpers
             }
         }
 
-        /// <summary>A PRAGMA takes no LIMIT clause, so no row cap may be appended to it.</summary>
-        public static bool IsPragma(string sql)
+        /// <summary>
+        /// True when a LIMIT clause can be appended: a SELECT (also after WITH or EXPLAIN). PRAGMA and
+        /// VALUES take none.
+        /// </summary>
+        public static bool AcceptsRowLimit(string sql)
         {
             var tokens = Tokenize(sql, out _);
-            return tokens.Count > 0 && tokens[0].Upper == "PRAGMA";
+            tokens.RemoveAll(t => t.Upper == "EXPLAIN" || t.Upper == "QUERY" || t.Upper == "PLAN");
+            if (tokens.Count == 0)
+                return false;
+
+            return tokens[0].Upper == "SELECT" || (tokens[0].Upper == "WITH" && MainVerbAfterWith(tokens) == "SELECT");
         }
 
         private static SqlAdminViolation Check(string sql)

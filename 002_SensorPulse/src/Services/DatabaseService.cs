@@ -28,6 +28,9 @@ namespace SensorPulse.Services
         private static readonly Regex AdminSqlLimitRegex = new Regex(
             @"\bLIMIT\b",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+        private static readonly Regex AdminSqlTruncateRegex = new Regex(
+            @"^\s*TRUNCATE\s+(?:TABLE\s+)?",
+            RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
         public string DatabasePath { get; }
         public DatabaseProviderKind ProviderKind => _ado?.Provider ?? DatabaseProviderKind.Sqlite;
@@ -2181,10 +2184,14 @@ namespace SensorPulse.Services
         private static string PrepareAdminQuerySql(string sql, out bool injectedRowLimit)
         {
             injectedRowLimit = false;
+            // SQLite has no TRUNCATE; the policy's allowed TRUNCATE [TABLE] t runs as DELETE FROM t.
+            if (AdminSqlTruncateRegex.IsMatch(sql))
+                return AdminSqlTruncateRegex.Replace(sql, "DELETE FROM ", 1);
+
             // A LIMIT anywhere in the text, even inside a string literal, a column name or a
-            // subquery, counts as user-supplied, and no cap is then injected. Non-read statements and
-            // PRAGMAs (which take no LIMIT) are returned unchanged.
-            if (!SqlAdminPolicy.IsReadQuery(sql) || AdminSqlHasLimit(sql) || SqlAdminPolicy.IsPragma(sql))
+            // subquery, counts as user-supplied, and no cap is then injected. Non-read statements,
+            // PRAGMA and VALUES (which take no LIMIT) are returned unchanged.
+            if (!SqlAdminPolicy.IsReadQuery(sql) || AdminSqlHasLimit(sql) || !SqlAdminPolicy.AcceptsRowLimit(sql))
                 return sql;
 
             injectedRowLimit = true;

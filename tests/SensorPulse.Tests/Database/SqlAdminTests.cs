@@ -17,7 +17,9 @@ namespace SensorPulse.Tests.Database
                 Assert.Equal(7.0, db.ExecuteAdminSql("SELECT Value FROM readings_cpu -- DROP TABLE x").ResultTable.Rows[0][0]);
                 Assert.Equal("cpu", db.ExecuteAdminSql("/* @SensorPulse AllSensorReadings limit=5 */").ResultTable.Rows[0]["Component"]);
                 Assert.Contains(db.ExecuteAdminSql("PRAGMA table_info(alerts)").ResultTable.Rows.Cast<System.Data.DataRow>(), r => (string)r["name"] == "Message");
+                Assert.Equal(2, db.ExecuteAdminSql("VALUES (1), (2)").ResultTable.Rows.Count);
                 Assert.Equal(1, db.ExecuteAdminSql("UPDATE readings_cpu SET Unit = 'x;y'").RowsAffected);
+                Assert.Equal(1, db.ExecuteAdminSql("truncate table readings_cpu").RowsAffected);
 
                 Assert.Contains("(DROP)", db.ExecuteAdminSql("drop table alerts").ErrorMessage);
                 Assert.Contains("protected", db.ExecuteAdminSql("INSERT INTO \"settings\" (InstallationId, Key) VALUES ('a', 'b')").ErrorMessage);
