@@ -31,7 +31,7 @@ namespace SensorPulse
 
             // The dialog edits a copy built from the model, so cancelling or closing leaves the
             // source untouched until Save copies values back.
-            DataContext = new ThresholdItemViewModel(source.ToModel());
+            DataContext = new ThresholdItemViewModel(source.ToModel(), source.DisplayName);
 
         }
 

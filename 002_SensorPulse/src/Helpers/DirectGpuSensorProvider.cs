@@ -128,7 +128,7 @@ namespace SensorPulse.Helpers
                 {
                     // Init and handle lookup run only once; the handle of device index 0 is cached
                     // in _nvmlDevice and reused on every later read.
-                    if (NvmlNative.nvmlInit_v2() != NvmlSuccess)
+                    if (!TryInitNvml())
                     {
                         _nvmlState = -1;
                         return false;
@@ -164,6 +164,22 @@ namespace SensorPulse.Helpers
                 }
 
                 return true;
+            }
+        }
+
+        /// <summary>
+        /// False also when nvml.dll or its entry point is missing, as on machines without an
+        /// NVIDIA driver.
+        /// </summary>
+        private static bool TryInitNvml()
+        {
+            try
+            {
+                return NvmlNative.nvmlInit_v2() == NvmlSuccess;
+            }
+            catch (Exception ex) when (ex is DllNotFoundException || ex is EntryPointNotFoundException)
+            {
+                return false;
             }
         }
 

@@ -34,7 +34,21 @@ namespace SensorPulse.Helpers
         private static readonly Dictionary<string, SensorInfo> InfoByIdentifier =
             new Dictionary<string, SensorInfo>(StringComparer.Ordinal);
 
-        public static bool IsAvailable => Native.SpEngineIsAvailable() != 0;
+        /// <summary>False also while SensorPulse.Engine.dll or its entry point is missing.</summary>
+        public static bool IsAvailable
+        {
+            get
+            {
+                try
+                {
+                    return Native.SpEngineIsAvailable() != 0;
+                }
+                catch (Exception ex) when (ex is DllNotFoundException || ex is EntryPointNotFoundException)
+                {
+                    return false;
+                }
+            }
+        }
 
         public static IReadOnlyList<SensorSample> ReadAll(DateTime timestamp)
         {

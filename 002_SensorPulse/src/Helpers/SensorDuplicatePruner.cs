@@ -189,7 +189,8 @@ internal static class SensorDuplicatePruner
         for (var i = 0; i < samples.Count; i++)
         {
             var id = samples[i]?.Info?.Identifier;
-            if (string.IsNullOrEmpty(id))
+            // The direct rows themselves contain "/nvml/" and do not count as NVML being present.
+            if (string.IsNullOrEmpty(id) || id.StartsWith("/gpu-direct/", StringComparison.OrdinalIgnoreCase))
             {
                 continue;
             }

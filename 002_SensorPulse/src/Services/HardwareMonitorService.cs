@@ -620,7 +620,11 @@ namespace SensorPulse.Services
                     // a full LHM update filtered to those IDs.
                     if (hardwareIds.Count == 0)
                     {
+                        // ReadAllLight clears and swaps the shared buffer, so the engine rows are
+                        // kept aside first.
+                        var engineRows = _reusableSamplesBuffer.ToList();
                         var fb = ReadAllLight(missing);
+                        _reusableSamplesBuffer.AddRange(engineRows);
                         _reusableSamplesBuffer.AddRange(fb);
                     }
                     else
