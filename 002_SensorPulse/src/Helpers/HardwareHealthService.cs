@@ -371,7 +371,14 @@ namespace SensorPulse.Helpers
                 if (catalogEmpty)
                     directProbeIndexes = Enumerable.Range(0, 8);
 
-                MergeStorageWearEntries(map, StorageWearDirectQueryHelper.Query(directProbeIndexes));
+                // Without the kernel32 disk calls (not Windows) the direct probe adds nothing.
+                try
+                {
+                    MergeStorageWearEntries(map, StorageWearDirectQueryHelper.Query(directProbeIndexes));
+                }
+                catch (Exception ex) when (ex is DllNotFoundException || ex is EntryPointNotFoundException)
+                {
+                }
             }
 
             // Fallback: WMI wear fields for drives not yet covered.

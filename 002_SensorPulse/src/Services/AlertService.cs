@@ -172,13 +172,19 @@ public class AlertService
 
     public SensorThreshold GetThreshold(string sensorType)
     {
-        return _thresholds.TryGetValue(sensorType ?? string.Empty, out var t) ? t : null;
+        lock (_sync)
+        {
+            return _thresholds.TryGetValue(sensorType ?? string.Empty, out var t) ? t : null;
+        }
     }
 
     public void SetThreshold(SensorThreshold threshold)
     {
         if (threshold == null || string.IsNullOrEmpty(threshold.SensorType)) return;
-        _thresholds[threshold.SensorType] = threshold;
+        lock (_sync)
+        {
+            _thresholds[threshold.SensorType] = threshold;
+        }
     }
 
     public SensorSeverity Evaluate(SensorInfo info, double value)

@@ -788,17 +788,17 @@ namespace SensorPulse.Services
                         continue;
 
                     var sensorId = sensor.Identifier.ToString();
-                    if (!targetSensorIds.Contains(sensorId))
-                        continue;
-
                     var sensorType = GetSensorTypeName(sensor.SensorType);
                     var baseName = string.IsNullOrEmpty(sensor.Name) ? sensorType : sensor.Name;
                     // Counting by type and name means two sensors named "Core" get "Core" and
-                    // "Core #2" only within the same type on this node.
+                    // "Core #2" only within the same type on this node. Every sensor is counted,
+                    // so a target gets the same name as in a full read.
                     var countKey = sensorType + "|" + baseName;
                     var count = _sensorNameCountBuffer.TryGetValue(countKey, out var prev) ? prev + 1 : 1;
                     _sensorNameCountBuffer[countKey] = count;
                     var displayName = count > 1 ? baseName + " #" + count : baseName;
+                    if (!targetSensorIds.Contains(sensorId))
+                        continue;
 
                     if (!TryReadSensorValue(sensor, out var value))
                         value = double.NaN;
