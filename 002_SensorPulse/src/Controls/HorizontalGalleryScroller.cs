@@ -266,3 +266,10 @@ public sealed class HorizontalGalleryScroller
         e.Handled = true;
     }
 }
+
+/// <summary>How a chevron click scrolls: to the next separator-delimited group, or one child at a time.</summary>
+public enum HorizontalGalleryScrollMode
+{
+    SeparatorGroups,
+    PerChild
+}

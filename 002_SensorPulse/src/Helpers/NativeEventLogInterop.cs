@@ -139,7 +139,7 @@ internal static class NativeEventLogInterop
             TimestampUtc = ts,
             Level = string.IsNullOrWhiteSpace(native.Level) ? "INFO" : native.Level,
             Product = "Windows",
-            Source = native.Source ?? native.LogName ?? string.Empty,
+            Source = string.IsNullOrWhiteSpace(native.Source) ? native.LogName ?? string.Empty : native.Source,
             Message = message.Trim(),
             FileName = native.LogName ?? string.Empty,
             EventId = native.EventId > 0 ? native.EventId : null

@@ -160,7 +160,7 @@ namespace SensorPulse.Helpers
         /// the app's look; each entry falls back to a fixed dark colour when the theme key is not
         /// found.
         /// </summary>
-        private sealed class ReportThemePalette
+        internal sealed class ReportThemePalette
         {
             public string PageBackground { get; private set; }
             public string Surface { get; private set; }
@@ -174,14 +174,40 @@ namespace SensorPulse.Helpers
             {
                 return new ReportThemePalette
                 {
-                    PageBackground = ToCss(ThemeColors.GetColor("BackgroundBrush", ColorFromHex("#0F1117"))),
-                    Surface = ToCss(ThemeColors.GetColor("SurfaceBrush", ColorFromHex("#171B26"))),
-                    SurfaceAlt = ToCss(ThemeColors.GetColor("SurfaceElevatedBrush", ColorFromHex("#141824"))),
-                    Border = ToCss(ThemeColors.GetColor("ControlBorderBrush", ColorFromHex("#2A3142"))),
-                    Text = ToCss(ThemeColors.GetColor("TextBrush", ColorFromHex("#E8EAED"))),
-                    Muted = ToCss(ThemeColors.GetColor("TextMutedBrush", ColorFromHex("#9AA3B5"))),
-                    Heading = ToCss(ThemeColors.GetColor("AccentBrush", ColorFromHex("#7AA2FF")))
+                    PageBackground = Resolve("BackgroundBrush", "#0F1117"),
+                    Surface = Resolve("SurfaceBrush", "#171B26"),
+                    SurfaceAlt = Resolve("SurfaceElevatedBrush", "#141824"),
+                    Border = Resolve("ControlBorderBrush", "#2A3142"),
+                    Text = Resolve("TextBrush", "#E8EAED"),
+                    Muted = Resolve("TextMutedBrush", "#9AA3B5"),
+                    Heading = Resolve("AccentBrush", "#7AA2FF")
                 };
+            }
+
+            /// <summary>
+            /// Where WPF's assemblies cannot load (a report built outside the app, as under Mono),
+            /// the fixed colour is used as it is when the theme key is missing.
+            /// </summary>
+            internal static string Resolve(string resourceKey, string fallbackHex)
+            {
+                try
+                {
+                    return ThemeCss(resourceKey, fallbackHex);
+                }
+                catch (FileNotFoundException)
+                {
+                    return fallbackHex;
+                }
+                catch (TypeLoadException)
+                {
+                    return fallbackHex;
+                }
+            }
+
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            private static string ThemeCss(string resourceKey, string fallbackHex)
+            {
+                return ToCss(ThemeColors.GetColor(resourceKey, ColorFromHex(fallbackHex)));
             }
 
             private static Color ColorFromHex(string hex)

@@ -380,4 +380,56 @@ namespace SensorPulse.Models
         public ICommand ActionCommand { get; set; }
         public bool IsWarning { get; set; }
     }
+    /// <summary>
+    /// One row of the Tools ZIP browser: a folder, a file or the ".." row that goes up one level.
+    /// </summary>
+    public sealed class CompressionBrowserEntry : SensorPulse.ViewModels.ObservableObject
+    {
+        private bool _isSelected;
+
+        public string Name { get; set; }
+        public string FullPath { get; set; }
+        public bool IsDirectory { get; set; }
+        public long SizeBytes { get; set; }
+        public DateTime ModifiedUtc { get; set; }
+        public bool IsParentNavigator { get; private set; }
+
+        /// <summary>The parent row is never selected, so select-all and create skip it.</summary>
+        public bool IsSelected
+        {
+            get => _isSelected;
+            set => SetProperty(ref _isSelected, value && !IsParentNavigator);
+        }
+
+        public string TypeDisplay => IsParentNavigator
+            ? string.Empty
+            : Loc.Get(IsDirectory ? "Compression.Type.Folder" : "Compression.Type.File");
+
+        public string SizeDisplay => IsDirectory || IsParentNavigator ? string.Empty : DiskSizeFormatter.Format(SizeBytes);
+
+        public string ModifiedDisplay => IsParentNavigator || ModifiedUtc == default
+            ? string.Empty
+            : ModifiedUtc.ToLocalTime().ToString("g");
+
+        public static CompressionBrowserEntry CreateParentNavigator()
+        {
+            return new CompressionBrowserEntry { Name = "..", IsDirectory = true, IsParentNavigator = true };
+        }
+    }
+
+    /// <summary>Severity filter of the Tools alert history list.</summary>
+    public enum AlertHistorySeverityFilter
+    {
+        All,
+        Warning,
+        Critical
+    }
+
+    /// <summary>Which parts a saved system report holds.</summary>
+    public enum SystemReportExportScope
+    {
+        Both,
+        PlainSummary,
+        Technical
+    }
 }

@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Threading;
 using SensorPulse.Helpers;
@@ -141,6 +142,12 @@ namespace SensorPulse.Services
             if (NativeZipInterop.TryCreateZipArchive(archivePath, items, level, cancellationToken, progress))
                 return;
 
+            // A failed or cancelled native run can leave a partial archive, which CreateNew below
+            // would trip over; a cancelled run ends here instead of starting over managed.
+            if (File.Exists(archivePath))
+                File.Delete(archivePath);
+            cancellationToken.ThrowIfCancellationRequested();
+
             CreateZipArchiveManaged(archivePath, items, level, progress, cancellationToken);
         }
 
@@ -161,6 +168,7 @@ namespace SensorPulse.Services
             if (NativeZipInterop.TryExtractZipArchive(archivePath, destination, cancellationToken, progress))
                 return;
 
+            cancellationToken.ThrowIfCancellationRequested();
             ExtractZipArchiveManaged(archivePath, destination, progress, cancellationToken);
         }
 

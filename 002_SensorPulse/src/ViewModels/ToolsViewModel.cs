@@ -333,7 +333,10 @@ namespace SensorPulse.ViewModels
             // Only one archive operation runs at a time; starting a new one cancels any running
             // one first.
             CancelCompressionOperation();
-            _compressionCancellation = new CancellationTokenSource();
+            // Each run keeps its own source, so a superseded run never reads or clears the newer
+            // run's token, busy flag or status.
+            var cancellation = new CancellationTokenSource();
+            _compressionCancellation = cancellation;
             IsCompressionBusy = true;
             CompressionProgress = 0;
             CompressionStatus = startStatus;
@@ -344,7 +347,7 @@ namespace SensorPulse.ViewModels
                 {
                     // The work receives the token from the source created above; the source is
                     // disposed only after the continuation runs.
-                    work(_compressionCancellation.Token);
+                    work(cancellation.Token);
                     // Exceptions are turned into a result tuple so the continuation can always
                     // read task.Result without it throwing.
                     return (Success: true, Message: (string)null);
@@ -362,6 +365,12 @@ namespace SensorPulse.ViewModels
                 // FromCurrentSynchronizationContext runs this on the UI thread, so the state and
                 // browser updates below are safe from there.
                 var result = task.Result;
+                if (!ReferenceEquals(_compressionCancellation, cancellation))
+                {
+                    cancellation.Dispose();
+                    return;
+                }
+
                 IsCompressionBusy = false;
                 CompressionProgress = result.Success ? 100 : 0;
                 CompressionStatus = result.Success ? successStatus : result.Message;
@@ -375,7 +384,7 @@ namespace SensorPulse.ViewModels
 
                 // The field is cleared so a later cancel request is a no-op rather than acting on
                 // a disposed source.
-                _compressionCancellation?.Dispose();
+                cancellation.Dispose();
                 _compressionCancellation = null;
             }, TaskScheduler.FromCurrentSynchronizationContext());
         }
@@ -629,6 +638,7 @@ namespace SensorPulse.ViewModels
                 {
                     ApplyWindowsHealthReport(report);
                     IsWindowsHealthBusy = false;
+                    WindowsHealthStatus = Loc.Get("WindowsHealth.Status.Ready");
                     return;
                 }
 
