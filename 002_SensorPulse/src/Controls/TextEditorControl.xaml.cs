@@ -632,8 +632,9 @@ public partial class TextEditorControl : UserControl
             return;
         }
 
-        // Modes with no comment syntax from EditorCommentHelper leave the text untouched.
-        if (!EditorCommentHelper.TryGetLineComment(SyntaxMode, out string prefix, out string? blockOpen, out string? blockClose))
+        // Modes with no comment syntax from EditorCommentHelper leave the text untouched; Auto is
+        // resolved from the file path first, as the highlighter does.
+        if (!EditorCommentHelper.TryGetLineComment(TextSyntaxHighlighter.ResolveMode(SyntaxMode, FilePath), out string prefix, out string? blockOpen, out string? blockClose))
         {
             return;
         }

@@ -126,6 +126,32 @@ namespace SensorPulse.Helpers
             }
         }
 
+        /// <summary>Log viewer rows (SensorPulse log or Windows events), times in UTC.</summary>
+        public static void ExportLogEntries(string filePath, IEnumerable<SensorPulse.Services.LogViewerService.LogEntry> entries)
+        {
+            if (string.IsNullOrWhiteSpace(filePath))
+            {
+                throw new ArgumentException("File path is required.", nameof(filePath));
+            }
+
+            using (var writer = new System.IO.StreamWriter(filePath, false, new UTF8Encoding(true)))
+            {
+                writer.WriteLine("TimestampUtc,Level,Source,EventId,Log,Message");
+                foreach (var entry in entries ?? Array.Empty<SensorPulse.Services.LogViewerService.LogEntry>())
+                {
+                    writer.WriteLine(string.Join(",", new[]
+                    {
+                        Escape(entry.TimestampUtc.ToString("yyyy-MM-dd HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture)),
+                        Escape(entry.Level),
+                        Escape(entry.Source),
+                        entry.EventId?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty,
+                        Escape(entry.FileName),
+                        Escape(entry.Message)
+                    }));
+                }
+            }
+        }
+
         /// <summary>
         /// NaN and infinity become empty cells; other values use invariant culture with up to two
         /// decimals, e.g. 12.345 becomes "12.35".

@@ -45,6 +45,15 @@ namespace SensorPulse.Helpers
             IsInitializing = true;
         }
 
+        /// <summary>An overlay without a percentage (e.g. while a benchmark stops); the status may take format arguments.</summary>
+        public void BeginIndeterminate(string titleKey, string statusKey, object[] statusArgs)
+        {
+            Title = Loc.Get(titleKey);
+            StepText = statusArgs != null && statusArgs.Length > 0 ? Loc.Format(statusKey, statusArgs) : Loc.Get(statusKey);
+            Progress = 0;
+            IsInitializing = true;
+        }
+
         public void Report(int percent, string stepKey)
         {
             Progress = Math.Max(0, Math.Min(100, percent));
