@@ -592,8 +592,8 @@ namespace SensorPulse.Services
                 width,
                 height,
                 path,
-                renderWidth: 1920,
-                renderHeight: 1080);
+                canvasWidth: 1920,
+                canvasHeight: 1080);
             overlay.Close();
         }
 
