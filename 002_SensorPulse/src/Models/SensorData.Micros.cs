@@ -89,6 +89,30 @@ namespace SensorPulse.Models
         public string Unit { get; }
         public bool IsCounter { get; }
         public double Scale { get; }
+        /// <summary>How the polled values become the reading; Value reads Oid alone.</summary>
+        public SnmpMetricKind Kind { get; set; }
+        /// <summary>The second OID of a Difference or Ratio metric.</summary>
+        public string SecondOid { get; set; }
+    }
+
+    /// <summary>
+    /// Value: Oid × Scale. Average: the mean of every row below the Oid subtree × Scale.
+    /// Difference: (Oid − SecondOid) × Scale. Ratio: Oid / SecondOid × Scale.
+    /// </summary>
+    public enum SnmpMetricKind
+    {
+        Value,
+        Average,
+        Difference,
+        Ratio
+    }
+
+    public sealed class SnmpMonitoringSettings
+    {
+        public bool Enabled { get; set; }
+        /// <summary>One of SnmpSettingsStore.ValidPollIntervalsSeconds (30, 60, 120, 300).</summary>
+        public int PollIntervalSeconds { get; set; } = 60;
+        public List<SnmpDeviceSettings> Devices { get; set; } = new List<SnmpDeviceSettings>();
     }
 
     public class SensorInfo
