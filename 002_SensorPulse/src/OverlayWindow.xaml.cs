@@ -67,6 +67,7 @@ namespace SensorPulse
             SetFont(GpuTempText, tempFont);
             SetFont(FpsLabelText, compactFont);
             SetFont(FpsText, largeFont);
+            SetFont(Fps1PercentLowText, tempFont);
 
             FitToContent();
             // Repositioning only while visible; a hidden window is placed on ContentRendered

@@ -208,12 +208,14 @@ internal static class QuicklookMetricsHelper
             return false;
         }
 
-        // "CPU Total" is a substring match, while the other names must match exactly, so "Total"
-        // alone counts but "Core Total" does not.
+        // "CPU Total" and "Processor Total" are substring matches (as in OverlayMetricsPicker),
+        // while the other names must match exactly, so "Total" alone counts but "Core Total" does
+        // not.
         return name.IndexOf("CPU Total", StringComparison.OrdinalIgnoreCase) >= 0
                || name.Equals("Total CPU Usage", StringComparison.OrdinalIgnoreCase)
                || name.Equals("CPU Utilization", StringComparison.OrdinalIgnoreCase)
-               || name.Equals("Total", StringComparison.OrdinalIgnoreCase);
+               || name.Equals("Total", StringComparison.OrdinalIgnoreCase)
+               || name.IndexOf("Processor Total", StringComparison.OrdinalIgnoreCase) >= 0;
     }
 
     private static double? PickHigher(double? current, double candidate)

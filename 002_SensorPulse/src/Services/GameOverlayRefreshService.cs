@@ -62,23 +62,30 @@ internal sealed class GameOverlayRefreshService : IDisposable
     {
         // Wait returns true once stopped, ending the loop; otherwise it times out after 500 ms and
         // a tick follows.
-        while (!_stopSignal.Wait(RefreshIntervalMs))
+        try
         {
-            if (Volatile.Read(ref _disposed) != 0)
-                break;
-
-            // When not needed the loop keeps waking but skips the callback.
-            if (!_shouldRun())
-                continue;
-
-            try
+            while (!_stopSignal.Wait(RefreshIntervalMs))
             {
-                _onTick();
+                if (Volatile.Read(ref _disposed) != 0)
+                    break;
+
+                // When not needed the loop keeps waking but skips the callback.
+                if (!_shouldRun())
+                    continue;
+
+                try
+                {
+                    _onTick();
+                }
+                catch
+                {
+                    // Retry next tick.
+                }
             }
-            catch
-            {
-                // Retry next tick.
-            }
+        }
+        catch (ObjectDisposedException)
+        {
+            // A tick that outlived Dispose's wait finds the signal disposed; the loop just ends.
         }
     }
 
