@@ -16,6 +16,7 @@ namespace SensorPulse
             InitializeComponent();
             _viewModel = viewModel;
             DataContext = viewModel;
+            LocalizedTagText.Apply(this);
             Loaded += OnLoaded;
             Closed += OnClosed;
             _viewModel.PropertyChanged += OnViewModelPropertyChanged;
@@ -38,6 +39,8 @@ namespace SensorPulse
 
         private void OnViewModelPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
+            // A language change rebuilds the content, so the section labels follow here.
+            LocalizedTagText.Apply(this);
             ApplyScrollAreaBounds();
         }
 

@@ -88,7 +88,7 @@ namespace SensorPulse.Helpers
 
             // v2 wins whenever it is present and parses; the legacy value is then ignored even if
             // it holds different data.
-            var raw = database.GetSetting(SettingKeyV2, null);
+            var raw = TryGetSetting(database, SettingKeyV2);
             if (!string.IsNullOrWhiteSpace(raw))
             {
                 try
@@ -102,7 +102,7 @@ namespace SensorPulse.Helpers
                 }
             }
 
-            var legacyRaw = database.GetSetting(LegacySettingKeyV1, null);
+            var legacyRaw = TryGetSetting(database, LegacySettingKeyV1);
             if (!string.IsNullOrWhiteSpace(legacyRaw))
             {
                 try
@@ -117,6 +117,20 @@ namespace SensorPulse.Helpers
             }
 
             return CreateDefaultMonitoringSettings();
+        }
+
+        private static string TryGetSetting(DatabaseService database, string key)
+        {
+            // A database that cannot be read counts as holding no value, so Load keeps its
+            // promise not to throw.
+            try
+            {
+                return database.GetSetting(key, null);
+            }
+            catch
+            {
+                return null;
+            }
         }
 
         /// <summary>

@@ -216,6 +216,11 @@ namespace SensorPulse.Services
             if (string.IsNullOrWhiteSpace(identifier))
                 return Loc.Get("History.Detail.Context.Source.Unknown");
 
+            // SNMP ids are "snmp://host/id/oid"; tested first so a host such as "gpu-nas" is not
+            // taken for a GPU.
+            if (identifier.StartsWith("snmp://", StringComparison.OrdinalIgnoreCase))
+                return Loc.Get("History.Detail.Context.Source.Snmp");
+
             // Tested before the CPU and GPU groups, so an identifier that also contains one of
             // those markers still reports WMI thermal.
             if (identifier.IndexOf("/wmi-thermal/", StringComparison.OrdinalIgnoreCase) >= 0)
@@ -246,9 +251,6 @@ namespace SensorPulse.Services
 
             if (identifier.IndexOf("/smbus/", StringComparison.OrdinalIgnoreCase) >= 0)
                 return Loc.Get("History.Detail.Context.Source.Smbus");
-
-            if (identifier.IndexOf("/snmp/", StringComparison.OrdinalIgnoreCase) >= 0)
-                return Loc.Get("History.Detail.Context.Source.Snmp");
 
             // Any non-empty identifier that matches no marker is attributed to the engine.
             return Loc.Get("History.Detail.Context.Source.Engine");

@@ -120,6 +120,7 @@ namespace SensorPulse.ViewModels
         {
             if (_content == null)
                 return;
+            var content = _content;
             // The loading state is shown before the await, so the section appears while the model
             // runs.
             _content.IsAiLoading = true;
@@ -147,8 +148,8 @@ namespace SensorPulse.ViewModels
                 await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
                 {
                     // Once Detach has cancelled, a late AI result is dropped and the closed view
-                    // is not updated.
-                    if (_cancellation.IsCancellationRequested)
+                    // is not updated; so is a result for content a language change has replaced.
+                    if (_cancellation.IsCancellationRequested || content != _content)
                         return;
                     HistoryReadingDetailBuilder.ApplyAiInsight(_content, aiResult);
                     _content.IsAiLoading = false;
