@@ -28,6 +28,9 @@ namespace SensorPulse.Services
         private static readonly Regex AdminSqlLimitRegex = new Regex(
             @"\bLIMIT\b",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+        private static readonly Regex AdminSqlTruncateRegex = new Regex(
+            @"^\s*TRUNCATE\s+(?:TABLE\s+)?",
+            RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
         public string DatabasePath { get; }
         public DatabaseProviderKind ProviderKind => _ado?.Provider ?? DatabaseProviderKind.Sqlite;
@@ -1048,7 +1051,7 @@ namespace SensorPulse.Services
                     sql.Append(
                         "SELECT a.Id, a.SensorIdentifier, a.SensorName, a.HardwareName, a.Value, a.Unit, a.Severity, a.Message, a.Timestamp " +
                         "FROM alerts a INNER JOIN alerts_fts fts ON fts.rowid = a.Id " +
-                        "WHERE fts MATCH @match AND a.Timestamp >= @since");
+                        "WHERE alerts_fts MATCH @match AND a.Timestamp >= @since");
                 }
                 else
                 {
@@ -1594,12 +1597,11 @@ namespace SensorPulse.Services
                 using (var transaction = connection.BeginTransaction())
                 {
                     // All statements share one transaction, so a failed CREATE rolls back the DROP
-                    // before it and leaves the old object in place.
-                    foreach (var statement in SplitSchemaStatements(sql))
-                    {
-                        using (var command = new SQLiteCommand(statement, connection, transaction))
-                            command.ExecuteNonQuery();
-                    }
+                    // before it and leaves the old object in place. SQLite parses the script
+                    // statement by statement, so a trigger body (BEGIN ...; END) or a literal
+                    // holding ';' stays whole.
+                    using (var command = new SQLiteCommand(sql, connection, transaction))
+                        command.ExecuteNonQuery();
 
                     transaction.Commit();
                 }
@@ -1640,19 +1642,6 @@ namespace SensorPulse.Services
             catch
             {
                 // ANALYZE is advisory; the index change itself already succeeded.
-            }
-        }
-
-        private static System.Collections.Generic.IEnumerable<string> SplitSchemaStatements(string sql)
-        {
-            // A plain split on ';' breaks statements that contain semicolons, such as a trigger
-            // body with BEGIN ... END or a string literal.
-            var parts = sql.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
-            foreach (var part in parts)
-            {
-                var trimmed = part.Trim();
-                if (trimmed.Length > 0)
-                    yield return trimmed + ";";
             }
         }
 
@@ -1922,10 +1911,11 @@ namespace SensorPulse.Services
                     }
 
                     using (var insertCommand = new SQLiteCommand(
-                        "INSERT INTO installed_apps (Name, LaunchPath, ExePath, CategoryKey, IsGame, Publisher, Version, InstallDate, DiskBytes, ScannedAt) " +
-                        "VALUES (@name, @launch, @exe, @category, @game, @publisher, @version, @install, @disk, @scanned);", connection))
+                        "INSERT INTO installed_apps (InstallationId, Name, LaunchPath, ExePath, CategoryKey, IsGame, Publisher, Version, InstallDate, DiskBytes, ScannedAt) " +
+                        "VALUES (@iid, @name, @launch, @exe, @category, @game, @publisher, @version, @install, @disk, @scanned);", connection))
                     {
                         insertCommand.Transaction = transaction;
+                        insertCommand.Parameters.Add("@iid", DbType.String).Value = InstallationIdentity.Id;
                         insertCommand.Parameters.Add("@name", DbType.String);
                         insertCommand.Parameters.Add("@launch", DbType.String);
                         insertCommand.Parameters.Add("@exe", DbType.String);
@@ -1943,7 +1933,11 @@ namespace SensorPulse.Services
                                 continue;
 
                             insertCommand.Parameters["@name"].Value = app.Name;
-                            insertCommand.Parameters["@launch"].Value = app.LaunchPath ?? string.Empty;
+                            // A missing launch path is stored as NULL, which the unique
+                            // (InstallationId, LaunchPath) index accepts any number of times.
+                            insertCommand.Parameters["@launch"].Value = string.IsNullOrEmpty(app.LaunchPath)
+                                ? (object)DBNull.Value
+                                : app.LaunchPath;
                             insertCommand.Parameters["@exe"].Value = app.ExePath ?? string.Empty;
                             insertCommand.Parameters["@category"].Value = app.CategoryKey ?? string.Empty;
                             insertCommand.Parameters["@game"].Value = app.IsGame ? 1 : 0;
@@ -2190,10 +2184,14 @@ namespace SensorPulse.Services
         private static string PrepareAdminQuerySql(string sql, out bool injectedRowLimit)
         {
             injectedRowLimit = false;
+            // SQLite has no TRUNCATE; the policy's allowed TRUNCATE [TABLE] t runs as DELETE FROM t.
+            if (AdminSqlTruncateRegex.IsMatch(sql))
+                return AdminSqlTruncateRegex.Replace(sql, "DELETE FROM ", 1);
+
             // A LIMIT anywhere in the text, even inside a string literal, a column name or a
-            // subquery, counts as user-supplied, and no cap is then injected. Non-read statements
-            // are returned unchanged.
-            if (!SqlAdminPolicy.IsReadQuery(sql) || AdminSqlHasLimit(sql))
+            // subquery, counts as user-supplied, and no cap is then injected. Non-read statements,
+            // PRAGMA and VALUES (which take no LIMIT) are returned unchanged.
+            if (!SqlAdminPolicy.IsReadQuery(sql) || AdminSqlHasLimit(sql) || !SqlAdminPolicy.AcceptsRowLimit(sql))
                 return sql;
 
             injectedRowLimit = true;
