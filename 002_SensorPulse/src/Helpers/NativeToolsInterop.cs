@@ -94,7 +94,8 @@ internal static class NativeToolsInterop
             return false;
         }
 
-        // count comes from native and is trusted as no larger than buffer.Length.
+        // count comes from native; a value past the buffer is cut to it rather than overrunning.
+        count = Math.Max(0, Math.Min(count, buffer.Length));
         var converted = new List<LargeFileRow>(count);
         for (var i = 0; i < count; i++)
         {

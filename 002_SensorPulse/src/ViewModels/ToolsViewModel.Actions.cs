@@ -242,11 +242,13 @@ namespace SensorPulse.ViewModels
 
         /// <summary>
         /// A network result is recorded only once the test has finished, no stop is in progress,
-        /// the active run was a network run and it has not been recorded yet.
+        /// the user did not stop it, the active run was a network run and it has not been recorded
+        /// yet.
         /// </summary>
         private void TryRecordNetworkBenchmarkResult()
         {
             if (IsBenchmarkStopping
+                || _networkSpeedTest.LastRunCancelledByUser
                 || _activeBenchmarkRunType != PerformanceTestType.Network
                 || _networkSpeedTest.IsRunning
                 || _activeBenchmarkRunSerial <= 0)
