@@ -16,7 +16,8 @@ namespace SensorPulse.ViewModels
 
         public FanControlRowViewModel(FanControlItem item, FanCurvePreset curvePreset, bool adminMode)
         {
-            Identifier = item.EffectiveControlIdentifier ?? item.Identifier;
+            Identifier = item.Identifier;
+            ControlIdentifier = item.EffectiveControlIdentifier;
             ListKey = item.ListKey;
             Name = string.IsNullOrWhiteSpace(item.Name) ? Loc.Get("Fan.Unnamed") : item.Name;
             HardwareName = item.HardwareName;
@@ -26,7 +27,11 @@ namespace SensorPulse.ViewModels
             UpdateReadings(item);
         }
 
+        /// <summary>The fan's sensor id; curve presets are stored under it.</summary>
         public string Identifier { get; }
+
+        /// <summary>The id speed changes and releases go to (an engine control id, else the sensor id).</summary>
+        public string ControlIdentifier { get; }
         public string ListKey { get; }
         public string Name { get; }
         public string HardwareName { get; }

@@ -236,6 +236,9 @@ namespace SensorPulse.ViewModels
                     case TabBenchmark:
                         if (NetworkAdapters.Count == 0)
                             RefreshNetworkAdapters();
+                        // The disk benchmark picks its drive from the storage list.
+                        if (StorageDrives.Count == 0)
+                            RefreshStorage();
                         break;
                     case TabCompression:
                         if (string.IsNullOrWhiteSpace(CompressionCurrentPath) && CompressionDrives.Count > 0)
@@ -977,7 +980,7 @@ namespace SensorPulse.ViewModels
                 || !Confirm("Fan.Confirm.Apply.Title", Loc.Format("Fan.Confirm.Apply.Message", fan.Name, fan.TargetPercent)))
                 return;
 
-            ExportStatus = _fanControl.TrySetFanSpeed(fan.Identifier, (float)fan.TargetPercent)
+            ExportStatus = _fanControl.TrySetFanSpeed(fan.ControlIdentifier, (float)fan.TargetPercent)
                 ? Loc.Format("Fan.Applied", fan.Name)
                 : Loc.Format("Fan.ApplyFailed", fan.Name);
             RefreshFanReadings();
@@ -990,7 +993,7 @@ namespace SensorPulse.ViewModels
                 || !Confirm("Fan.Confirm.ApplyAll.Title", Loc.Format("Fan.Confirm.ApplyAll.Message", controllable.Count)))
                 return;
 
-            var applied = controllable.Count(f => _fanControl.TrySetFanSpeed(f.Identifier, (float)f.TargetPercent));
+            var applied = controllable.Count(f => _fanControl.TrySetFanSpeed(f.ControlIdentifier, (float)f.TargetPercent));
             ExportStatus = applied > 0 ? Loc.Format("Fan.ApplyAll.Done", applied) : Loc.Get("Fan.ApplyAll.Failed");
             RefreshFanReadings();
         }
@@ -1001,7 +1004,7 @@ namespace SensorPulse.ViewModels
                 || !Confirm("Fan.Confirm.Release.Title", Loc.Format("Fan.Confirm.Release.Message", fan.Name)))
                 return;
 
-            ExportStatus = _fanControl.TryReleaseFanControl(fan.Identifier)
+            ExportStatus = _fanControl.TryReleaseFanControl(fan.ControlIdentifier)
                 ? Loc.Format("Fan.Release.Done", fan.Name)
                 : Loc.Format("Fan.Release.Failed", fan.Name);
             RefreshFanReadings();
