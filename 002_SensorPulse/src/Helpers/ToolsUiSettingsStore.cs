@@ -6,8 +6,8 @@ using System.Runtime.Serialization.Json;
 namespace SensorPulse.Helpers
 {
     /// <summary>
-    /// Remembers the Tools hub's panel sizes (storage drives row, benchmark history column) in a
-    /// JSON file in the data folder, like the grid column layouts beside it.
+    /// Remembers the Tools hub's panel sizes (storage drives row, benchmark history column) and the
+    /// benchmark duration in a JSON file in the data folder, like the grid column layouts beside it.
     /// </summary>
     internal static class ToolsUiSettingsStore
     {
@@ -27,6 +27,9 @@ namespace SensorPulse.Helpers
 
             [DataMember(Name = "benchmarkHistoryColumnWidth")]
             public double BenchmarkHistoryColumnWidth { get; set; }
+
+            [DataMember(Name = "benchmarkDurationSeconds")]
+            public int BenchmarkDurationSeconds { get; set; }
         }
 
         public static double LoadStorageDrivesRowHeight()
@@ -53,6 +56,15 @@ namespace SensorPulse.Helpers
             if (double.IsNaN(width) || width <= 0)
                 return;
             Update(dto => dto.BenchmarkHistoryColumnWidth = Clamp(width));
+        }
+
+        /// <summary>The benchmark duration chosen last ("restored on the next launch"); 0 when none was saved.</summary>
+        public static int LoadBenchmarkDurationSeconds() => Load().BenchmarkDurationSeconds;
+
+        public static void SaveBenchmarkDurationSeconds(int seconds)
+        {
+            if (seconds > 0)
+                Update(dto => dto.BenchmarkDurationSeconds = seconds);
         }
 
         private static double Clamp(double width) =>

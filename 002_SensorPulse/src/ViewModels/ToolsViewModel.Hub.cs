@@ -179,6 +179,9 @@ namespace SensorPulse.ViewModels
             EditorWorkspace = new EditorWorkspaceViewModel();
             EditorColors = CreateEditorColors();
             _benchmarkStatus = Loc.Get("Benchmark.Idle");
+            var savedDuration = ToolsUiSettingsStore.LoadBenchmarkDurationSeconds();
+            if (savedDuration > 0)
+                _benchmarkDurationSeconds = Math.Max(5, savedDuration);
             _editorFindFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
 
             _networkSpeedTest.ProgressChanged += OnTestProgressChanged;
@@ -1119,7 +1122,11 @@ namespace SensorPulse.ViewModels
         public int BenchmarkDurationSeconds
         {
             get => _benchmarkDurationSeconds;
-            set => SetProperty(ref _benchmarkDurationSeconds, Math.Max(5, value));
+            set
+            {
+                if (SetProperty(ref _benchmarkDurationSeconds, Math.Max(5, value)))
+                    ToolsUiSettingsStore.SaveBenchmarkDurationSeconds(_benchmarkDurationSeconds);
+            }
         }
 
         public StorageDriveRow SelectedBenchmarkDiskDrive
