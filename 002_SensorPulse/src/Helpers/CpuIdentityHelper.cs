@@ -141,11 +141,11 @@ namespace SensorPulse.Helpers
         }
 
         /// <summary>
-        /// Parses the first 8 hex digits of ProcessorId as the signature word. For 00A20F12, base
-        /// family F plus extended family 0A gives 0x19 (25), and base model 1 plus extended model 2
-        /// &lt;&lt; 4 gives 0x21.
+        /// Parses the last 8 hex digits of ProcessorId as the signature word (the first 8 of the
+        /// usual 16 are the EDX feature flags). For 178BFBFF00A20F12, base family F plus extended
+        /// family 0A gives 0x19 (25), and base model 1 plus extended model 2 &lt;&lt; 4 gives 0x21.
         /// </summary>
-        private static bool TryParseProcessorId(string processorId, out uint family, out uint model)
+        internal static bool TryParseProcessorId(string processorId, out uint family, out uint model)
         {
             family = 0;
             model = 0;
@@ -161,7 +161,7 @@ namespace SensorPulse.Helpers
                 return false;
             }
 
-            if (!uint.TryParse(processorId.Substring(0, 8), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var cpuid))
+            if (!uint.TryParse(processorId.Substring(processorId.Length - 8), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var cpuid))
             {
                 return false;
             }

@@ -450,11 +450,10 @@ namespace SensorPulse.Helpers
 
                     for (int i = 0; i < SmartAttributeCount; i++)
                     {
-                        // The sector starts with a 2-byte revision, so slot i begins at 2 + 12*i.
-                        // Offset points one byte before that, which is why id is read at offset
-                        // and value and worst at +3/+4. Example: slot 0 has id at byte 2 and
-                        // current value at byte 5.
-                        int offset = 1 + i * SmartAttributeStride;
+                        // The sector starts with a 2-byte revision, so slot i begins at 2 + 12*i:
+                        // id, two flag bytes, current value (+3), worst (+4) and 6 raw bytes (+5).
+                        // Example: slot 0 has id at byte 2 and current value at byte 5.
+                        int offset = 2 + i * SmartAttributeStride;
                         // A short sector ends the loop instead of reading past its end.
                         if (offset + SmartAttributeStride > attributeSector.Length)
                         {
@@ -606,7 +605,7 @@ namespace SensorPulse.Helpers
 
                 // The copy is capped at one 512-byte sector, even if the driver reports more.
                 int sectorLength = Math.Min(512, bytesReturned - SendCmdOutParamsHeaderSize);
-                if (sectorLength < 1 + SmartAttributeStride)
+                if (sectorLength < 2 + SmartAttributeStride)
                 {
                     return false;
                 }
@@ -637,7 +636,7 @@ namespace SensorPulse.Helpers
         {
             for (int i = 0; i < SmartAttributeCount; i++)
             {
-                int offset = 1 + i * SmartAttributeStride;
+                int offset = 2 + i * SmartAttributeStride;
                 if (offset + 2 > thresholdSector.Length)
                 {
                     break;
