@@ -525,7 +525,7 @@ public partial class ToolsView : UserControl
             return;
 
         if (int.TryParse(item.Tag?.ToString(), out var seconds))
-            _viewModel.NetworkSpeedTestDurationSeconds = seconds;
+            _viewModel.BenchmarkDurationSeconds = seconds;
     }
 
     private void OnBenchmarkProfileChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)

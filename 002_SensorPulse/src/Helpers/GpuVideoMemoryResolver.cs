@@ -478,9 +478,17 @@ namespace SensorPulse.Helpers
         {
             var list = new List<NvmlGpuInfo>();
             // When init fails, shutdown is never called; each successful init is paired with
-            // exactly one shutdown in the finally block.
-            if (NvmlNative.nvmlInit_v2() != NvmlSuccess)
+            // exactly one shutdown in the finally block. Without nvml.dll (no NVIDIA driver) the
+            // list stays empty.
+            try
+            {
+                if (NvmlNative.nvmlInit_v2() != NvmlSuccess)
+                    return list;
+            }
+            catch (Exception ex) when (ex is DllNotFoundException || ex is EntryPointNotFoundException)
+            {
                 return list;
+            }
 
             try
             {

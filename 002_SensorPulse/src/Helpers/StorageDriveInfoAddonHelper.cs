@@ -19,7 +19,6 @@ namespace SensorPulse.Helpers
         private const uint OpenExisting = 3;
         private const uint IoctlStorageQueryProperty = 0x002D1400;
         private const uint SmartRcvDriveData = 0x0007C088;
-        private const int StorageDeviceHealthProperty = 7;
         private const int PropertyStandardQuery = 0;
         private const byte SmartReadAttributes = 0xD0;
         private const byte SmartReadThresholds = 0xD1;
@@ -374,8 +373,8 @@ namespace SensorPulse.Helpers
         }
 
         /// <summary>
-        /// Asks the device for its health property (temperature and percentage used) through
-        /// IOCTL_STORAGE_QUERY_PROPERTY.
+        /// Reads temperature and percentage used from the NVMe health log through
+        /// IOCTL_STORAGE_QUERY_PROPERTY; other drives get them from SMART below.
         /// </summary>
         private static void TryFillTemperatureAndWear(int driveIndex, InfoAddon info)
         {
@@ -388,25 +387,25 @@ namespace SensorPulse.Helpers
                         return;
                     }
 
-                    byte[] buffer;
-                    if (!QueryStorageProperty(handle, StorageDeviceHealthProperty, out buffer)
-                        || buffer.Length < Marshal.SizeOf(typeof(StorageDeviceHealthDescriptor)))
+                    byte[] log;
+                    if (!StorageWearDirectQueryHelper.TryReadNvmeHealthLog(handle, out log))
                     {
                         return;
                     }
 
-                    StorageDeviceHealthDescriptor descriptor = BytesToStruct<StorageDeviceHealthDescriptor>(buffer);
-                    if (descriptor.DeviceTemperature >= 1 && descriptor.DeviceTemperature <= 125
+                    // Composite temperature is in kelvin (bytes 1-2, little-endian).
+                    int temperatureC = (log[1] | (log[2] << 8)) - 273;
+                    if (temperatureC >= 1 && temperatureC <= 125
                         && string.IsNullOrWhiteSpace(info.Temperature))
                     {
-                        info.Temperature = descriptor.DeviceTemperature.ToString(CultureInfo.CurrentCulture) + " °C";
+                        info.Temperature = temperatureC.ToString(CultureInfo.CurrentCulture) + " °C";
                     }
 
                     // PercentageUsed is a byte, so 0..100 is accepted as is and 0 counts as a real
                     // value.
-                    if (descriptor.PercentageUsed <= 100 && string.IsNullOrWhiteSpace(info.PercentageUsed))
+                    if (log[5] <= 100 && string.IsNullOrWhiteSpace(info.PercentageUsed))
                     {
-                        info.PercentageUsed = descriptor.PercentageUsed.ToString(CultureInfo.CurrentCulture) + " %";
+                        info.PercentageUsed = log[5].ToString(CultureInfo.CurrentCulture) + " %";
                     }
                 }
             }
@@ -896,16 +895,6 @@ namespace SensorPulse.Helpers
         {
             public int PropertyId;
             public int QueryType;
-        }
-
-        [StructLayout(LayoutKind.Sequential)]
-        private struct StorageDeviceHealthDescriptor
-        {
-            public uint Version;
-            public uint Size;
-            public byte DeviceTemperature;
-            public byte DeviceTemperatureMax;
-            public byte PercentageUsed;
         }
     }
 }

@@ -17,7 +17,14 @@ internal static class StorageWearDirectQueryHelper
     private const uint OpenExisting = 0x00000003;
     private const uint IoctlStorageQueryProperty = 0x002D1400;
     private const int StorageDeviceProperty = 0;
-    private const int StorageDeviceHealthProperty = 7;
+    /// <summary>
+    /// StorageDeviceProtocolSpecificProperty with an NVMe log-page request (ProtocolTypeNvme,
+    /// NVMeDataTypeLogPage, log 02h = SMART / health information).
+    /// </summary>
+    private const int StorageDeviceProtocolSpecificProperty = 50;
+    private const int ProtocolTypeNvme = 3;
+    private const int NvmeDataTypeLogPage = 2;
+    private const int NvmeLogPageHealthInfo = 2;
     private const int PropertyStandardQuery = 0;
     /// <summary>
     /// 17 is the NVMe value of the Win32 STORAGE_BUS_TYPE enumeration.
@@ -146,16 +153,61 @@ internal static class StorageWearDirectQueryHelper
     {
         wearPercent = 0;
 
-        if (!QueryStorageProperty(handle, StorageDeviceHealthProperty, out var buffer) || buffer.Length < Marshal.SizeOf<StorageDeviceHealthDescriptor>())
+        if (!TryReadNvmeHealthLog(handle, out var log))
             return false;
 
-        var descriptor = BytesToStruct<StorageDeviceHealthDescriptor>(buffer);
-        // PercentageUsed is a byte (0–255). A reading above 100 drops the drive from the results
-        // instead of being clamped.
-        if (descriptor.PercentageUsed > 100)
+        // PercentageUsed (byte 5 of the log) is a byte (0–255). A reading above 100 drops the
+        // drive from the results instead of being clamped.
+        if (log[5] > 100)
             return false;
 
-        wearPercent = descriptor.PercentageUsed;
+        wearPercent = log[5];
+        return true;
+    }
+
+    /// <summary>
+    /// Reads the NVMe SMART / health information log: byte 0 critical warning, bytes 1–2 composite
+    /// temperature in kelvin, byte 5 percentage used. False for drives that are not NVMe.
+    /// </summary>
+    internal static bool TryReadNvmeHealthLog(SafeFileHandle handle, out byte[] log)
+    {
+        log = null!;
+        // STORAGE_PROPERTY_QUERY header (8 bytes), STORAGE_PROTOCOL_SPECIFIC_DATA (40 bytes), then
+        // room for the 512-byte log; the reply comes back in the same buffer.
+        const int header = 8;
+        const int protocolDataSize = 40;
+        const int logLength = 512;
+        var request = new byte[header + protocolDataSize + logLength];
+        BitConverter.GetBytes(StorageDeviceProtocolSpecificProperty).CopyTo(request, 0);
+        BitConverter.GetBytes(ProtocolTypeNvme).CopyTo(request, header);
+        BitConverter.GetBytes(NvmeDataTypeLogPage).CopyTo(request, header + 4);
+        BitConverter.GetBytes(NvmeLogPageHealthInfo).CopyTo(request, header + 8);
+        BitConverter.GetBytes(protocolDataSize).CopyTo(request, header + 16);
+        BitConverter.GetBytes(logLength).CopyTo(request, header + 20);
+
+        var ptr = Marshal.AllocHGlobal(request.Length);
+        try
+        {
+            Marshal.Copy(request, 0, ptr, request.Length);
+            if (!DeviceIoControl(handle, IoctlStorageQueryProperty, ptr, request.Length, ptr, request.Length, out _, IntPtr.Zero))
+                return false;
+
+            Marshal.Copy(ptr, request, 0, request.Length);
+        }
+        finally
+        {
+            Marshal.FreeHGlobal(ptr);
+        }
+
+        // The reply is STORAGE_PROTOCOL_DATA_DESCRIPTOR (Version, Size, then the protocol data
+        // header again), and the data offset counts from that header.
+        var dataOffset = header + BitConverter.ToInt32(request, header + 16);
+        var dataLength = BitConverter.ToInt32(request, header + 20);
+        if (dataLength < 6 || dataOffset < header || dataOffset + 6 > request.Length)
+            return false;
+
+        log = new byte[Math.Min(dataLength, request.Length - dataOffset)];
+        Array.Copy(request, dataOffset, log, 0, log.Length);
         return true;
     }
 
@@ -263,16 +315,6 @@ internal static class StorageWearDirectQueryHelper
         public uint ProductRevisionOffset;
         public uint SerialNumberOffset;
         public uint BusType;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct StorageDeviceHealthDescriptor
-    {
-        public uint Version;
-        public uint Size;
-        public byte DeviceTemperature;
-        public byte DeviceTemperatureMax;
-        public byte PercentageUsed;
     }
 
     [StructLayout(LayoutKind.Sequential)]

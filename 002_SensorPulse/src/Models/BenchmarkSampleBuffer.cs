@@ -72,7 +72,7 @@ namespace SensorPulse.Models
             if (double.IsNaN(value) || double.IsInfinity(value) || value < 0)
                 return;
 
-            Dispatcher dispatcher = System.Windows.Application.Current?.Dispatcher;
+            Dispatcher dispatcher = ResolveDispatcher();
             // Calls from other threads are posted at DataBind priority and return at once, so the
             // sample lands later. With no Application, the sample is applied inline on the calling
             // thread.
@@ -86,7 +86,7 @@ namespace SensorPulse.Models
 
         public void Clear()
         {
-            Dispatcher dispatcher = System.Windows.Application.Current?.Dispatcher;
+            Dispatcher dispatcher = ResolveDispatcher();
             if (dispatcher != null && !dispatcher.CheckAccess()) {
                 dispatcher.BeginInvoke(DispatcherPriority.DataBind, new Action(Clear));
                 return;
@@ -95,6 +95,34 @@ namespace SensorPulse.Models
             _values.Clear();
             Current = null;
             NotifyChartChanged();
+        }
+
+        /// <summary>
+        /// Set once the WPF application type failed to load (a host without PresentationFramework,
+        /// such as the Mono test runner); samples are then applied inline.
+        /// </summary>
+        private static bool _noApplicationType;
+
+        private static Dispatcher ResolveDispatcher()
+        {
+            if (_noApplicationType)
+                return null;
+
+            try {
+                return ApplicationDispatcher();
+            } catch (Exception ex) when (ex is System.IO.FileNotFoundException || ex is TypeLoadException) {
+                _noApplicationType = true;
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Kept apart so only this method needs PresentationFramework when it is compiled.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static Dispatcher ApplicationDispatcher()
+        {
+            return System.Windows.Application.Current?.Dispatcher;
         }
 
         private void ApplySample(double value)

@@ -58,6 +58,7 @@ namespace SensorPulse.Services
             if (IsRunning)
                 Stop();
 
+            CancellationToken token;
             lock (_sync)
             {
                 _iterations = 0;
@@ -66,10 +67,12 @@ namespace SensorPulse.Services
                 // The token cancels itself after the duration, which ends the run without a call
                 // to Stop. The duration is at least 5 seconds, so passing 2 gives 5.
                 _cts = new CancellationTokenSource(TimeSpan.FromSeconds(Math.Max(5, durationSeconds)));
+                // Taken under the lock: a Stop() right after this block nulls _cts.
+                token = _cts.Token;
             }
 
             int workers = Math.Max(1, Environment.ProcessorCount);
-            _task = Task.Run(() => RunWorkers(workers, _cts.Token));
+            _task = Task.Run(() => RunWorkers(workers, token));
             ProgressChanged?.Invoke(this, EventArgs.Empty);
         }
 

@@ -88,6 +88,7 @@ namespace SensorPulse.Services
             // Duration is clamped to between 5 and 600 seconds. For example, 2 becomes 5 and 1000
             // becomes 600.
             int seconds = Math.Max(5, Math.Min(600, durationSeconds));
+            CancellationToken token;
             // All session state is reset under the lock before the event fires, so listeners never
             // see figures from the previous run alongside the new one.
             lock (_sync)
@@ -107,6 +108,8 @@ namespace SensorPulse.Services
                 _sessionTotalBytes = 0;
                 _durationSeconds = seconds;
                 _cts = new CancellationTokenSource();
+                // Taken under the lock: a Stop() right after this block nulls _cts.
+                token = _cts.Token;
             }
 
             LiveChart.Clear();
@@ -114,12 +117,12 @@ namespace SensorPulse.Services
             SendRateChart.Clear();
             ProgressChanged?.Invoke(this, EventArgs.Empty);
 
-            _task = Task.Run(() => RunTest(interfaceId, bindAddress, adapterName, seconds, _cts.Token));
+            _task = Task.Run(() => RunTest(interfaceId, bindAddress, adapterName, seconds, token));
         }
 
         /// <summary>
         /// Stops a run from any thread. Fields are swapped out under the lock so a second call
-        /// finds nothing left to abort or cancel. The steps run in order: abort sockets, cancel,
+        /// finds nothing left to abort or cancel. The steps run in order: cancel, abort sockets,
         /// wait briefly, dispose. Each step swallows its own exceptions so a failure in one cannot
         /// skip the rest.
         /// </summary>
@@ -140,10 +143,9 @@ namespace SensorPulse.Services
 
             try
             {
-                // Closing the sockets comes first because PumpChunk blocks in synchronous socket
-                // Write and Read calls that only check the token between calls. Closing them makes
-                // the blocked call return or throw so the worker can reach its finally blocks.
-                throughputTest?.Abort();
+                // Cancelling comes first, so the worker already sees the stop when the sockets
+                // close below and treats the failed socket call as cancellation, not an error.
+                cts?.Cancel();
             }
             catch
             {
@@ -151,7 +153,10 @@ namespace SensorPulse.Services
 
             try
             {
-                cts?.Cancel();
+                // PumpChunk blocks in synchronous socket Write and Read calls that only check the
+                // token between calls. Closing the sockets makes the blocked call return or throw
+                // so the worker can reach its finally blocks.
+                throughputTest?.Abort();
             }
             catch
             {
@@ -422,10 +427,11 @@ namespace SensorPulse.Services
                         NetworkTrafficFormatter.FormatBytes(sessionTx));
                 }
             }
-            catch (OperationCanceledException)
+            catch (Exception ex) when (ex is OperationCanceledException || token.IsCancellationRequested)
             {
-                // Cancellation leaves the summary for FinalizeSessionResults, which decides
-                // between a stopped message and a partial result.
+                // Cancellation, or a socket failure caused by Stop closing the sockets, leaves the
+                // summary for FinalizeSessionResults, which decides between a stopped message and
+                // a partial result.
                 cancelled = true;
             }
             catch (Exception ex)

@@ -621,6 +621,9 @@ namespace SensorPulse.ViewModels
             double? secondaryMetric = null,
             string? profile = null)
         {
+            // Network runs do not go through the performance test, so its peaks belong to an
+            // earlier run and are not stored with them.
+            var ownPeaks = testType != PerformanceTestType.Network;
             try
             {
                 _benchmarkHistory.InsertRun(
@@ -629,10 +632,10 @@ namespace SensorPulse.ViewModels
                     metric ?? _performanceTest.LastScore,
                     points,
                     DateTime.Now,
-                    _performanceTest.LastPeakTempC,
+                    ownPeaks ? _performanceTest.LastPeakTempC : 0,
                     secondaryMetric ?? _performanceTest.LastSecondaryMetric,
-                    _performanceTest.LastPeakCpuTempC,
-                    _performanceTest.LastPeakGpuLoad,
+                    ownPeaks ? _performanceTest.LastPeakCpuTempC : 0,
+                    ownPeaks ? _performanceTest.LastPeakGpuLoad : 0,
                     profile ?? _performanceTest.LastProfile);
             }
             catch
