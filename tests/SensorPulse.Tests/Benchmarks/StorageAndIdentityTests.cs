@@ -1,5 +1,7 @@
+using System;
 using SensorPulse.Helpers;
 using SensorPulse.Models;
+using SensorPulse.Services;
 using Xunit;
 
 namespace SensorPulse.Tests.Benchmarks
@@ -29,6 +31,19 @@ namespace SensorPulse.Tests.Benchmarks
         {
             Assert.False(CpuIdentityHelper.TryParseProcessorId("  ", out _, out _));
             Assert.False(CpuIdentityHelper.TryParseProcessorId("BFEBFBFFZZZZZZZZ", out _, out _));
+        }
+
+        [Fact]
+        public void CpuPanels_WithoutWmi_FallBackToProcessorIdentifierPanel()
+        {
+            Environment.SetEnvironmentVariable("PROCESSOR_IDENTIFIER", "AMD64 Family 25 Model 33 Stepping 0, AuthenticAMD");
+
+            var panels = CpuInfoService.GetCpuPanels(CpuInfoQueryOptions.ForceRefresh);
+
+            var panel = Assert.Single(panels);
+            Assert.Equal("AMD64 Family 25 Model 33 Stepping 0, AuthenticAMD", panel["Name"]);
+            Assert.Equal(Environment.ProcessorCount.ToString(), panel["Threads"]);
+            Assert.Same(panels, CpuInfoService.TryGetCachedPanels());
         }
 
         [Theory]
