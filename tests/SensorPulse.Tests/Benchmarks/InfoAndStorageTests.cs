@@ -1,0 +1,149 @@
+using System;
+using SensorPulse.Helpers;
+using SensorPulse.Models;
+using SensorPulse.Services;
+using SensorPulse.ViewModels;
+using Xunit;
+
+namespace SensorPulse.Tests.Benchmarks
+{
+    public class InfoAndStorageTests
+    {
+        [Theory]
+        // Intel: feature flags BFEBFBFF, signature 000906EA = family 6, model 0x9E.
+        [InlineData("BFEBFBFF000906EA", 6u, 158u, false)]
+        // AMD Zen 3: signature 00A20F10 = family 0x19, model 0x21.
+        [InlineData("178BFBFF00A20F10", 25u, 33u, false)]
+        // AMD Zen 4: signature 00A60F12 = family 0x19, model 0x61.
+        [InlineData("178BFBFF00A60F12", 25u, 97u, true)]
+        // AMD Zen 5: signature 00B40F40 = family 0x1A, model 0x44.
+        [InlineData("178BFBFF00B40F40", 26u, 68u, true)]
+        public void ProcessorId_DecodesSignatureFromLastEightDigits(string processorId, uint family, uint model, bool zen4Or5)
+        {
+            Assert.True(CpuIdentityHelper.TryParseProcessorId(processorId, out var parsedFamily, out var parsedModel));
+            Assert.Equal(family, parsedFamily);
+            Assert.Equal(model, parsedModel);
+            var identity = new CpuIdentity { IsAmd = processorId.StartsWith("178B"), Family = parsedFamily, Model = parsedModel };
+            Assert.Equal(zen4Or5, CpuIdentityHelper.UsesZen4OrZen5CcdLayout(identity));
+        }
+
+        [Fact]
+        public void ProcessorId_RejectsBlankAndNonHex()
+        {
+            Assert.False(CpuIdentityHelper.TryParseProcessorId("  ", out _, out _));
+            Assert.False(CpuIdentityHelper.TryParseProcessorId("BFEBFBFFZZZZZZZZ", out _, out _));
+        }
+
+        [Fact]
+        public void CpuPanels_WithoutWmi_FallBackToProcessorIdentifierPanel()
+        {
+            Environment.SetEnvironmentVariable("PROCESSOR_IDENTIFIER", "AMD64 Family 25 Model 33 Stepping 0, AuthenticAMD");
+
+            var panels = CpuInfoService.GetCpuPanels(CpuInfoQueryOptions.ForceRefresh);
+
+            var panel = Assert.Single(panels);
+            Assert.Equal("AMD64 Family 25 Model 33 Stepping 0, AuthenticAMD", panel["Name"]);
+            Assert.Equal(Environment.ProcessorCount.ToString(), panel["Threads"]);
+            Assert.Same(panels, CpuInfoService.TryGetCachedPanels());
+        }
+
+        [Fact]
+        public void GpuInfo_VendorFromNameSteersAdapterMatchAndPanelsStandWithoutAdapters()
+        {
+            Assert.Equal(GpuVendorKind.Nvidia, GpuVendorHelper.InferFromName("NVIDIA GeForce RTX 4070"));
+            Assert.Equal(GpuVendorKind.Amd, GpuVendorHelper.InferFromName("Radeon RX 7800 XT"));
+            Assert.Equal(GpuVendorKind.Intel, GpuVendorHelper.InferFromName("Intel(R) Arc(TM) A770"));
+            Assert.Equal(GpuVendorKind.Unknown, GpuVendorHelper.InferFromName("Research Display Adapter"));
+            var adapters = new[]
+            {
+                new GpuVideoMemoryResolver.DxgiAdapterInfo { Index = 0, Description = "Intel(R) UHD Graphics 770", VendorId = 0x8086, DedicatedVideoMemory = 128UL << 20 },
+                new GpuVideoMemoryResolver.DxgiAdapterInfo { Index = 1, Description = "NVIDIA GeForce RTX 4070 Ti", VendorId = 0x10DE, DedicatedVideoMemory = 12UL << 30 },
+            };
+
+            // No name match: the vendor id alone picks the NVIDIA adapter over ordinal 0.
+            var match = GpuVideoMemoryResolver.FindBestDxgiMatch(adapters, "GPU", GpuVendorKind.Nvidia, 0);
+            Assert.Same(adapters[1], match);
+
+            // Without DXGI, NVML, registry or WMI (this machine) one placeholder panel remains.
+            var panel = Assert.Single(new GpuInfoService().GetGpuPanels(GpuInfoQueryOptions.ForceRefresh));
+            Assert.Equal(Loc.Get("Gpu.NotDetected"), panel[Loc.Get("Gpu.Field.Name")]);
+            Assert.Equal(Loc.Get("Gpu.Unknown"), panel[Loc.Get("Gpu.Field.Type")]);
+        }
+
+        [Fact]
+        public void StorageWear_FromSensorsFillsRowsByNameAndFeedsDriveProperties()
+        {
+            HardwareHealthService.InvalidateWearCache();
+            var sensors = new[]
+            {
+                Sensor("/storage/0/level/0", "Percentage Used", "Samsung SSD 980", 4),
+                Sensor("/storage/1/level/0", "Remaining Life", "Crucial MX500", 7),
+            };
+            var samsung = new StorageDriveRow { Name = "D:\\", Label = "samsung  ssd 980" };
+            var crucial = new StorageDriveRow { Name = "E:\\", Label = "Crucial MX500" };
+            // The "—" placeholder label never matches, and an earlier reading is cleared.
+            var unlabeled = new StorageDriveRow { Name = "F:\\", Label = "—", WearHealthAvailable = true, WearPercentNumeric = 50 };
+
+            StorageDriveHealthHelper.Enrich(new[] { samsung, crucial, unlabeled }, sensors);
+
+            Assert.True(samsung.WearHealthAvailable);
+            Assert.Equal(4, samsung.WearPercentNumeric);
+            Assert.Equal(SensorSeverity.Normal, samsung.WearSeverity);
+            // 7 % life left is 93 % wear: a warning.
+            Assert.Equal(93, crucial.WearPercentNumeric);
+            Assert.Equal(SensorSeverity.Warning, crucial.WearSeverity);
+            Assert.Equal("Watch", crucial.WearStatusLabel);
+            Assert.False(unlabeled.WearHealthAvailable);
+            Assert.Null(unlabeled.WearPercentNumeric);
+
+            var properties = StorageDrivePropertiesViewModel.Create(crucial);
+            Assert.Equal(93, properties.WearPercentNumeric);
+            Assert.Equal("Watch", properties.StatusLabel);
+            Assert.Equal(Loc.Get("Storage.Properties.PhysicalDiskUnknown"), properties.PhysicalDiskDisplay);
+            Assert.False(properties.SmartAvailable);
+        }
+
+        [Fact]
+        public void DiskCatalog_ParsesDevicePathsAndMatchesNames()
+        {
+            Assert.True(DriveLetterDiskIndexMapper.TryParsePhysicalDriveIndex(@"\\.\PHYSICALDRIVE3", out var index));
+            Assert.Equal(3, index);
+            Assert.True(DriveLetterDiskIndexMapper.TryParsePhysicalDriveIndex(" 2 ", out index));
+            Assert.False(DriveLetterDiskIndexMapper.TryParsePhysicalDriveIndex("-1", out _));
+            Assert.True(StoragePhysicalDiskCatalog.NamesMatch("Samsung SSD 970", "SAMSUNG  SSD 970 EVO Plus 1TB"));
+            Assert.False(StoragePhysicalDiskCatalog.NamesMatch("", "Samsung"));
+            Assert.True(StorageDriveHealthHelper.TryGetPhysicalDriveIndexFromSensorIdentifier("/storage/2/level/0", out index));
+            Assert.Equal(2, index);
+        }
+
+        private static SensorViewModel Sensor(string id, string name, string hardwareName, double value)
+        {
+            var sensor = new SensorViewModel(new SensorInfo
+            {
+                Identifier = id, Name = name, HardwareType = "Storage", HardwareName = hardwareName, SensorType = "Level", Unit = "%",
+            }) { IsMonitoringEnabled = true };
+            sensor.Update(value, SensorSeverity.Unknown);
+            return sensor;
+        }
+
+        [Theory]
+        // Normalised value at or below the vendor threshold.
+        [InlineData("05", "10", "10", "36", "0", SensorSeverity.Critical)]
+        // Only the worst value crossed the threshold.
+        [InlineData("01", "100", "30", "44", "0", SensorSeverity.Warning)]
+        // No threshold ("—"): raw counters decide.
+        [InlineData("C5", "100", "100", "—", "8", SensorSeverity.Critical)]
+        [InlineData("BC", "100", "100", "—", "1", SensorSeverity.Warning)]
+        // Temperature raw in °C, with digit grouping as the grid formats it.
+        [InlineData("C2", "30", "25", "0", "72", SensorSeverity.Critical)]
+        [InlineData("BE", "40", "35", "0", "58", SensorSeverity.Warning)]
+        // SSD life left: current value is the remaining percentage.
+        [InlineData("E7", "4", "4", "0", "0", SensorSeverity.Critical)]
+        [InlineData("E7", "18", "18", "0", "0", SensorSeverity.Warning)]
+        [InlineData("09", "99", "99", "0", "12,345", SensorSeverity.Normal)]
+        public void SmartSeverity_FollowsThresholdRawAndLifeRules(string id, string current, string worst, string threshold, string raw, SensorSeverity expected)
+        {
+            Assert.Equal(expected, SmartAttributeSeverityHelper.Evaluate(id, current, worst, threshold, raw));
+        }
+    }
+}
