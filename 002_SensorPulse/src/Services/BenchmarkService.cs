@@ -96,10 +96,15 @@ namespace SensorPulse.Services
 
             lock (_sync)
             {
-                // An unset start time means no run has begun, so the elapsed time is reported as
-                // 0.
-                _lastElapsedSeconds = _startedUtc == default(DateTime) ? 0 : (DateTime.UtcNow - _startedUtc).TotalSeconds;
-                _lastScore = _lastElapsedSeconds <= 0 ? 0 : _iterations / _lastElapsedSeconds;
+                // Whichever of Stop and the timed end comes first records the result; the later
+                // one keeps it rather than dividing the same iterations by a longer time. An unset
+                // start time means no run has begun, so the elapsed time is reported as 0.
+                if (_running)
+                {
+                    _lastElapsedSeconds = _startedUtc == default(DateTime) ? 0 : (DateTime.UtcNow - _startedUtc).TotalSeconds;
+                    _lastScore = _lastElapsedSeconds <= 0 ? 0 : _iterations / _lastElapsedSeconds;
+                }
+
                 _running = false;
             }
             ProgressChanged?.Invoke(this, EventArgs.Empty);
@@ -134,11 +139,15 @@ namespace SensorPulse.Services
                 try { thread.Join(500); } catch { }
             }
 
-            // Records the final results when the timed run ends on its own.
+            // Records the final results when the timed run ends on its own (not after a Stop).
             lock (_sync)
             {
-                _lastElapsedSeconds = _startedUtc == default(DateTime) ? 0 : (DateTime.UtcNow - _startedUtc).TotalSeconds;
-                _lastScore = _lastElapsedSeconds <= 0 ? 0 : _iterations / _lastElapsedSeconds;
+                if (_running)
+                {
+                    _lastElapsedSeconds = _startedUtc == default(DateTime) ? 0 : (DateTime.UtcNow - _startedUtc).TotalSeconds;
+                    _lastScore = _lastElapsedSeconds <= 0 ? 0 : _iterations / _lastElapsedSeconds;
+                }
+
                 _running = false;
             }
             ProgressChanged?.Invoke(this, EventArgs.Empty);
