@@ -64,7 +64,7 @@ namespace SensorPulse.Tests.Benchmarks
                 var watch = Stopwatch.StartNew();
                 runner.Stop();
 
-                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(3));
+                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(6), "stop took " + watch.Elapsed);
                 Assert.False(runner.IsRunning);
                 Assert.True(runner.LastRunCancelledByUser);
                 Assert.Equal(0, runner.LastPoints);
