@@ -389,7 +389,10 @@ namespace SensorPulse.Services
                 {
                     _progress = progress;
                     _currentMetric = metric;
-                    _resultSummary = Loc.Format(writing ? "Benchmark.Disk.Writing" : "Benchmark.Disk.Reading", metric.ToString("0.#"));
+                    // Before the first measured window the phase text ("Preparing disk test…") is shown.
+                    _resultSummary = metric > 0
+                        ? Loc.Format(writing ? "Benchmark.Disk.Writing" : "Benchmark.Disk.Reading", metric.ToString("0.#"))
+                        : phase;
                 }
 
                 ProgressChanged?.Invoke(this, EventArgs.Empty);
