@@ -445,92 +445,101 @@ namespace SensorPulse.Helpers
                         ParseSmartThresholds(thresholdSector, thresholds);
                     }
 
-                    List<SmartAttributeRow> rows = new List<SmartAttributeRow>();
-
-                    for (int i = 0; i < SmartAttributeCount; i++)
-                    {
-                        // The sector starts with a 2-byte revision, so slot i begins at 2 + 12*i:
-                        // id, two flag bytes, current value (+3), worst (+4) and 6 raw bytes (+5).
-                        // Example: slot 0 has id at byte 2 and current value at byte 5.
-                        int offset = 2 + i * SmartAttributeStride;
-                        // A short sector ends the loop instead of reading past its end.
-                        if (offset + SmartAttributeStride > attributeSector.Length)
-                        {
-                            break;
-                        }
-
-                        byte id = attributeSector[offset];
-                        if (id == 0)
-                        {
-                            continue;
-                        }
-
-                        byte currentValue = attributeSector[offset + 3];
-                        byte worstValue = attributeSector[offset + 4];
-                        // Raw is 6 bytes, little-endian, starting at offset+5.
-                        ulong rawValue = ReadRawValue(attributeSector, offset + 5);
-
-                        byte threshold;
-                        // A missing threshold leaves 0, which is displayed as "—".
-                        thresholds.TryGetValue(id, out threshold);
-
-                        string name;
-                        if (!SmartAttributeNames.TryGetValue(id, out name))
-                        {
-                            name = Loc.Format("Storage.Properties.Smart.UnknownAttribute", id.ToString("X2", CultureInfo.InvariantCulture));
-                        }
-
-                        rows.Add(new SmartAttributeRow
-                        {
-                            IdDisplay = id.ToString("X2", CultureInfo.InvariantCulture),
-                            Name = name,
-                            Current = currentValue.ToString(CultureInfo.InvariantCulture),
-                            Worst = worstValue.ToString(CultureInfo.InvariantCulture),
-                            Threshold = threshold > 0 ? threshold.ToString(CultureInfo.InvariantCulture) : "—",
-                            Raw = rawValue.ToString("N0", CultureInfo.CurrentCulture)
-                        });
-
-                        // Temperatur-Rohwert als Rückfall, falls noch kein Wert vorliegt.
-                        if (id == 0xC2 || id == 0xBE)
-                        {
-                            // Only values of 1..125 are taken as °C. Vendors that pack min/max
-                            // into the upper raw bytes give larger values and are skipped.
-                            if (string.IsNullOrWhiteSpace(info.Temperature) && rawValue > 0 && rawValue <= 125)
-                            {
-                                info.Temperature = rawValue.ToString(CultureInfo.CurrentCulture) + " °C";
-                            }
-                        }
-                        else if (id == 0x09) // Power-On Hours
-                        {
-                            if (string.IsNullOrWhiteSpace(info.PowerOnHours) && rawValue > 0)
-                            {
-                                info.PowerOnHours = rawValue.ToString("N0", CultureInfo.CurrentCulture) + " h";
-                            }
-                        }
-                        else if (id == 0xE7) // SSD Life Left
-                        {
-                            if (string.IsNullOrWhiteSpace(info.PercentageUsed) && currentValue > 0 && currentValue <= 100)
-                            {
-                                // E7 reports life left, so used = 100 - current. For example, a
-                                // current value of 92 is shown as "8 %".
-                                info.PercentageUsed = (100 - currentValue).ToString(CultureInfo.CurrentCulture) + " %";
-                            }
-                        }
-                        else if (id == 0xAD) // Wear Leveling
-                        {
-                            if (string.IsNullOrWhiteSpace(info.PercentageUsed) && rawValue > 0 && rawValue <= 100)
-                            {
-                                info.PercentageUsed = rawValue.ToString(CultureInfo.CurrentCulture) + " %";
-                            }
-                        }
-                    }
-
-                    info.SmartAttributes = rows;
+                    info.SmartAttributes = ParseSmartAttributes(attributeSector, thresholds, info);
                 }
             }
             catch
             {
             }
+        }
+
+        /// <summary>
+        /// One row per non-empty slot of an attribute sector, with its threshold when the threshold
+        /// sector gave one; temperature, hours and wear are filled in as last-resort fallbacks.
+        /// </summary>
+        internal static List<SmartAttributeRow> ParseSmartAttributes(byte[] attributeSector, IDictionary<byte, byte> thresholds, InfoAddon info)
+        {
+            List<SmartAttributeRow> rows = new List<SmartAttributeRow>();
+
+            for (int i = 0; i < SmartAttributeCount; i++)
+            {
+                // The sector starts with a 2-byte revision, so slot i begins at 2 + 12*i:
+                // id, two flag bytes, current value (+3), worst (+4) and 6 raw bytes (+5).
+                // Example: slot 0 has id at byte 2 and current value at byte 5.
+                int offset = 2 + i * SmartAttributeStride;
+                // A short sector ends the loop instead of reading past its end.
+                if (offset + SmartAttributeStride > attributeSector.Length)
+                {
+                    break;
+                }
+
+                byte id = attributeSector[offset];
+                if (id == 0)
+                {
+                    continue;
+                }
+
+                byte currentValue = attributeSector[offset + 3];
+                byte worstValue = attributeSector[offset + 4];
+                // Raw is 6 bytes, little-endian, starting at offset+5.
+                ulong rawValue = ReadRawValue(attributeSector, offset + 5);
+
+                byte threshold;
+                // A missing threshold leaves 0, which is displayed as "—".
+                thresholds.TryGetValue(id, out threshold);
+
+                string name;
+                if (!SmartAttributeNames.TryGetValue(id, out name))
+                {
+                    name = Loc.Format("Storage.Properties.Smart.UnknownAttribute", id.ToString("X2", CultureInfo.InvariantCulture));
+                }
+
+                rows.Add(new SmartAttributeRow
+                {
+                    IdDisplay = id.ToString("X2", CultureInfo.InvariantCulture),
+                    Name = name,
+                    Current = currentValue.ToString(CultureInfo.InvariantCulture),
+                    Worst = worstValue.ToString(CultureInfo.InvariantCulture),
+                    Threshold = threshold > 0 ? threshold.ToString(CultureInfo.InvariantCulture) : "—",
+                    Raw = rawValue.ToString("N0", CultureInfo.CurrentCulture)
+                });
+
+                // Temperatur-Rohwert als Rückfall, falls noch kein Wert vorliegt.
+                if (id == 0xC2 || id == 0xBE)
+                {
+                    // Only values of 1..125 are taken as °C. Vendors that pack min/max
+                    // into the upper raw bytes give larger values and are skipped.
+                    if (string.IsNullOrWhiteSpace(info.Temperature) && rawValue > 0 && rawValue <= 125)
+                    {
+                        info.Temperature = rawValue.ToString(CultureInfo.CurrentCulture) + " °C";
+                    }
+                }
+                else if (id == 0x09) // Power-On Hours
+                {
+                    if (string.IsNullOrWhiteSpace(info.PowerOnHours) && rawValue > 0)
+                    {
+                        info.PowerOnHours = rawValue.ToString("N0", CultureInfo.CurrentCulture) + " h";
+                    }
+                }
+                else if (id == 0xE7) // SSD Life Left
+                {
+                    if (string.IsNullOrWhiteSpace(info.PercentageUsed) && currentValue > 0 && currentValue <= 100)
+                    {
+                        // E7 reports life left, so used = 100 - current. For example, a
+                        // current value of 92 is shown as "8 %".
+                        info.PercentageUsed = (100 - currentValue).ToString(CultureInfo.CurrentCulture) + " %";
+                    }
+                }
+                else if (id == 0xAD) // Wear Leveling
+                {
+                    if (string.IsNullOrWhiteSpace(info.PercentageUsed) && rawValue > 0 && rawValue <= 100)
+                    {
+                        info.PercentageUsed = rawValue.ToString(CultureInfo.CurrentCulture) + " %";
+                    }
+                }
+            }
+
+            return rows;
         }
 
         /// <summary>
@@ -631,7 +640,7 @@ namespace SensorPulse.Helpers
         /// Threshold sectors use the same 12-byte slot layout, with the threshold in the byte after
         /// the id. A duplicate id keeps the last slot's value.
         /// </summary>
-        private static void ParseSmartThresholds(byte[] thresholdSector, IDictionary<byte, byte> thresholds)
+        internal static void ParseSmartThresholds(byte[] thresholdSector, IDictionary<byte, byte> thresholds)
         {
             for (int i = 0; i < SmartAttributeCount; i++)
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using SensorPulse.Helpers;
 using SensorPulse.Models;
 using SensorPulse.Services;
@@ -114,6 +115,44 @@ namespace SensorPulse.Tests.Benchmarks
             Assert.False(StoragePhysicalDiskCatalog.NamesMatch("", "Samsung"));
             Assert.True(StorageDriveHealthHelper.TryGetPhysicalDriveIndexFromSensorIdentifier("/storage/2/level/0", out index));
             Assert.Equal(2, index);
+        }
+
+        [Fact]
+        public void SmartSectors_SlotsStartAfterTheTwoByteRevision()
+        {
+            var attributes = new byte[512];
+            var thresholdSector = new byte[512];
+            attributes[0] = 0x10;
+            // Slot 0 at byte 2: id, two flag bytes, current, worst, 6 raw bytes (little-endian).
+            Slot(attributes, 0, 0x05, 100, 99, 8);
+            Slot(attributes, 1, 0xC2, 35, 50, 35);
+            Slot(attributes, 2, 0x09, 98, 98, 1234);
+            thresholdSector[2] = 0x05;
+            thresholdSector[3] = 36;
+
+            var thresholds = new System.Collections.Generic.Dictionary<byte, byte>();
+            StorageDriveInfoAddonHelper.ParseSmartThresholds(thresholdSector, thresholds);
+            var info = new StorageDriveInfoAddonHelper.InfoAddon();
+            var rows = StorageDriveInfoAddonHelper.ParseSmartAttributes(attributes, thresholds, info);
+
+            Assert.Equal(new[] { "05", "C2", "09" }, rows.Select(r => r.IdDisplay));
+            Assert.Equal(("100", "99", "36", "8"), (rows[0].Current, rows[0].Worst, rows[0].Threshold, rows[0].Raw));
+            Assert.Equal("—", rows[1].Threshold);
+            Assert.Equal("35 °C", info.Temperature);
+            Assert.StartsWith("1", info.PowerOnHours);
+            Assert.EndsWith("234 h", info.PowerOnHours);
+        }
+
+        private static void Slot(byte[] sector, int slot, byte id, byte current, byte worst, ulong raw)
+        {
+            int offset = 2 + slot * 12;
+            sector[offset] = id;
+            sector[offset + 3] = current;
+            sector[offset + 4] = worst;
+            for (int i = 0; i < 6; i++)
+            {
+                sector[offset + 5 + i] = (byte)(raw >> (8 * i));
+            }
         }
 
         private static SensorViewModel Sensor(string id, string name, string hardwareName, double value)
