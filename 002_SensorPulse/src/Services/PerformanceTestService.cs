@@ -341,7 +341,6 @@ namespace SensorPulse.Services
                     {
                         var source = new byte[MemoryBlockBytes];
                         var target = new byte[MemoryBlockBytes];
-                        new Random(7).NextBytes(source);
                         while (!copyCts.IsCancellationRequested)
                         {
                             Buffer.BlockCopy(source, 0, target, 0, MemoryBlockBytes);

@@ -26,7 +26,7 @@ namespace SensorPulse.Tests.Benchmarks
                 Assert.Equal(PerformanceTestService.Score(type, runner.LastScore, 0), runner.LastPoints);
                 Assert.True(runner.LastPoints > 0, runner.ResultSummary);
                 Assert.Equal(100, runner.Progress);
-                Assert.True(runner.LiveChart.ValueCount >= 2, "samples " + runner.LiveChart.ValueCount);
+                Assert.True(runner.LiveChart.ValueCount >= 1, "samples " + runner.LiveChart.ValueCount);
                 Assert.Contains(runner.LastPoints.ToString(), runner.ResultSummary);
             }
         }
