@@ -1,0 +1,55 @@
+using System;
+using System.Data;
+using System.Linq;
+using System.Threading.Tasks;
+using SensorPulse.Models;
+using SensorPulse.Tests.Database;
+using SensorPulse.ViewModels;
+using Xunit;
+
+namespace SensorPulse.Tests.History
+{
+    public class SqlAdminViewModelTests
+    {
+        [Fact]
+        public async Task Editor_RunsReadsThroughThePolicy_AndReportsRefusals()
+        {
+            using (var db = TestDatabase.Create(out _))
+            {
+                db.SaveReadings(new[]
+                {
+                    new SensorReading { SensorIdentifier = "/amdcpu/0/load/0", HardwareType = "Cpu", Value = 7, Timestamp = DateTime.Now.AddMinutes(-1) },
+                    new SensorReading { SensorIdentifier = "/amdcpu/0/load/0", HardwareType = "Cpu", Value = 8, Timestamp = DateTime.Now }
+                });
+
+                using (var vm = new SqlAdminViewModel(db, null))
+                {
+                    await vm.InitializeAsync();
+                    Assert.Contains("readings_cpu", vm.TableNames);
+
+                    // The editor starts on the "all sensor readings" marker.
+                    await vm.ExecuteAsync();
+                    Assert.Equal(new object[] { "cpu", "cpu" }, vm.Results.Rows.Cast<DataRow>().Select(r => r["Component"]));
+
+                    vm.SelectedTable = "v_readings_cpu";
+                    vm.ExecuteCommand.Execute(null);
+                    while (vm.IsBusy)
+                        await Task.Delay(20);
+                    Assert.Equal(new object[] { 8.0, 7.0 }, vm.Results.Rows.Cast<DataRow>().Select(r => r["Value"]));
+                    Assert.StartsWith("2 row(s) returned in ", vm.StatusText);
+                    Assert.Equal(SqlAdminViewModel.ResultsTabIndex, vm.SelectedResultTabIndex);
+
+                    vm.SqlText = "DROP TABLE readings_cpu";
+                    await vm.ExecuteAsync();
+                    Assert.StartsWith("Error (SQL): This SQL command is not allowed in SQL Admin (DROP).", vm.StatusText);
+                    Assert.Equal(SqlAdminViewModel.MessagesTabIndex, vm.SelectedResultTabIndex);
+                    Assert.Equal(2L, Convert.ToInt64(db.ExecuteAdminSql("SELECT COUNT(*) FROM readings_cpu").ResultTable.Rows[0][0]));
+
+                    vm.SqlText = " ";
+                    await vm.ExecuteAsync();
+                    Assert.Equal("Enter a SQL command first.", vm.MessagesText);
+                }
+            }
+        }
+    }
+}
