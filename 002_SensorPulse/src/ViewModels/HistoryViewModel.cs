@@ -416,7 +416,32 @@ namespace SensorPulse.ViewModels
             OnPropertyChanged(nameof(WindowTitle));
         }
 
-        /// <summary>Saves the range's readings as CSV (HistoryViewModel.Reading.cs).</summary>
+        /// <summary>
+        /// Detail of one chart point with the range's figures and the stored alert thresholds; null
+        /// while no sensor is selected.
+        /// </summary>
+        public HistoryReadingDetailViewModel CreateReadingDetailViewModel(SensorReading reading)
+        {
+            if (SelectedSensor == null || reading == null)
+                return null;
+
+            var thresholds = new AlertService();
+            AlertThresholdStore.LoadInto(thresholds, _database);
+            var chart = new ReadingDetailChartContext
+            {
+                ChartReadings = ChartReadings,
+                RangeLabel = RangeLabel,
+                MinimumDisplay = MinimumDisplay,
+                MaximumDisplay = MaximumDisplay,
+                AverageDisplay = AverageDisplay,
+                MinimumTimestamp = MinimumTimestamp,
+                MaximumTimestamp = MaximumTimestamp,
+                RawDataPointCount = RawDataPointCount
+            };
+            return new HistoryReadingDetailViewModel(SelectedSensor, reading, thresholds, _database, chart);
+        }
+
+        /// <summary>Saves the range's readings as CSV (HistoryViewModel.Export.cs).</summary>
         partial void ExportVisibleReadings();
 
         public void Dispose()
