@@ -58,6 +58,7 @@ namespace SensorPulse.Services
             if (IsRunning)
                 Stop();
 
+            CancellationToken token;
             lock (_sync)
             {
                 _iterations = 0;
@@ -66,10 +67,12 @@ namespace SensorPulse.Services
                 // The token cancels itself after the duration, which ends the run without a call
                 // to Stop. The duration is at least 5 seconds, so passing 2 gives 5.
                 _cts = new CancellationTokenSource(TimeSpan.FromSeconds(Math.Max(5, durationSeconds)));
+                // Taken under the lock: a Stop() right after this block nulls _cts.
+                token = _cts.Token;
             }
 
             int workers = Math.Max(1, Environment.ProcessorCount);
-            _task = Task.Run(() => RunWorkers(workers, _cts.Token));
+            _task = Task.Run(() => RunWorkers(workers, token));
             ProgressChanged?.Invoke(this, EventArgs.Empty);
         }
 
@@ -93,10 +96,15 @@ namespace SensorPulse.Services
 
             lock (_sync)
             {
-                // An unset start time means no run has begun, so the elapsed time is reported as
-                // 0.
-                _lastElapsedSeconds = _startedUtc == default(DateTime) ? 0 : (DateTime.UtcNow - _startedUtc).TotalSeconds;
-                _lastScore = _lastElapsedSeconds <= 0 ? 0 : _iterations / _lastElapsedSeconds;
+                // Whichever of Stop and the timed end comes first records the result; the later
+                // one keeps it rather than dividing the same iterations by a longer time. An unset
+                // start time means no run has begun, so the elapsed time is reported as 0.
+                if (_running)
+                {
+                    _lastElapsedSeconds = _startedUtc == default(DateTime) ? 0 : (DateTime.UtcNow - _startedUtc).TotalSeconds;
+                    _lastScore = _lastElapsedSeconds <= 0 ? 0 : _iterations / _lastElapsedSeconds;
+                }
+
                 _running = false;
             }
             ProgressChanged?.Invoke(this, EventArgs.Empty);
@@ -131,11 +139,15 @@ namespace SensorPulse.Services
                 try { thread.Join(500); } catch { }
             }
 
-            // Records the final results when the timed run ends on its own.
+            // Records the final results when the timed run ends on its own (not after a Stop).
             lock (_sync)
             {
-                _lastElapsedSeconds = _startedUtc == default(DateTime) ? 0 : (DateTime.UtcNow - _startedUtc).TotalSeconds;
-                _lastScore = _lastElapsedSeconds <= 0 ? 0 : _iterations / _lastElapsedSeconds;
+                if (_running)
+                {
+                    _lastElapsedSeconds = _startedUtc == default(DateTime) ? 0 : (DateTime.UtcNow - _startedUtc).TotalSeconds;
+                    _lastScore = _lastElapsedSeconds <= 0 ? 0 : _iterations / _lastElapsedSeconds;
+                }
+
                 _running = false;
             }
             ProgressChanged?.Invoke(this, EventArgs.Empty);
