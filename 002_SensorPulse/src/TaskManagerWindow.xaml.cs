@@ -18,7 +18,7 @@ namespace SensorPulse
 
             InitializeComponent();
             DataContext = viewModel;
-            View.Attach(viewModel, this, startRefreshing: true);
+            View.Attach(viewModel, this, disposeOnUnload: true);
             // Refreshing is paused and resumed with window activation; Detach on Closed stops it
             // for good.
             Activated += (_, _) => View.OnSectionActivated();

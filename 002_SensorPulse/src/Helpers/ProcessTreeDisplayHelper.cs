@@ -186,15 +186,18 @@ namespace SensorPulse.Helpers
             if (included != null)
                 included.Add(node.ProcessId);
 
-            if (!hasChildren || !isExpanded)
+            if (!hasChildren)
                 return;
 
             List<TaskManagerProcessRow> children;
             if (!structure.ChildrenByParent.TryGetValue(node.ProcessId, out children))
                 return;
 
+            // Under a collapsed node the rows go to a scratch list: they count as reached, so
+            // FlattenVisible does not append them flat at the end, but they are not shown.
+            var target = isExpanded ? result : new List<TaskManagerProcessRow>();
             for (var i = 0; i < children.Count; i++)
-                WalkVisible(children[i], depth + 1, structure, collapsedProcessIds, result, included);
+                WalkVisible(children[i], depth + 1, structure, collapsedProcessIds, target, included);
         }
 
         /// <summary>

@@ -49,9 +49,10 @@ namespace SensorPulse.Services
                 }
 
                 // Only adapters that are Up and not loopback, ordered by name so indexes stay
-                // stable between samples.
+                // stable between samples. An adapter whose statistics throw is left out.
                 _adapters = NetworkInterface.GetAllNetworkInterfaces()
                     .Where(IsUsableAdapter)
+                    .Where(HasStatistics)
                     .OrderBy(nic => nic.Name, StringComparer.OrdinalIgnoreCase)
                     .Select(nic =>
                     {
@@ -231,6 +232,19 @@ namespace SensorPulse.Services
             }
 
             return true;
+        }
+
+        private static bool HasStatistics(NetworkInterface nic)
+        {
+            try
+            {
+                nic.GetIPStatistics();
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
         /// <summary>

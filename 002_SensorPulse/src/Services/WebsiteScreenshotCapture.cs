@@ -407,7 +407,9 @@ namespace SensorPulse.Services
             var performanceVm = _viewModel.CreateTaskManagerPerformanceShellViewModel(
                 processCount: 345,
                 threadCount: 9638,
-                handleCount: 184921);
+                handleCount: 184921,
+                initialPage: TaskManagerPerformancePage.Cpu,
+                screenshotDemoMode: true);
             var performance = new TaskManagerPerformanceWindow(performanceVm)
             {
                 Owner = _mainWindow

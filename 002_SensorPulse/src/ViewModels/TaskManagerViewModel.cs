@@ -1035,7 +1035,7 @@ namespace SensorPulse.ViewModels
             var processId = row.ProcessId;
             var generation = ++_processModulesLoadGeneration;
 
-            _ = Task.Run(() => ProcessModuleService.ListModulePaths(processId, maxCount: 250))
+            _ = Task.Run(() => ProcessModuleService.ListModulePaths(processId, maxModules: 250))
                 .ContinueWith(task =>
                 {
                     var app = Application.Current;
