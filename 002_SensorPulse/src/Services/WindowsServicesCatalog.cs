@@ -42,7 +42,18 @@ namespace SensorPulse.Services
                 });
             }
 
-            return entries.Count > 0 ? entries : ListFromServiceControllers();
+            if (entries.Count > 0)
+                return entries;
+
+            try
+            {
+                return ListFromServiceControllers();
+            }
+            catch (Exception ex)
+            {
+                ApplicationLogger.LogWarning("Services could not be listed: " + ex.Message, nameof(WindowsServicesCatalog));
+                return entries;
+            }
         }
 
         public static bool TryStart(string serviceName, out string error)
@@ -133,25 +144,18 @@ namespace SensorPulse.Services
         private static IReadOnlyList<WindowsServiceEntry> ListFromServiceControllers()
         {
             var entries = new List<WindowsServiceEntry>();
-            try
+            foreach (var service in ServiceController.GetServices())
             {
-                foreach (var service in ServiceController.GetServices())
+                using (service)
                 {
-                    using (service)
+                    entries.Add(new WindowsServiceEntry
                     {
-                        entries.Add(new WindowsServiceEntry
-                        {
-                            ServiceName = service.ServiceName,
-                            DisplayName = service.DisplayName,
-                            Status = service.Status,
-                            StartMode = MapStartType(service.StartType)
-                        });
-                    }
+                        ServiceName = service.ServiceName,
+                        DisplayName = service.DisplayName,
+                        Status = service.Status,
+                        StartMode = MapStartType(service.StartType)
+                    });
                 }
-            }
-            catch (Exception ex)
-            {
-                ApplicationLogger.LogWarning("Services could not be listed: " + ex.Message, nameof(WindowsServicesCatalog));
             }
 
             return entries;
