@@ -1,9 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
+using Microsoft.Win32;
 using SensorPulse.Helpers;
 using SensorPulse.Localization;
 using SensorPulse.Models;
@@ -15,7 +16,7 @@ namespace SensorPulse.ViewModels
     /// History window: one sensor's stored readings over a time range, either the last
     /// minutes/hours/days or a From–To range, drawn downsampled with min/max/average of the range.
     /// </summary>
-    public sealed partial class HistoryViewModel : ObservableObject, IAsyncWindowInitializer, IDisposable
+    public sealed class HistoryViewModel : ObservableObject, IAsyncWindowInitializer, IDisposable
     {
         private readonly DatabaseService _database;
         private readonly int _retentionDays;
@@ -441,8 +442,36 @@ namespace SensorPulse.ViewModels
             return new HistoryReadingDetailViewModel(SelectedSensor, reading, thresholds, _database, chart);
         }
 
-        /// <summary>Saves the range's readings as CSV (HistoryViewModel.Export.cs).</summary>
-        partial void ExportVisibleReadings();
+        /// <summary>Asks for a file and saves the range's readings (not only the drawn points) as CSV.</summary>
+        private void ExportVisibleReadings()
+        {
+            if (SelectedSensor == null || _rangeReadings.Count == 0)
+                return;
+
+            var dialog = new SaveFileDialog
+            {
+                Filter = Loc.Get("History.Export.Filter"),
+                FileName = ExportFileNameHelper.BuildDatedFileName(SelectedSensor.Name, ".csv")
+            };
+            if (dialog.ShowDialog() != true)
+                return;
+
+            SummaryText = ExportReadings(dialog.FileName);
+            _summaryKey = null;
+        }
+
+        internal string ExportReadings(string path)
+        {
+            try
+            {
+                CsvExportHelper.ExportHistory(path, SelectedSensor.DisplayName, _rangeReadings);
+                return Loc.Get("History.Export.Done");
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is ArgumentException)
+            {
+                return Loc.Format("History.Export.Error", ex.Message);
+            }
+        }
 
         public void Dispose()
         {

@@ -51,6 +51,11 @@ namespace SensorPulse.Tests.History
                     Assert.StartsWith("40", vm.MinimumDisplay);
                     Assert.StartsWith("69", vm.MaximumDisplay);
                     Assert.False(vm.IsLoading);
+
+                    // The export holds every reading of the range, not only the drawn points.
+                    var csv = System.IO.Path.Combine(TestEnvironment.DataRoot, "history-" + Guid.NewGuid().ToString("N") + ".csv");
+                    Assert.Equal("History exported to CSV.", vm.ExportReadings(csv));
+                    Assert.Equal(2 + 2500, System.IO.File.ReadAllLines(csv).Length);
                 }
             }
         }

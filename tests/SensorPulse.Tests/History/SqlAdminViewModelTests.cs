@@ -3,6 +3,7 @@ using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
 using SensorPulse.Models;
+using SensorPulse.Services;
 using SensorPulse.Tests.Database;
 using SensorPulse.ViewModels;
 using Xunit;
@@ -49,6 +50,31 @@ namespace SensorPulse.Tests.History
                     await vm.ExecuteAsync();
                     Assert.Equal("Enter a SQL command first.", vm.MessagesText);
                 }
+            }
+        }
+
+        [Fact]
+        public async Task Automation_AddsATaskInTheEditor_PersistsItAndRunsIt()
+        {
+            using (var db = TestDatabase.Create(out _))
+            using (var service = new ScheduledTaskService(db))
+            using (var vm = new SqlAdminViewModel(db, service))
+            {
+                var scheduler = vm.Scheduler;
+                scheduler.AddTaskCommand.Execute(null);
+                scheduler.SelectedTaskType = scheduler.TaskTypes.Single(t => t.Value == ScheduledTaskType.OptimizeDatabase);
+                scheduler.SelectedFrequency = scheduler.Frequencies.Single(f => f.Value == ScheduleFrequency.IntervalHours);
+                scheduler.SaveTaskCommand.Execute(null);
+
+                var stored = Assert.Single(db.LoadScheduledTasks());
+                Assert.Equal(("Weekly database optimization", ScheduledTaskType.OptimizeDatabase, ScheduleFrequency.IntervalHours),
+                    (stored.Name, stored.TaskType, stored.Frequency));
+                Assert.Equal(stored.Id, scheduler.SelectedTask.Id);
+
+                scheduler.RunNowCommand.Execute(null);
+                for (int waited = 0; waited < 10000 && service.Tasks[0].LastStatus == null; waited += 50)
+                    await Task.Delay(50);
+                Assert.Equal("Database optimized successfully.", db.LoadScheduledTasks()[0].LastStatus);
             }
         }
     }
