@@ -233,7 +233,7 @@ namespace SensorPulse.ViewModels
                     return;
                 }
 
-                Application.Current?.Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(() =>
+                _uiDispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(() =>
                 {
                     try
                     {
@@ -471,7 +471,7 @@ namespace SensorPulse.ViewModels
 
                     if (!_sensorMap.TryGetValue(update.Info.Identifier, out SensorViewModel existingVm))
                     {
-                        MaterializeSensorViewModel(update, skipMonitoring: false);
+                        MaterializeSensorViewModel(update, allowPausedWithoutReading: false);
                         continue;
                     }
 
@@ -515,7 +515,7 @@ namespace SensorPulse.ViewModels
 
                     if (!_sensorMap.TryGetValue(update.Info.Identifier, out SensorViewModel vm))
                     {
-                        vm = MaterializeSensorViewModel(update, skipMonitoring: false);
+                        vm = MaterializeSensorViewModel(update, allowPausedWithoutReading: false);
                         if (vm == null)
                         {
                             continue;
@@ -967,7 +967,7 @@ namespace SensorPulse.ViewModels
 
             public bool TryEnsureHistoryAccess(Window owner = null)
             {
-                RefreshStoredReadingHistoryCache(forceRefresh: false);
+                RefreshStoredReadingHistoryCache(notifyAlways: false);
 
                 if (HasReadingHistoryAccess)
                 {

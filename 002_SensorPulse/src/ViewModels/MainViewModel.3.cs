@@ -551,7 +551,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         RefreshSmartTips(0);
         // The per-sensor refresh is deferred at Background priority, so a large sensor list does
         // not block the language switch. Without a dispatcher it runs inline.
-        var dispatcher = Application.Current?.Dispatcher;
+        var dispatcher = _uiDispatcher;
         if (dispatcher is null)
             RefreshSensorLocalizedPresentation();
         else
@@ -708,7 +708,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     {
         _ = Task.Run(() =>
         {
-            var installed = PawnIoSetupHelper.TryInstallBundled(interactive: true);
+            var installed = PawnIoSetupHelper.TryInstallBundled(allowElevation: true);
             Application.Current?.Dispatcher.BeginInvoke(
                 new Action(() =>
                 {

@@ -190,7 +190,7 @@ namespace SensorPulse.ViewModels
         private SystemReportSourceData BuildSystemReportSourceData(List<SensorViewModel> sensorList)
         {
             Services.GpuInfoService gpuService = new Services.GpuInfoService();
-            List<AlertEntry> alerts = _database.GetRecentAlerts(30, UiRefreshIntervalMs)?.ToList();
+            List<AlertEntry> alerts = _database.GetRecentAlerts(30, 100)?.ToList();
             IReadOnlyList<StabilitySensorStats> stability = StabilityReportHelper.CollectSensorStats(
                 _database,
                 sensorList,
@@ -571,7 +571,7 @@ namespace SensorPulse.ViewModels
         {
             // Activity can be reported from the API's request threads, so the refresh is posted to
             // the UI dispatcher.
-            Application.Current?.Dispatcher?.BeginInvoke(new Action(RefreshLocalApiActivityStatus));
+            _uiDispatcher.BeginInvoke(new Action(RefreshLocalApiActivityStatus));
         }
 
         private async void TestLocalApiConnection(object parameter)
@@ -688,7 +688,7 @@ namespace SensorPulse.ViewModels
 
         private void OnAktivhalterStatusChanged()
         {
-            Dispatcher dispatcher = Application.Current?.Dispatcher;
+            Dispatcher dispatcher = _uiDispatcher;
             // Without a dispatcher, or when already on its thread, the notification is raised
             // directly. From any other thread it is queued asynchronously.
             if (dispatcher == null || dispatcher.CheckAccess())

@@ -63,14 +63,14 @@ namespace SensorPulse.ViewModels
         /// until the UI thread has run it. A null action yields an empty string rather than an
         /// exception.
         /// </summary>
-        private static string InvokeForLocalApi(Func<string> action)
+        private string InvokeForLocalApi(Func<string> action)
         {
             if (action == null)
             {
                 return string.Empty;
             }
 
-            var dispatcher = Application.Current?.Dispatcher;
+            var dispatcher = _uiDispatcher;
             if (dispatcher == null || dispatcher.CheckAccess())
             {
                 return action();
@@ -242,7 +242,7 @@ namespace SensorPulse.ViewModels
         /// </summary>
         private void OnHardwareReadTimedOut(int timeoutMs)
         {
-            Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
+            _uiDispatcher.BeginInvoke(new Action(() =>
             {
                 TrayStatusText = Loc.Format("Main.HardwareRead.Timeout", timeoutMs);
             }));
@@ -346,12 +346,13 @@ namespace SensorPulse.ViewModels
                 CreateTaskManagerPerformanceShellViewModel);
         }
 
+        /// <summary>The defaults serve the website screenshot, which opens the CPU page with demo data.</summary>
         public TaskManagerPerformanceShellViewModel CreateTaskManagerPerformanceShellViewModel(
             int processCount,
             int threadCount,
             int handleCount,
-            TaskManagerPerformancePage initialPage,
-            bool screenshotDemoMode)
+            TaskManagerPerformancePage initialPage = TaskManagerPerformancePage.Cpu,
+            bool screenshotDemoMode = true)
         {
             return new TaskManagerPerformanceShellViewModel(
                 initialPage,
@@ -841,10 +842,13 @@ namespace SensorPulse.ViewModels
             PersistRetentionDays();
             LocalizationService.LanguageChanged -= OnLanguageChanged;
             LanguagePackService.PacksChanged -= OnLanguagePacksChanged;
+            HardwareMonitorService.ReadTimedOut -= OnHardwareReadTimedOut;
+            LocalSensorApiActivityTracker.ActivityRecorded -= OnCompanionApiActivityRecorded;
             _pollScheduleTimer?.Dispose();
             _gameOverlayRefresh?.Dispose();
-            CloseBenchmarkOverlays();
-            Overlay.Dispose();
+            if (_benchmarkOverlayWindowHandle != null || _benchmarkStatsOverlayWindowHandle != null)
+                CloseBenchmarkOverlays();
+            (_overlayViewModel as OverlayViewModel)?.Dispose();
             BenchmarkOverlay.Dispose();
             _scheduledTasks?.Dispose();
             _hardware?.Dispose();

@@ -41,7 +41,7 @@ namespace SensorPulse.ViewModels
 
             // ApplicationIdle priority lets pending input and rendering run first, and lets
             // several requests collapse into one rebuild.
-            System.Windows.Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
+            _uiDispatcher.BeginInvoke(new Action(() =>
             {
                 try
                 {
@@ -849,7 +849,7 @@ namespace SensorPulse.ViewModels
                     _preferLightweightPolls = false;
                     // Queued at Background priority so the extra poll runs after the current UI
                     // update has finished rendering.
-                    System.Windows.Application.Current?.Dispatcher.BeginInvoke(
+                    _uiDispatcher.BeginInvoke(
                         new Action(RequestAutoPoll),
                         System.Windows.Threading.DispatcherPriority.Background);
                     return;
@@ -875,7 +875,7 @@ namespace SensorPulse.ViewModels
                 if (_startupHydrationAttempts < MaxStartupHydrationAttempts)
                 {
                     _preferLightweightPolls = false;
-                    System.Windows.Application.Current?.Dispatcher.BeginInvoke(
+                    _uiDispatcher.BeginInvoke(
                         new Action(RequestAutoPoll),
                         System.Windows.Threading.DispatcherPriority.Background);
                     return;
@@ -887,8 +887,8 @@ namespace SensorPulse.ViewModels
             SyncPollingTimer();
 
             FinalizeStartupSensorPresentation();
-            if (_activeMonitoringProfile != MonitoringProfileId.Manual)
-                ApplyMonitoringProfile(_activeMonitoringProfile, persist: true);
+            if (_activeMonitoringProfile != MonitoringProfileId.Custom)
+                ApplyMonitoringProfile(_activeMonitoringProfile);
 
             // Seed keys held from an earlier cycle take precedence over this result's keys, and
             // are cleared so they are enqueued only once.
