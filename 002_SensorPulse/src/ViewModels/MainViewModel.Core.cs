@@ -41,6 +41,8 @@ namespace SensorPulse.ViewModels
         private const string GameOverlayFrametimeSettingKey = "GameOverlay.ShowFrametimeGraph";
         private const string GameOverlayFps1PercentLowSettingKey = "GameOverlay.ShowFps1PercentLow";
         private const string GameOverlayScaleSettingKey = "GameOverlay.ScalePercent";
+        private const string MinimizeToTraySettingKey = "MinimizeToTray";
+        private const string NotifyOnCriticalSettingKey = "NotifyOnCriticalAlerts";
 
         /// <summary>Startup polls tried before the dashboard is shown even when still empty.</summary>
         private const int MaxStartupHydrationAttempts = 5;
@@ -121,6 +123,8 @@ namespace SensorPulse.ViewModels
         private bool _gameOverlayShowFps1PercentLow = true;
         private bool _preferElevatedMode;
         private bool _isWindowInBackground;
+        private bool _minimizeToTray;
+        private bool _notifyOnCriticalAlerts;
         private bool _showSearchEmptyState;
         private bool _marketingOverlaysSuppressed;
         private bool? _hasStoredReadingHistory;
@@ -252,6 +256,7 @@ namespace SensorPulse.ViewModels
 
             _settingsReady = true;
             _scheduledTasks.Start();
+            PurgeExpiredReadings();
             SyncLocalApi();
             SyncAktivhalter();
             RefreshStoredReadingHistoryCache(true);
@@ -279,6 +284,8 @@ namespace SensorPulse.ViewModels
             _saveReadingsToDatabase = ReadBool(SaveReadingsSettingKey, true);
             _showInactiveSensors = ReadBool(ShowInactiveSettingKey, false);
             _slowRefreshInBackground = ReadBool(SlowRefreshSettingKey, true);
+            _minimizeToTray = ReadBool(MinimizeToTraySettingKey, true);
+            _notifyOnCriticalAlerts = ReadBool(NotifyOnCriticalSettingKey, true);
             SensorReadingOptions.EngineOnlyMode = ReadBool(EngineOnlySettingKey, false);
             _gameOverlayEnabled = ReadBool(GameOverlaySettingKey, false) && LicenseCapabilities.CanUseOverlay;
             _gameOverlayShowFrametimeGraph = ReadBool(GameOverlayFrametimeSettingKey, true);
@@ -693,6 +700,28 @@ namespace SensorPulse.ViewModels
             {
                 if (SetProperty(ref _isWindowInBackground, value) && _slowRefreshInBackground)
                     SyncPollingTimer();
+            }
+        }
+
+        /// <summary>Minimising hides the window in the notification area.</summary>
+        public bool MinimizeToTray
+        {
+            get => _minimizeToTray;
+            set
+            {
+                if (SetProperty(ref _minimizeToTray, value))
+                    PersistSetting(MinimizeToTraySettingKey, value);
+            }
+        }
+
+        /// <summary>A new critical alert shows a tray balloon while the window is hidden.</summary>
+        public bool NotifyOnCriticalAlerts
+        {
+            get => _notifyOnCriticalAlerts;
+            set
+            {
+                if (SetProperty(ref _notifyOnCriticalAlerts, value))
+                    PersistSetting(NotifyOnCriticalSettingKey, value);
             }
         }
 
