@@ -24,9 +24,11 @@ namespace SensorPulse.Controls
         /// Weak references to every Expander that has the attached GroupKey
         /// set. We need this list so that <see cref="SetAllExpanded"/> can
         /// force-state every Expander without depending on VisualTreeHelper.
+        /// They are held as dependency objects and only SetExpanded uses Expander members, so the
+        /// behavior loads, and applies nothing, where WPF's controls are missing.
         /// </summary>
-        private static readonly List<WeakReference<Expander>> RegisteredExpanders =
-            new List<WeakReference<Expander>>();
+        private static readonly List<WeakReference<DependencyObject>> RegisteredExpanders =
+            new List<WeakReference<DependencyObject>>();
 
         /// <summary>
         /// Optional callback the host window assigns to look up the persisted
@@ -60,17 +62,25 @@ namespace SensorPulse.Controls
 
                 // A null StateProvider, or no entry for the key, leaves the section expanded.
                 bool expanded = StateProvider?.Invoke(key) ?? true;
-                if (expander.IsExpanded != expanded)
-                {
-                    // Handlers are detached while IsExpanded is set so the restored value is not
-                    // written straight back through StatePersister as if the user had toggled it.
-                    expander.Expanded -= OnExpandChanged;
-                    expander.Collapsed -= OnExpandChanged;
-                    expander.IsExpanded = expanded;
-                    expander.Expanded += OnExpandChanged;
-                    expander.Collapsed += OnExpandChanged;
-                }
+                SetExpanded(expander, expanded);
             }
+        }
+
+        /// <summary>
+        /// Handlers are detached while IsExpanded is set so the value is not written straight back
+        /// through StatePersister as if the user had toggled it.
+        /// </summary>
+        private static void SetExpanded(DependencyObject element, bool expanded)
+        {
+            var expander = (Expander)element;
+            if (expander.IsExpanded == expanded)
+                return;
+
+            expander.Expanded -= OnExpandChanged;
+            expander.Collapsed -= OnExpandChanged;
+            expander.IsExpanded = expanded;
+            expander.Expanded += OnExpandChanged;
+            expander.Collapsed += OnExpandChanged;
         }
 
         /// <summary>
@@ -87,13 +97,9 @@ namespace SensorPulse.Controls
                 if (!RegisteredExpanders[i].TryGetTarget(out var expander) || expander == null)
                     continue;
 
-                // Detaching around the assignment stops OnExpandChanged from persisting each
-                // Expander; persistence is done below only when persist is true.
-                expander.Expanded -= OnExpandChanged;
-                expander.Collapsed -= OnExpandChanged;
-                expander.IsExpanded = expanded;
-                expander.Expanded += OnExpandChanged;
-                expander.Collapsed += OnExpandChanged;
+                // SetExpanded stops OnExpandChanged from persisting each Expander; persistence is
+                // done below only when persist is true.
+                SetExpanded(expander, expanded);
 
                 if (persist)
                 {
@@ -160,7 +166,7 @@ namespace SensorPulse.Controls
                     return;
             }
 
-            RegisteredExpanders.Add(new WeakReference<Expander>(expander));
+            RegisteredExpanders.Add(new WeakReference<DependencyObject>(expander));
         }
 
         private static void CleanupRegisteredExpanders()
