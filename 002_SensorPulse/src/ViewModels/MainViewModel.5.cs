@@ -848,9 +848,11 @@ namespace SensorPulse.ViewModels
             _gameOverlayRefresh?.Dispose();
             if (_benchmarkOverlayWindowHandle != null || _benchmarkStatsOverlayWindowHandle != null)
                 CloseBenchmarkOverlays();
-            (_overlayViewModel as OverlayViewModel)?.Dispose();
+            if (_overlayViewModel != null)
+                DisposeGameOverlayViewModel();
             BenchmarkOverlay.Dispose();
             _scheduledTasks?.Dispose();
+            _snmp?.Dispose();
             _hardware?.Dispose();
             _database?.Dispose();
         }

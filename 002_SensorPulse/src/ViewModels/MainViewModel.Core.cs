@@ -1011,6 +1011,8 @@ namespace SensorPulse.ViewModels
         /// <summary>The in-game overlay's data, created on first use.</summary>
         public OverlayViewModel Overlay => (OverlayViewModel)(_overlayViewModel ??= new OverlayViewModel());
 
+        private void DisposeGameOverlayViewModel() => Overlay.Dispose();
+
         public bool GameOverlayEnabled
         {
             get => _gameOverlayEnabled;
