@@ -124,6 +124,7 @@ namespace SensorPulse.ViewModels
         private bool _preferElevatedMode;
         private bool _isWindowInBackground;
         private bool _minimizeToTray;
+        private bool _isDatabaseSaveAvailable = true;
         private bool _notifyOnCriticalAlerts;
         private bool _showSearchEmptyState;
         private bool _marketingOverlaysSuppressed;
@@ -767,6 +768,30 @@ namespace SensorPulse.ViewModels
                 PersistSetting(SaveReadingsSettingKey, value);
                 NotifyStatusLineChanged();
             }
+        }
+
+        /// <summary>
+        /// With SQL Server or Oracle, storing readings is offered only once the connection was
+        /// tested and the tables were found there.
+        /// </summary>
+        public bool IsDatabaseSaveAvailable
+        {
+            get => _isDatabaseSaveAvailable;
+            private set
+            {
+                if (SetProperty(ref _isDatabaseSaveAvailable, value))
+                    OnPropertyChanged(nameof(DatabaseSaveToolTip));
+            }
+        }
+
+        public string DatabaseSaveToolTip => Loc.Get(IsDatabaseSaveAvailable
+            ? "Main.DatabaseSave.Enabled.ToolTip"
+            : "Main.DatabaseSave.RemoteSchemaRequired.ToolTip");
+
+        /// <summary>The database settings page reports the chosen provider and whether its schema is verified.</summary>
+        public void ApplyDatabaseSaveGate(DatabaseProviderKind provider, bool schemaVerified)
+        {
+            IsDatabaseSaveAvailable = provider == DatabaseProviderKind.Sqlite || schemaVerified;
         }
 
         public RetentionPresetOption SelectedRetentionPreset
