@@ -571,7 +571,7 @@ namespace SensorPulse.ViewModels
         {
             // Activity can be reported from the API's request threads, so the refresh is posted to
             // the UI dispatcher.
-            _uiDispatcher.BeginInvoke(new Action(RefreshLocalApiActivityStatus));
+            _uiDispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(RefreshLocalApiActivityStatus));
         }
 
         private async void TestLocalApiConnection(object parameter)
@@ -697,7 +697,7 @@ namespace SensorPulse.ViewModels
                 return;
             }
 
-            dispatcher.BeginInvoke(new Action(() => OnPropertyChanged(nameof(AktivhalterStatusText))));
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => OnPropertyChanged(nameof(AktivhalterStatusText))));
         }
 
         private string BuildLocalApiHistoryJson(string sensorId, int minutes)

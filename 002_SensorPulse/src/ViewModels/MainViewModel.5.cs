@@ -76,7 +76,33 @@ namespace SensorPulse.ViewModels
                 return action();
             }
 
-            return dispatcher.Invoke(action);
+            // Queued and awaited rather than Dispatcher.Invoke, which the test runtime (Mono) does
+            // not carry out across threads; the caller still blocks until the UI thread ran it.
+            string result = null;
+            Exception error = null;
+            using (var done = new ManualResetEventSlim())
+            {
+                dispatcher.BeginInvoke(DispatcherPriority.Send, new Action(() =>
+                {
+                    try
+                    {
+                        result = action();
+                    }
+                    catch (Exception ex)
+                    {
+                        error = ex;
+                    }
+                    finally
+                    {
+                        done.Set();
+                    }
+                }));
+                done.Wait();
+            }
+
+            if (error != null)
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
+            return result;
         }
 
         /// <summary>
@@ -242,7 +268,7 @@ namespace SensorPulse.ViewModels
         /// </summary>
         private void OnHardwareReadTimedOut(int timeoutMs)
         {
-            _uiDispatcher.BeginInvoke(new Action(() =>
+            _uiDispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
             {
                 TrayStatusText = Loc.Format("Main.HardwareRead.Timeout", timeoutMs);
             }));

@@ -85,6 +85,8 @@ namespace SensorPulse.ViewModels
         private readonly HashSet<string> _favoriteSensorIds = new HashSet<string>(StringComparer.Ordinal);
         private HashSet<string> _disabledSensorIds = new HashSet<string>(StringComparer.Ordinal);
         private readonly HashSet<string> _backgroundHealthSensorIds = new HashSet<string>(StringComparer.Ordinal);
+        private readonly Dictionary<string, (double Min, double Max)> _sessionRanges =
+            new Dictionary<string, (double Min, double Max)>(StringComparer.Ordinal);
         private readonly object _pendingUiLock = new object();
         private PollCycleResult? _pendingUiResult;
         private List<SensorSample> _lastRawSamples;
@@ -116,6 +118,7 @@ namespace SensorPulse.ViewModels
         private bool _applyingMonitoringProfile;
         private bool _hardwareErrorFromRead;
         private bool _hardwareReadyWaited;
+        private volatile bool _hardwareWarmupDone;
         private bool _saveReadingsToDatabase;
         private bool _slowRefreshInBackground;
         private bool _gameOverlayEnabled;
@@ -1737,19 +1740,23 @@ namespace SensorPulse.ViewModels
         private void EnsureHardwareStarted()
         {
             _hardware.Start((done, total) =>
-                PostToUi(() => InitializationProgressText = Loc.Format("Main.Startup.Step.Hardware", done, total)));
+            {
+                if (done >= total)
+                    _hardwareWarmupDone = true;
+                PostToUi(() => InitializationProgressText = Loc.Format("Main.Startup.Step.Hardware", done, total));
+            });
         }
 
-        /// <summary>Waits once, at most 10 s, for the hardware catalog after the first start.</summary>
+        /// <summary>Waits once, at most 10 s, for the reader's start-up warm-up passes to finish.</summary>
         private void WaitForHardwareReady()
         {
             if (_hardwareReadyWaited)
                 return;
 
             var watch = Stopwatch.StartNew();
-            while (!_hardware.IsSensorCatalogReady && watch.ElapsedMilliseconds < HardwareReadyTimeoutMs
-                   && Volatile.Read(ref _disposed) == 0)
-                Thread.Sleep(100);
+            while (!_hardwareWarmupDone && !_hardware.IsSensorCatalogReady
+                   && watch.ElapsedMilliseconds < HardwareReadyTimeoutMs && Volatile.Read(ref _disposed) == 0)
+                Thread.Sleep(50);
             _hardwareReadyWaited = true;
         }
 
@@ -1855,10 +1862,23 @@ namespace SensorPulse.ViewModels
             return result;
         }
 
-        /// <summary>Evaluates one reading against the thresholds; returns the alert to log, if any.</summary>
+        /// <summary>
+        /// Evaluates one reading against the thresholds with the sensor's range this session (a
+        /// value that never moved counts as stable); returns the alert to log, if any.
+        /// </summary>
         private AlertEntry ProcessSensorSample(SensorInfo info, double value, DateTime timestamp, out SensorSeverity severity)
         {
-            return _alerts.Process(info, value, timestamp, out severity);
+            double min, max;
+            bool hasStats;
+            lock (_sessionRanges)
+            {
+                hasStats = _sessionRanges.TryGetValue(info.Identifier, out var range);
+                min = hasStats ? range.Min : double.MaxValue;
+                max = hasStats ? range.Max : double.MinValue;
+                _sessionRanges[info.Identifier] = hasStats ? (Math.Min(min, value), Math.Max(max, value)) : (value, value);
+            }
+
+            return _alerts.Process(info, value, timestamp, min, max, hasStats, out severity);
         }
 
         private static SensorReading CreateReading(SensorInfo info, double value, SensorSeverity severity, DateTime timestamp) =>

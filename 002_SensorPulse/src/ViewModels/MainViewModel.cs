@@ -41,7 +41,7 @@ namespace SensorPulse.ViewModels
 
             // ApplicationIdle priority lets pending input and rendering run first, and lets
             // several requests collapse into one rebuild.
-            _uiDispatcher.BeginInvoke(new Action(() =>
+            _uiDispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle, new Action(() =>
             {
                 try
                 {
@@ -54,7 +54,7 @@ namespace SensorPulse.ViewModels
                     // block every later rebuild.
                     Interlocked.Exchange(ref _groupRebuildQueued, 0);
                 }
-            }), System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+            }));
         }
 
         private void ApplyPollResult(PollCycleResult result)
@@ -850,8 +850,8 @@ namespace SensorPulse.ViewModels
                     // Queued at Background priority so the extra poll runs after the current UI
                     // update has finished rendering.
                     _uiDispatcher.BeginInvoke(
-                        new Action(RequestAutoPoll),
-                        System.Windows.Threading.DispatcherPriority.Background);
+                        System.Windows.Threading.DispatcherPriority.Background,
+                        new Action(RequestAutoPoll));
                     return;
                 }
             }
@@ -876,8 +876,8 @@ namespace SensorPulse.ViewModels
                 {
                     _preferLightweightPolls = false;
                     _uiDispatcher.BeginInvoke(
-                        new Action(RequestAutoPoll),
-                        System.Windows.Threading.DispatcherPriority.Background);
+                        System.Windows.Threading.DispatcherPriority.Background,
+                        new Action(RequestAutoPoll));
                     return;
                 }
             }
