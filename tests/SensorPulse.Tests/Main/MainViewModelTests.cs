@@ -139,7 +139,7 @@ namespace SensorPulse.Tests.Main
         }
 
         [Fact]
-        public void LocalApi_AnswersWithTheViewModelsSensorsAndQuicklook()
+        public void LocalApi_AnswersWithTheViewModelsSensorsAndAlerts()
         {
             HeatPackageToCritical();
             var listener = new TcpListener(IPAddress.Loopback, 0);
