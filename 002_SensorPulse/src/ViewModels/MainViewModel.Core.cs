@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Linq;
-using System.Net;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
@@ -1261,7 +1258,7 @@ namespace SensorPulse.ViewModels
         public bool ShowLocalApiLanEndpoint => LocalApiEnabled && LocalApiRemoteAccessEnabled;
 
         public string LocalApiLanEndpointUrl =>
-            LocalSensorApiStore.BuildLanEndpointUrl(LocalApiPort, GetLanIPv4Address(), _localApiSettings.ApiToken);
+            LocalSensorApiStore.BuildLanEndpointUrl(LocalApiPort, LocalSensorApiServer.DetectLanIPv4Address(), _localApiSettings.ApiToken);
 
         public string LocalApiLanEndpointStatusText
         {
@@ -1287,7 +1284,7 @@ namespace SensorPulse.ViewModels
                 if (!ShowLocalApiLanEndpoint)
                     return string.Empty;
 
-                return "{\"host\":" + JsonString(GetLanIPv4Address())
+                return "{\"host\":" + JsonString(LocalSensorApiServer.DetectLanIPv4Address())
                        + ",\"port\":" + LocalApiPort.ToString(System.Globalization.CultureInfo.InvariantCulture)
                        + ",\"token\":" + JsonString(_localApiSettings.ApiToken)
                        + ",\"name\":" + JsonString(Environment.MachineName) + "}";
@@ -1307,31 +1304,6 @@ namespace SensorPulse.ViewModels
             value == null
                 ? "null"
                 : "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
-
-        /// <summary>The first IPv4 address of an active, non-loopback network adapter.</summary>
-        private static string GetLanIPv4Address()
-        {
-            try
-            {
-                foreach (var adapter in NetworkInterface.GetAllNetworkInterfaces())
-                {
-                    if (adapter.OperationalStatus != OperationalStatus.Up
-                        || adapter.NetworkInterfaceType == NetworkInterfaceType.Loopback)
-                        continue;
-
-                    foreach (var address in adapter.GetIPProperties().UnicastAddresses)
-                    {
-                        if (address.Address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(address.Address))
-                            return address.Address.ToString();
-                    }
-                }
-            }
-            catch (NetworkInformationException)
-            {
-            }
-
-            return null;
-        }
 
         // ---- Energy cost -------------------------------------------------------------------
 
