@@ -19,7 +19,6 @@ namespace SensorPulse.Helpers
         private const uint OpenExisting = 3;
         private const uint IoctlStorageQueryProperty = 0x002D1400;
         private const uint SmartRcvDriveData = 0x0007C088;
-        private const int StorageDeviceHealthProperty = 7;
         private const int PropertyStandardQuery = 0;
         private const byte SmartReadAttributes = 0xD0;
         private const byte SmartReadThresholds = 0xD1;
@@ -374,8 +373,8 @@ namespace SensorPulse.Helpers
         }
 
         /// <summary>
-        /// Asks the device for its health property (temperature and percentage used) through
-        /// IOCTL_STORAGE_QUERY_PROPERTY.
+        /// Reads temperature and percentage used from the NVMe health log through
+        /// IOCTL_STORAGE_QUERY_PROPERTY; other drives get them from SMART below.
         /// </summary>
         private static void TryFillTemperatureAndWear(int driveIndex, InfoAddon info)
         {
@@ -388,25 +387,25 @@ namespace SensorPulse.Helpers
                         return;
                     }
 
-                    byte[] buffer;
-                    if (!QueryStorageProperty(handle, StorageDeviceHealthProperty, out buffer)
-                        || buffer.Length < Marshal.SizeOf(typeof(StorageDeviceHealthDescriptor)))
+                    byte[] log;
+                    if (!StorageWearDirectQueryHelper.TryReadNvmeHealthLog(handle, out log))
                     {
                         return;
                     }
 
-                    StorageDeviceHealthDescriptor descriptor = BytesToStruct<StorageDeviceHealthDescriptor>(buffer);
-                    if (descriptor.DeviceTemperature >= 1 && descriptor.DeviceTemperature <= 125
+                    // Composite temperature is in kelvin (bytes 1-2, little-endian).
+                    int temperatureC = (log[1] | (log[2] << 8)) - 273;
+                    if (temperatureC >= 1 && temperatureC <= 125
                         && string.IsNullOrWhiteSpace(info.Temperature))
                     {
-                        info.Temperature = descriptor.DeviceTemperature.ToString(CultureInfo.CurrentCulture) + " °C";
+                        info.Temperature = temperatureC.ToString(CultureInfo.CurrentCulture) + " °C";
                     }
 
                     // PercentageUsed is a byte, so 0..100 is accepted as is and 0 counts as a real
                     // value.
-                    if (descriptor.PercentageUsed <= 100 && string.IsNullOrWhiteSpace(info.PercentageUsed))
+                    if (log[5] <= 100 && string.IsNullOrWhiteSpace(info.PercentageUsed))
                     {
-                        info.PercentageUsed = descriptor.PercentageUsed.ToString(CultureInfo.CurrentCulture) + " %";
+                        info.PercentageUsed = log[5].ToString(CultureInfo.CurrentCulture) + " %";
                     }
                 }
             }
@@ -446,93 +445,101 @@ namespace SensorPulse.Helpers
                         ParseSmartThresholds(thresholdSector, thresholds);
                     }
 
-                    List<SmartAttributeRow> rows = new List<SmartAttributeRow>();
-
-                    for (int i = 0; i < SmartAttributeCount; i++)
-                    {
-                        // The sector starts with a 2-byte revision, so slot i begins at 2 + 12*i.
-                        // Offset points one byte before that, which is why id is read at offset
-                        // and value and worst at +3/+4. Example: slot 0 has id at byte 2 and
-                        // current value at byte 5.
-                        int offset = 1 + i * SmartAttributeStride;
-                        // A short sector ends the loop instead of reading past its end.
-                        if (offset + SmartAttributeStride > attributeSector.Length)
-                        {
-                            break;
-                        }
-
-                        byte id = attributeSector[offset];
-                        if (id == 0)
-                        {
-                            continue;
-                        }
-
-                        byte currentValue = attributeSector[offset + 3];
-                        byte worstValue = attributeSector[offset + 4];
-                        // Raw is 6 bytes, little-endian, starting at offset+5.
-                        ulong rawValue = ReadRawValue(attributeSector, offset + 5);
-
-                        byte threshold;
-                        // A missing threshold leaves 0, which is displayed as "—".
-                        thresholds.TryGetValue(id, out threshold);
-
-                        string name;
-                        if (!SmartAttributeNames.TryGetValue(id, out name))
-                        {
-                            name = Loc.Format("Storage.Properties.Smart.UnknownAttribute", id.ToString("X2", CultureInfo.InvariantCulture));
-                        }
-
-                        rows.Add(new SmartAttributeRow
-                        {
-                            IdDisplay = id.ToString("X2", CultureInfo.InvariantCulture),
-                            Name = name,
-                            Current = currentValue.ToString(CultureInfo.InvariantCulture),
-                            Worst = worstValue.ToString(CultureInfo.InvariantCulture),
-                            Threshold = threshold > 0 ? threshold.ToString(CultureInfo.InvariantCulture) : "—",
-                            Raw = rawValue.ToString("N0", CultureInfo.CurrentCulture)
-                        });
-
-                        // Temperatur-Rohwert als Rückfall, falls noch kein Wert vorliegt.
-                        if (id == 0xC2 || id == 0xBE)
-                        {
-                            // Only values of 1..125 are taken as °C. Vendors that pack min/max
-                            // into the upper raw bytes give larger values and are skipped.
-                            if (string.IsNullOrWhiteSpace(info.Temperature) && rawValue > 0 && rawValue <= 125)
-                            {
-                                info.Temperature = rawValue.ToString(CultureInfo.CurrentCulture) + " °C";
-                            }
-                        }
-                        else if (id == 0x09) // Power-On Hours
-                        {
-                            if (string.IsNullOrWhiteSpace(info.PowerOnHours) && rawValue > 0)
-                            {
-                                info.PowerOnHours = rawValue.ToString("N0", CultureInfo.CurrentCulture) + " h";
-                            }
-                        }
-                        else if (id == 0xE7) // SSD Life Left
-                        {
-                            if (string.IsNullOrWhiteSpace(info.PercentageUsed) && currentValue > 0 && currentValue <= 100)
-                            {
-                                // E7 reports life left, so used = 100 - current. For example, a
-                                // current value of 92 is shown as "8 %".
-                                info.PercentageUsed = (100 - currentValue).ToString(CultureInfo.CurrentCulture) + " %";
-                            }
-                        }
-                        else if (id == 0xAD) // Wear Leveling
-                        {
-                            if (string.IsNullOrWhiteSpace(info.PercentageUsed) && rawValue > 0 && rawValue <= 100)
-                            {
-                                info.PercentageUsed = rawValue.ToString(CultureInfo.CurrentCulture) + " %";
-                            }
-                        }
-                    }
-
-                    info.SmartAttributes = rows;
+                    info.SmartAttributes = ParseSmartAttributes(attributeSector, thresholds, info);
                 }
             }
             catch
             {
             }
+        }
+
+        /// <summary>
+        /// One row per non-empty slot of an attribute sector, with its threshold when the threshold
+        /// sector gave one; temperature, hours and wear are filled in as last-resort fallbacks.
+        /// </summary>
+        internal static List<SmartAttributeRow> ParseSmartAttributes(byte[] attributeSector, IDictionary<byte, byte> thresholds, InfoAddon info)
+        {
+            List<SmartAttributeRow> rows = new List<SmartAttributeRow>();
+
+            for (int i = 0; i < SmartAttributeCount; i++)
+            {
+                // The sector starts with a 2-byte revision, so slot i begins at 2 + 12*i:
+                // id, two flag bytes, current value (+3), worst (+4) and 6 raw bytes (+5).
+                // Example: slot 0 has id at byte 2 and current value at byte 5.
+                int offset = 2 + i * SmartAttributeStride;
+                // A short sector ends the loop instead of reading past its end.
+                if (offset + SmartAttributeStride > attributeSector.Length)
+                {
+                    break;
+                }
+
+                byte id = attributeSector[offset];
+                if (id == 0)
+                {
+                    continue;
+                }
+
+                byte currentValue = attributeSector[offset + 3];
+                byte worstValue = attributeSector[offset + 4];
+                // Raw is 6 bytes, little-endian, starting at offset+5.
+                ulong rawValue = ReadRawValue(attributeSector, offset + 5);
+
+                byte threshold;
+                // A missing threshold leaves 0, which is displayed as "—".
+                thresholds.TryGetValue(id, out threshold);
+
+                string name;
+                if (!SmartAttributeNames.TryGetValue(id, out name))
+                {
+                    name = Loc.Format("Storage.Properties.Smart.UnknownAttribute", id.ToString("X2", CultureInfo.InvariantCulture));
+                }
+
+                rows.Add(new SmartAttributeRow
+                {
+                    IdDisplay = id.ToString("X2", CultureInfo.InvariantCulture),
+                    Name = name,
+                    Current = currentValue.ToString(CultureInfo.InvariantCulture),
+                    Worst = worstValue.ToString(CultureInfo.InvariantCulture),
+                    Threshold = threshold > 0 ? threshold.ToString(CultureInfo.InvariantCulture) : "—",
+                    Raw = rawValue.ToString("N0", CultureInfo.CurrentCulture)
+                });
+
+                // Temperatur-Rohwert als Rückfall, falls noch kein Wert vorliegt.
+                if (id == 0xC2 || id == 0xBE)
+                {
+                    // Only values of 1..125 are taken as °C. Vendors that pack min/max
+                    // into the upper raw bytes give larger values and are skipped.
+                    if (string.IsNullOrWhiteSpace(info.Temperature) && rawValue > 0 && rawValue <= 125)
+                    {
+                        info.Temperature = rawValue.ToString(CultureInfo.CurrentCulture) + " °C";
+                    }
+                }
+                else if (id == 0x09) // Power-On Hours
+                {
+                    if (string.IsNullOrWhiteSpace(info.PowerOnHours) && rawValue > 0)
+                    {
+                        info.PowerOnHours = rawValue.ToString("N0", CultureInfo.CurrentCulture) + " h";
+                    }
+                }
+                else if (id == 0xE7) // SSD Life Left
+                {
+                    if (string.IsNullOrWhiteSpace(info.PercentageUsed) && currentValue > 0 && currentValue <= 100)
+                    {
+                        // E7 reports life left, so used = 100 - current. For example, a
+                        // current value of 92 is shown as "8 %".
+                        info.PercentageUsed = (100 - currentValue).ToString(CultureInfo.CurrentCulture) + " %";
+                    }
+                }
+                else if (id == 0xAD) // Wear Leveling
+                {
+                    if (string.IsNullOrWhiteSpace(info.PercentageUsed) && rawValue > 0 && rawValue <= 100)
+                    {
+                        info.PercentageUsed = rawValue.ToString(CultureInfo.CurrentCulture) + " %";
+                    }
+                }
+            }
+
+            return rows;
         }
 
         /// <summary>
@@ -606,7 +613,7 @@ namespace SensorPulse.Helpers
 
                 // The copy is capped at one 512-byte sector, even if the driver reports more.
                 int sectorLength = Math.Min(512, bytesReturned - SendCmdOutParamsHeaderSize);
-                if (sectorLength < 1 + SmartAttributeStride)
+                if (sectorLength < 2 + SmartAttributeStride)
                 {
                     return false;
                 }
@@ -633,11 +640,11 @@ namespace SensorPulse.Helpers
         /// Threshold sectors use the same 12-byte slot layout, with the threshold in the byte after
         /// the id. A duplicate id keeps the last slot's value.
         /// </summary>
-        private static void ParseSmartThresholds(byte[] thresholdSector, IDictionary<byte, byte> thresholds)
+        internal static void ParseSmartThresholds(byte[] thresholdSector, IDictionary<byte, byte> thresholds)
         {
             for (int i = 0; i < SmartAttributeCount; i++)
             {
-                int offset = 1 + i * SmartAttributeStride;
+                int offset = 2 + i * SmartAttributeStride;
                 if (offset + 2 > thresholdSector.Length)
                 {
                     break;
@@ -897,16 +904,6 @@ namespace SensorPulse.Helpers
         {
             public int PropertyId;
             public int QueryType;
-        }
-
-        [StructLayout(LayoutKind.Sequential)]
-        private struct StorageDeviceHealthDescriptor
-        {
-            public uint Version;
-            public uint Size;
-            public byte DeviceTemperature;
-            public byte DeviceTemperatureMax;
-            public byte PercentageUsed;
         }
     }
 }
