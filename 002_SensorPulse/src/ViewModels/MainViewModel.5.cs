@@ -63,20 +63,46 @@ namespace SensorPulse.ViewModels
         /// until the UI thread has run it. A null action yields an empty string rather than an
         /// exception.
         /// </summary>
-        private static string InvokeForLocalApi(Func<string> action)
+        private string InvokeForLocalApi(Func<string> action)
         {
             if (action == null)
             {
                 return string.Empty;
             }
 
-            var dispatcher = Application.Current?.Dispatcher;
+            var dispatcher = _uiDispatcher;
             if (dispatcher == null || dispatcher.CheckAccess())
             {
                 return action();
             }
 
-            return dispatcher.Invoke(action);
+            // Queued and awaited rather than Dispatcher.Invoke, which the test runtime (Mono) does
+            // not carry out across threads; the caller still blocks until the UI thread ran it.
+            string result = null;
+            Exception error = null;
+            using (var done = new ManualResetEventSlim())
+            {
+                dispatcher.BeginInvoke(DispatcherPriority.Send, new Action(() =>
+                {
+                    try
+                    {
+                        result = action();
+                    }
+                    catch (Exception ex)
+                    {
+                        error = ex;
+                    }
+                    finally
+                    {
+                        done.Set();
+                    }
+                }));
+                done.Wait();
+            }
+
+            if (error != null)
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
+            return result;
         }
 
         /// <summary>
@@ -242,7 +268,7 @@ namespace SensorPulse.ViewModels
         /// </summary>
         private void OnHardwareReadTimedOut(int timeoutMs)
         {
-            Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
+            _uiDispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
             {
                 TrayStatusText = Loc.Format("Main.HardwareRead.Timeout", timeoutMs);
             }));
@@ -346,12 +372,13 @@ namespace SensorPulse.ViewModels
                 CreateTaskManagerPerformanceShellViewModel);
         }
 
+        /// <summary>The defaults serve the website screenshot, which opens the CPU page with demo data.</summary>
         public TaskManagerPerformanceShellViewModel CreateTaskManagerPerformanceShellViewModel(
             int processCount,
             int threadCount,
             int handleCount,
-            TaskManagerPerformancePage initialPage,
-            bool screenshotDemoMode)
+            TaskManagerPerformancePage initialPage = TaskManagerPerformancePage.Cpu,
+            bool screenshotDemoMode = true)
         {
             return new TaskManagerPerformanceShellViewModel(
                 initialPage,
@@ -841,12 +868,17 @@ namespace SensorPulse.ViewModels
             PersistRetentionDays();
             LocalizationService.LanguageChanged -= OnLanguageChanged;
             LanguagePackService.PacksChanged -= OnLanguagePacksChanged;
+            HardwareMonitorService.ReadTimedOut -= OnHardwareReadTimedOut;
+            LocalSensorApiActivityTracker.ActivityRecorded -= OnCompanionApiActivityRecorded;
             _pollScheduleTimer?.Dispose();
             _gameOverlayRefresh?.Dispose();
-            CloseBenchmarkOverlays();
-            Overlay.Dispose();
+            if (_benchmarkOverlayWindowHandle != null || _benchmarkStatsOverlayWindowHandle != null)
+                CloseBenchmarkOverlays();
+            if (_overlayViewModel != null)
+                DisposeGameOverlayViewModel();
             BenchmarkOverlay.Dispose();
             _scheduledTasks?.Dispose();
+            _snmp?.Dispose();
             _hardware?.Dispose();
             _database?.Dispose();
         }
