@@ -1,0 +1,109 @@
+using System;
+using System.Globalization;
+using System.Threading;
+
+namespace SensorPulse.Helpers
+{
+    /// <summary>
+    /// Keeps one running instance per user session through a named mutex. A second start signals
+    /// the running one to come to the front and exits. A restart hands over: the new process is
+    /// started first (with "--replace-pid &lt;id&gt;" where the helper passes it), then the old one
+    /// releases the mutex and shuts down, so the new start waits for the mutex rather than giving up
+    /// at once.
+    /// </summary>
+    public sealed class SingleInstanceGuard : IDisposable
+    {
+        public const string DefaultName = "SensorPulse.SingleInstance";
+
+        /// <summary>A plain start waits briefly, long enough for an instance that is just handing over.</summary>
+        internal static readonly TimeSpan StartWait = TimeSpan.FromSeconds(2);
+        internal static readonly TimeSpan HandoffWait = TimeSpan.FromSeconds(15);
+
+        private readonly Mutex _mutex;
+        private readonly EventWaitHandle _activateSignal;
+        private volatile bool _disposed;
+
+        public SingleInstanceGuard(string name)
+        {
+            _mutex = new Mutex(false, @"Local\" + name);
+            _activateSignal = new EventWaitHandle(false, EventResetMode.AutoReset, @"Local\" + name + ".Activate");
+        }
+
+        public bool IsOwner { get; private set; }
+
+        /// <summary>Takes the instance slot; false when another instance keeps it.</summary>
+        public bool TryAcquire(string[] args)
+        {
+            try
+            {
+                IsOwner = _mutex.WaitOne(ParseReplacePid(args).HasValue ? HandoffWait : StartWait);
+            }
+            catch (AbandonedMutexException)
+            {
+                // The previous owner ended without releasing; the slot is ours now.
+                IsOwner = true;
+            }
+
+            return IsOwner;
+        }
+
+        /// <summary>Asks the running instance to show its window.</summary>
+        public void SignalOwner()
+        {
+            _activateSignal.Set();
+        }
+
+        /// <summary>Calls <paramref name="onActivate"/> (on a background thread) whenever a later start signals.</summary>
+        public void ListenForActivation(Action onActivate)
+        {
+            var thread = new Thread(() =>
+            {
+                while (_activateSignal.WaitOne() && !_disposed)
+                    onActivate();
+            })
+            {
+                IsBackground = true,
+                Name = "SingleInstanceActivation"
+            };
+            thread.Start();
+        }
+
+        /// <summary>Frees the slot for the process that replaces this one; called on the thread that took it.</summary>
+        public void Release()
+        {
+            if (!IsOwner)
+                return;
+
+            IsOwner = false;
+            _mutex.ReleaseMutex();
+        }
+
+        public void Dispose()
+        {
+            if (_disposed)
+                return;
+
+            _disposed = true;
+            Release();
+            // Wakes the listener so it sees the flag and ends.
+            _activateSignal.Set();
+            _mutex.Dispose();
+        }
+
+        /// <summary>The process id after "--replace-pid", or null.</summary>
+        internal static int? ParseReplacePid(string[] args)
+        {
+            if (args == null)
+                return null;
+
+            for (var i = 0; i + 1 < args.Length; i++)
+            {
+                if (string.Equals(args[i], ProcessElevationHelper.ReplacePidArgument, StringComparison.OrdinalIgnoreCase)
+                    && int.TryParse(args[i + 1], NumberStyles.Integer, CultureInfo.InvariantCulture, out var pid) && pid > 0)
+                    return pid;
+            }
+
+            return null;
+        }
+    }
+}
