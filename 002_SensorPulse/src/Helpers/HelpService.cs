@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using System.Windows;
@@ -7,20 +6,25 @@ using SensorPulse.Localization;
 namespace SensorPulse.Helpers
 {
     /// <summary>
-    /// Finds the F1 help manual and opens the help window on a topic. The manual of each language
-    /// lies in Help\&lt;language folder&gt;\ beside the program: German and English come with the
-    /// installer, the others from a language pack.
+    /// Finds the F1 help manual and opens the help window on a topic. Each language's manual is
+    /// Help\&lt;language folder&gt;\index.html: German and English lie beside the program, other
+    /// languages are installed as language packs into the data folder.
     /// </summary>
     public static class HelpService
     {
-        public const string ManualFileName = "SensorPulse-Help.html";
+        public const string ManualFileName = "index.html";
 
-        public static string GetManualFolder(string languageFolder) =>
-            Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Help", languageFolder);
-
-        /// <summary>The manual of the active language; the path is returned even when the file is absent.</summary>
-        public static string GetManualFilePath() =>
-            Path.Combine(GetManualFolder(LocalizationService.GetLanguageFolder()), ManualFileName);
+        /// <summary>
+        /// The manual of the active language, bundled or from a pack; the bundled path is returned
+        /// when neither exists, so the help window can name the expected file.
+        /// </summary>
+        public static string GetManualFilePath()
+        {
+            var language = LocalizationService.GetLanguageFolder();
+            var bundled = Path.Combine(AppPaths.PortableBaseDirectory, "Help", language, ManualFileName);
+            var pack = Path.Combine(AppPaths.DataFolder, "Help", language, ManualFileName);
+            return !File.Exists(bundled) && File.Exists(pack) ? pack : bundled;
+        }
 
         /// <summary>Brings the open help window to the topic, or opens one.</summary>
         public static void ShowHelp(string topicId, Window owner)
