@@ -7,8 +7,9 @@ using SensorPulse.Helpers;
 namespace SensorPulse
 {
     /// <summary>
-    /// The program's start: reads the start arguments, keeps a single instance, catches unhandled
-    /// errors, then creates the main window and shows it.
+    /// The program's start: reads the start arguments, keeps a single instance and catches
+    /// unhandled errors; the start-up sequence proper (database, settings, view model, main window)
+    /// is in App.Startup.cs.
     /// </summary>
     public partial class App : Application
     {
@@ -32,11 +33,22 @@ namespace SensorPulse
                 return;
             }
 
-            var mainWindow = new MainWindow();
-            MainWindow = mainWindow;
+            StartProgram(e);
+            if (MainWindow == null)
+            {
+                // The start ended early (an error, or a restart took over): nothing is shown.
+                Shutdown();
+                return;
+            }
+
             _singleInstance.ListenForActivation(() => Dispatcher.BeginInvoke(new Action(BringMainWindowToFront)));
-            mainWindow.Show();
         }
+
+        /// <summary>Creates and shows the main window, or ends the start with a message.</summary>
+        partial void StartProgram(StartupEventArgs e);
+
+        /// <summary>Stops what the start created before the process ends.</summary>
+        partial void StopProgram();
 
         /// <summary>
         /// Lets a process started to replace this one (restart as administrator or as normal user,
@@ -49,6 +61,7 @@ namespace SensorPulse
 
         private void OnExit(object sender, ExitEventArgs e)
         {
+            StopProgram();
             _singleInstance?.Dispose();
             ApplicationLogger.FlushPendingEntries();
         }

@@ -1,13 +1,226 @@
+using System;
+using System.Collections.Specialized;
+using System.ComponentModel;
+using System.Linq;
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using SensorPulse.Controls;
+using SensorPulse.Helpers;
+using SensorPulse.Localization;
+using SensorPulse.Models;
+using SensorPulse.ViewModels;
 
 namespace SensorPulse
 {
-    /// <summary>The main window: hosts the dashboard and the program's sections.</summary>
+    /// <summary>
+    /// The main window: sections Sensors, Programs, Tools, Task manager and System report bound to
+    /// the MainViewModel, the window buttons, keyboard shortcuts, and (MainWindow.Tray.cs) the tray
+    /// icon, the overlay window and its hotkey.
+    /// </summary>
     public partial class MainWindow : Window
     {
-        public MainWindow()
+        private const string PlacementId = "MainWindow";
+
+        private readonly MainViewModel _viewModel;
+        private SettingsWindow _settingsWindow;
+        private bool _toolsAttached;
+        private bool _taskManagerAttached;
+
+        public MainWindow(MainViewModel viewModel)
         {
             InitializeComponent();
+            _viewModel = viewModel;
+            DataContext = viewModel;
+
+            GroupExpanderBehavior.StateProvider = viewModel.GetGroupExpanded;
+            GroupExpanderBehavior.StatePersister = viewModel.SetGroupExpanded;
+            SystemReportSection.Attach(viewModel);
+            viewModel.PropertyChanged += OnViewModelPropertyChanged;
+            viewModel.Alerts.CollectionChanged += OnAlertsChanged;
+
+            WindowPlacementHelper.AttachSaveOnClose(this, PlacementId);
+            LocalizationService.ApplyToWindow(this);
+            CreateTrayIcon();
+            SourceInitialized += (_, _) => RegisterOverlayHotkey();
+            Loaded += OnLoaded;
+            Closed += OnClosed;
+        }
+
+        public bool IsSettingsWindowOpen => _settingsWindow != null && _settingsWindow.IsVisible;
+
+        /// <summary>Opens the settings window on a page ("monitoring", "data", "appearance" …), or brings it forward.</summary>
+        public void ShowSettingsWindow(string pageKey)
+        {
+            if (_settingsWindow == null)
+            {
+                _settingsWindow = new SettingsWindow(_viewModel) { Owner = this };
+                _settingsWindow.Closed += (_, _) => _settingsWindow = null;
+            }
+
+            _settingsWindow.ShowPage(pageKey);
+            if (!_settingsWindow.IsVisible)
+                _settingsWindow.Show();
+            _settingsWindow.Activate();
+        }
+
+        public void OpenSettingsWindowForScreenshot()
+        {
+            ShowSettingsWindow("monitoring");
+        }
+
+        private void OnLoaded(object sender, RoutedEventArgs e)
+        {
+            WindowPlacementHelper.TryRestore(this, PlacementId);
+            WindowThemeHelper.Attach(this);
+            _ = ShowReleaseNotificationsAsync();
+        }
+
+        private void OnClosed(object sender, EventArgs e)
+        {
+            _viewModel.PropertyChanged -= OnViewModelPropertyChanged;
+            _viewModel.Alerts.CollectionChanged -= OnAlertsChanged;
+            SystemReportSection.Detach();
+            ToolsSection.Detach();
+            TaskManagerSection.Detach();
+            CloseOverlayWindow();
+            UnregisterOverlayHotkey();
+            DisposeTrayIcon();
+        }
+
+        private void OnViewModelPropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            switch (e.PropertyName)
+            {
+                case nameof(MainViewModel.ShowToolsSection):
+                    if (_viewModel.ShowToolsSection)
+                    {
+                        if (!_toolsAttached)
+                            ToolsSection.Attach(_viewModel.CreateToolsViewModel(), this);
+                        _toolsAttached = true;
+                        ToolsSection.OnSectionActivated();
+                    }
+                    else if (_toolsAttached)
+                    {
+                        ToolsSection.OnSectionDeactivated();
+                    }
+                    break;
+                case nameof(MainViewModel.ShowTaskManagerSection):
+                    if (_viewModel.ShowTaskManagerSection)
+                    {
+                        if (!_taskManagerAttached)
+                            TaskManagerSection.Attach(_viewModel.CreateTaskManagerViewModel(), this, disposeOnUnload: false);
+                        _taskManagerAttached = true;
+                        TaskManagerSection.OnSectionActivated();
+                    }
+                    else if (_taskManagerAttached)
+                    {
+                        TaskManagerSection.OnSectionDeactivated();
+                    }
+                    break;
+                case nameof(MainViewModel.GameOverlayEnabled):
+                    SyncOverlayWindow();
+                    break;
+                case nameof(MainViewModel.TrayStatusText):
+                    UpdateTrayText();
+                    break;
+            }
+        }
+
+        protected override void OnPreviewKeyDown(KeyEventArgs e)
+        {
+            var ctrl = (Keyboard.Modifiers & ModifierKeys.Control) != 0;
+            if (e.Key == Key.F1)
+                HelpService.ShowHelp(GetHelpTopic(), this);
+            else if (ctrl && e.Key == Key.H)
+                OpenHistory(null);
+            else if (ctrl && e.Key == Key.F && _viewModel.ShowSensorsSection)
+                SensorSearchBox.Focus();
+            else if (e.Key == Key.Escape && SensorSearchBox.IsKeyboardFocusWithin)
+                _viewModel.SensorSearchText = string.Empty;
+            else
+            {
+                base.OnPreviewKeyDown(e);
+                return;
+            }
+
+            e.Handled = true;
+        }
+
+        private string GetHelpTopic()
+        {
+            if (_viewModel.ShowProgramsSection)
+                return "main-programs";
+            if (_viewModel.ShowToolsSection)
+                return "tools";
+            if (_viewModel.ShowTaskManagerSection)
+                return "task-manager";
+            if (_viewModel.ShowSystemReportSection)
+                return "system-report";
+            return "main-dashboard";
+        }
+
+        /// <summary>Opens the history, on one sensor when an identifier is given.</summary>
+        private void OpenHistory(string sensorIdentifier)
+        {
+            if (!_viewModel.IsHistoryAvailable || !_viewModel.TryEnsureHistoryAccess(this))
+                return;
+
+            new HistoryWindow(_viewModel.CreateHistoryViewModel(sensorIdentifier)) { Owner = this }.Show();
+        }
+
+        private void OnHistoryClick(object sender, RoutedEventArgs e) => OpenHistory(null);
+
+        private void OnSqlAdminClick(object sender, RoutedEventArgs e)
+        {
+            new SqlAdminWindow(_viewModel.CreateSqlAdminViewModel()) { Owner = this }.Show();
+        }
+
+        private void OnSnmpMonitorClick(object sender, RoutedEventArgs e)
+        {
+            new SnmpMonitorWindow(_viewModel.CreateSnmpMonitorViewModel()) { Owner = this }.Show();
+        }
+
+        private void OnLicenseClick(object sender, RoutedEventArgs e)
+        {
+            new ActivationWindow(this, _viewModel.RefreshLicenseState).ShowDialog();
+        }
+
+        private void OnSettingsClick(object sender, RoutedEventArgs e) => ShowSettingsWindow(null);
+
+        private void OnHelpClick(object sender, RoutedEventArgs e) => HelpService.ShowHelp(GetHelpTopic(), this);
+
+        private void OnClearSearchClick(object sender, RoutedEventArgs e) => _viewModel.SensorSearchText = string.Empty;
+
+        private void OnAlertClick(object sender, RoutedEventArgs e)
+        {
+            if ((sender as FrameworkElement)?.DataContext is ActiveAlertViewModel alert)
+                new AlertDetailWindow(alert, OpenHistory) { Owner = this }.ShowDialog();
+        }
+
+        /// <summary>A double-click on a sensor tile opens its history.</summary>
+        private void OnSensorTileMouseDown(object sender, MouseButtonEventArgs e)
+        {
+            if (e.ClickCount == 2 && (sender as FrameworkElement)?.DataContext is SensorViewModel sensor)
+                OpenHistory(sensor.Identifier);
+        }
+
+        private void OnProgramDoubleClick(object sender, MouseButtonEventArgs e)
+        {
+            var command = _viewModel.LaunchProgramCommand;
+            var app = ProgramsGrid.SelectedItem;
+            if (app != null && command.CanExecute(app))
+                command.Execute(app);
+        }
+
+        /// <summary>A new critical alert shows a tray balloon while the window is not in front.</summary>
+        private void OnAlertsChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            if (e.Action != NotifyCollectionChangedAction.Add || IsActive || !_viewModel.NotifyOnCriticalAlerts)
+                return;
+
+            foreach (var alert in e.NewItems.OfType<ActiveAlertViewModel>().Where(a => a.Severity == SensorSeverity.Critical))
+                ShowBalloon(Loc.Format("Tray.Balloon.CriticalTitle", alert.SensorName), alert.Message, Services.TrayNotificationIcon.Error, null);
         }
     }
 }
