@@ -93,30 +93,14 @@ namespace SensorPulse
             switch (e.PropertyName)
             {
                 case nameof(MainViewModel.ShowToolsSection):
-                    if (_viewModel.ShowToolsSection)
-                    {
-                        if (!_toolsAttached)
-                            ToolsSection.Attach(_viewModel.CreateToolsViewModel(), this);
-                        _toolsAttached = true;
-                        ToolsSection.OnSectionActivated();
-                    }
-                    else if (_toolsAttached)
-                    {
-                        ToolsSection.OnSectionDeactivated();
-                    }
+                    SyncEmbeddedSection(_viewModel.ShowToolsSection, ref _toolsAttached,
+                        () => ToolsSection.Attach(_viewModel.CreateToolsViewModel(), this),
+                        ToolsSection.OnSectionActivated, ToolsSection.OnSectionDeactivated);
                     break;
                 case nameof(MainViewModel.ShowTaskManagerSection):
-                    if (_viewModel.ShowTaskManagerSection)
-                    {
-                        if (!_taskManagerAttached)
-                            TaskManagerSection.Attach(_viewModel.CreateTaskManagerViewModel(), this, disposeOnUnload: false);
-                        _taskManagerAttached = true;
-                        TaskManagerSection.OnSectionActivated();
-                    }
-                    else if (_taskManagerAttached)
-                    {
-                        TaskManagerSection.OnSectionDeactivated();
-                    }
+                    SyncEmbeddedSection(_viewModel.ShowTaskManagerSection, ref _taskManagerAttached,
+                        () => TaskManagerSection.Attach(_viewModel.CreateTaskManagerViewModel(), this),
+                        TaskManagerSection.OnSectionActivated, TaskManagerSection.OnSectionDeactivated);
                     break;
                 case nameof(MainViewModel.GameOverlayEnabled):
                     SyncOverlayWindow();
@@ -124,6 +108,22 @@ namespace SensorPulse
                 case nameof(MainViewModel.TrayStatusText):
                     UpdateTrayText();
                     break;
+            }
+        }
+
+        /// <summary>An embedded section gets its view model on the first visit and is told when it shows or hides.</summary>
+        private static void SyncEmbeddedSection(bool shown, ref bool attached, Action attach, Action activate, Action deactivate)
+        {
+            if (shown)
+            {
+                if (!attached)
+                    attach();
+                attached = true;
+                activate();
+            }
+            else if (attached)
+            {
+                deactivate();
             }
         }
 
