@@ -11,8 +11,8 @@ namespace SensorPulse
 {
     /// <summary>
     /// The start-up sequence: elevation preference, database (with the licence guard), log level and
-    /// language from the settings, cache warm-up, then the view model and the main window; in
-    /// screenshot mode the website screenshots run over it.
+    /// language from the settings, the bundled PawnIO driver when elevated, cache warm-up, then the
+    /// view model and the main window; in screenshot mode the website screenshots run over it.
     /// </summary>
     public partial class App
     {
@@ -56,6 +56,9 @@ namespace SensorPulse
                 return;
             }
 
+            // Elevated, the bundled PawnIO driver is installed once without a prompt; it may take a while.
+            var elevated = ProcessElevationHelper.IsElevated();
+            _ = System.Threading.Tasks.Task.Run(() => PawnIoSetupHelper.TryEnsureInstalled(elevated));
             StartupPerformanceCache.BeginWarmup();
             _viewModel = new MainViewModel();
             WindowPlacementHelper.Configure(_viewModel.Database.GetSetting, _viewModel.Database.SetSetting);

@@ -708,7 +708,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     {
         _ = Task.Run(() =>
         {
-            var installed = PawnIoSetupHelper.TryInstallBundled(interactive: true);
+            var installed = PawnIoSetupHelper.TryInstallBundled(allowElevation: true);
             Application.Current?.Dispatcher.BeginInvoke(
                 new Action(() =>
                 {
