@@ -75,7 +75,9 @@ namespace SensorPulse
             }
 
             // Started with Windows: the program waits in the notification area.
-            if (!AutostartMode.IsActive)
+            if (AutostartMode.IsActive)
+                _viewModel.IsWindowInBackground = true;
+            else
                 mainWindow.Show();
             _viewModel.ApplyGameOverlayStartupState();
         }

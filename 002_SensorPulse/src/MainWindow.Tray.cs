@@ -12,7 +12,7 @@ namespace SensorPulse
 {
     /// <summary>
     /// The notification-area icon (status text, menu, balloons, minimise to tray), the update
-    /// notices, and the game overlay window with its global hotkey Ctrl+Alt+G.
+    /// notices, and the global hotkey Ctrl+Alt+G that toggles the game overlay.
     /// </summary>
     public partial class MainWindow
     {
@@ -24,7 +24,6 @@ namespace SensorPulse
         private WinForms.NotifyIcon _trayIcon;
         private Action _balloonClicked;
         private bool _backgroundBalloonShown;
-        private OverlayWindow _overlayWindow;
         private HwndSource _hwndSource;
 
         [DllImport("user32.dll", SetLastError = true)]
@@ -94,6 +93,7 @@ namespace SensorPulse
 
         private void OnWindowStateChanged(object sender, EventArgs e)
         {
+            _viewModel.IsWindowInBackground = WindowState == WindowState.Minimized;
             if (WindowState != WindowState.Minimized || !_viewModel.MinimizeToTray)
                 return;
 
@@ -111,6 +111,7 @@ namespace SensorPulse
                 Show();
             if (WindowState == WindowState.Minimized)
                 WindowState = WindowState.Normal;
+            _viewModel.IsWindowInBackground = false;
             Activate();
         }
 
@@ -161,31 +162,8 @@ namespace SensorPulse
                 command.Execute(null);
         }
 
-        /// <summary>The view model debounces the toggle, so a held hotkey does not flicker the overlay.</summary>
-        private void ToggleOverlay() => _viewModel.ToggleGameOverlay();
-
-        /// <summary>The overlay window is shown while the game overlay is on.</summary>
-        private void SyncOverlayWindow()
-        {
-            if (!_viewModel.GameOverlayEnabled)
-            {
-                CloseOverlayWindow();
-                return;
-            }
-
-            if (_overlayWindow != null)
-                return;
-
-            _overlayWindow = new OverlayWindow(_viewModel.Overlay, _viewModel.GameOverlayScalePercent);
-            _overlayWindow.Closed += (_, _) => _overlayWindow = null;
-            _overlayWindow.Show();
-        }
-
-        private void CloseOverlayWindow()
-        {
-            _overlayWindow?.Close();
-            _overlayWindow = null;
-        }
+        /// <summary>The view model debounces the toggle and shows or closes the overlay window.</summary>
+        private void ToggleOverlay() => ExecuteIfEnabled(_viewModel.ToggleGameOverlayCommand);
 
         private void RegisterOverlayHotkey()
         {

@@ -16,7 +16,7 @@ namespace SensorPulse
     /// <summary>
     /// The main window: sections Sensors, Programs, Tools, Task manager and System report bound to
     /// the MainViewModel, the window buttons, keyboard shortcuts, and (MainWindow.Tray.cs) the tray
-    /// icon, the overlay window and its hotkey.
+    /// icon and the overlay hotkey.
     /// </summary>
     public partial class MainWindow : Window
     {
@@ -83,7 +83,6 @@ namespace SensorPulse
             SystemReportSection.Detach();
             ToolsSection.Detach();
             TaskManagerSection.Detach();
-            CloseOverlayWindow();
             UnregisterOverlayHotkey();
             DisposeTrayIcon();
         }
@@ -94,16 +93,13 @@ namespace SensorPulse
             {
                 case nameof(MainViewModel.ShowToolsSection):
                     SyncEmbeddedSection(_viewModel.ShowToolsSection, ref _toolsAttached,
-                        () => ToolsSection.Attach(_viewModel.CreateToolsViewModel(), this),
+                        () => ToolsSection.Attach(_viewModel.ToolsViewModel, this),
                         ToolsSection.OnSectionActivated, ToolsSection.OnSectionDeactivated);
                     break;
                 case nameof(MainViewModel.ShowTaskManagerSection):
                     SyncEmbeddedSection(_viewModel.ShowTaskManagerSection, ref _taskManagerAttached,
-                        () => TaskManagerSection.Attach(_viewModel.CreateTaskManagerViewModel(), this),
+                        () => TaskManagerSection.Attach(_viewModel.TaskManagerViewModel, this),
                         TaskManagerSection.OnSectionActivated, TaskManagerSection.OnSectionDeactivated);
-                    break;
-                case nameof(MainViewModel.GameOverlayEnabled):
-                    SyncOverlayWindow();
                     break;
                 case nameof(MainViewModel.TrayStatusText):
                     UpdateTrayText();
@@ -137,7 +133,7 @@ namespace SensorPulse
             else if (ctrl && e.Key == Key.F && _viewModel.ShowSensorsSection)
                 SensorSearchBox.Focus();
             else if (e.Key == Key.Escape && SensorSearchBox.IsKeyboardFocusWithin)
-                _viewModel.SensorSearchText = string.Empty;
+                _viewModel.ClearSearchCommand.Execute(null);
             else
             {
                 base.OnPreviewKeyDown(e);
@@ -181,16 +177,9 @@ namespace SensorPulse
             new SnmpMonitorWindow(_viewModel.CreateSnmpMonitorViewModel()) { Owner = this }.Show();
         }
 
-        private void OnLicenseClick(object sender, RoutedEventArgs e)
-        {
-            new ActivationWindow(this, _viewModel.RefreshLicenseState).ShowDialog();
-        }
-
         private void OnSettingsClick(object sender, RoutedEventArgs e) => ShowSettingsWindow(null);
 
         private void OnHelpClick(object sender, RoutedEventArgs e) => HelpService.ShowHelp(GetHelpTopic(), this);
-
-        private void OnClearSearchClick(object sender, RoutedEventArgs e) => _viewModel.SensorSearchText = string.Empty;
 
         private void OnAlertClick(object sender, RoutedEventArgs e)
         {

@@ -90,9 +90,6 @@ namespace SensorPulse
 
         private void OnOpenLanguagePackPageClick(object sender, RoutedEventArgs e) => MainWindow.OpenUrl(DownloadPageUrl);
 
-        private void OnLicenseClick(object sender, RoutedEventArgs e) =>
-            new ActivationWindow(this, _viewModel.RefreshLicenseState).ShowDialog();
-
         private void OnSnmpMonitorClick(object sender, RoutedEventArgs e) =>
             new SnmpMonitorWindow(_viewModel.CreateSnmpMonitorViewModel()) { Owner = this }.Show();
 
