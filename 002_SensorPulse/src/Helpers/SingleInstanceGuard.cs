@@ -83,10 +83,10 @@ namespace SensorPulse.Helpers
             if (_disposed)
                 return;
 
+            // The listener is a background thread and ends with the process; it is not woken here,
+            // since the signal is shared and would reach the instance that takes over.
             _disposed = true;
             Release();
-            // Wakes the listener so it sees the flag and ends.
-            _activateSignal.Set();
             _mutex.Dispose();
         }
 
