@@ -75,9 +75,7 @@ namespace SensorPulse
             }
 
             // Started with Windows: the program waits in the notification area.
-            if (AutostartMode.IsActive)
-                _viewModel.IsWindowInBackground = true;
-            else
+            if (!AutostartMode.IsActive)
                 mainWindow.Show();
             _viewModel.ApplyGameOverlayStartupState();
         }

@@ -52,6 +52,8 @@ namespace SensorPulse
             _trayIcon.BalloonTipClicked += (_, _) => _balloonClicked?.Invoke();
             UpdateTrayText();
             StateChanged += OnWindowStateChanged;
+            IsVisibleChanged += (_, _) => UpdateBackgroundState();
+            UpdateBackgroundState();
         }
 
         private static System.Drawing.Icon LoadTrayIcon()
@@ -93,7 +95,7 @@ namespace SensorPulse
 
         private void OnWindowStateChanged(object sender, EventArgs e)
         {
-            _viewModel.IsWindowInBackground = WindowState == WindowState.Minimized;
+            UpdateBackgroundState();
             if (WindowState != WindowState.Minimized || !_viewModel.MinimizeToTray)
                 return;
 
@@ -105,13 +107,16 @@ namespace SensorPulse
             }
         }
 
+        /// <summary>Hidden in the tray or minimised, the window counts as in the background (slower polling).</summary>
+        private void UpdateBackgroundState() =>
+            _viewModel.IsWindowInBackground = !IsVisible || WindowState == WindowState.Minimized;
+
         private void RestoreFromTray()
         {
             if (!IsVisible)
                 Show();
             if (WindowState == WindowState.Minimized)
                 WindowState = WindowState.Normal;
-            _viewModel.IsWindowInBackground = false;
             Activate();
         }
 
