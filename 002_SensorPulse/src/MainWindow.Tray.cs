@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Interop;
 using SensorPulse.Helpers;
+using SensorPulse.Localization;
 using SensorPulse.Services;
 using WinForms = System.Windows.Forms;
 
@@ -34,6 +35,23 @@ namespace SensorPulse
 
         private void CreateTrayIcon()
         {
+            _trayIcon = new WinForms.NotifyIcon
+            {
+                Icon = LoadTrayIcon(),
+                ContextMenuStrip = BuildTrayMenu(),
+                Visible = true
+            };
+            _trayIcon.DoubleClick += (_, _) => RestoreFromTray();
+            _trayIcon.BalloonTipClicked += (_, _) => _balloonClicked?.Invoke();
+            UpdateTrayText();
+            LocalizationService.LanguageChanged += OnTrayLanguageChanged;
+            StateChanged += OnWindowStateChanged;
+            IsVisibleChanged += (_, _) => UpdateBackgroundState();
+            UpdateBackgroundState();
+        }
+
+        private WinForms.ContextMenuStrip BuildTrayMenu()
+        {
             var menu = new WinForms.ContextMenuStrip();
             menu.Items.Add(Loc.Get("Tray.Menu.Open"), null, (_, _) => RestoreFromTray());
             menu.Items.Add(Loc.Get("Tray.Menu.ShowHistory"), null, (_, _) => { RestoreFromTray(); OpenHistory(null); });
@@ -41,19 +59,16 @@ namespace SensorPulse
             menu.Items.Add(Loc.Get("Tray.Menu.ToggleOverlay"), null, (_, _) => ToggleOverlay());
             menu.Items.Add(new WinForms.ToolStripSeparator());
             menu.Items.Add(Loc.Get("Tray.Menu.Exit"), null, (_, _) => Application.Current.Shutdown());
+            return menu;
+        }
 
-            _trayIcon = new WinForms.NotifyIcon
-            {
-                Icon = LoadTrayIcon(),
-                ContextMenuStrip = menu,
-                Visible = true
-            };
-            _trayIcon.DoubleClick += (_, _) => RestoreFromTray();
-            _trayIcon.BalloonTipClicked += (_, _) => _balloonClicked?.Invoke();
+        /// <summary>The menu is built anew in the new language.</summary>
+        private void OnTrayLanguageChanged(object sender, EventArgs e)
+        {
+            var old = _trayIcon.ContextMenuStrip;
+            _trayIcon.ContextMenuStrip = BuildTrayMenu();
+            old?.Dispose();
             UpdateTrayText();
-            StateChanged += OnWindowStateChanged;
-            IsVisibleChanged += (_, _) => UpdateBackgroundState();
-            UpdateBackgroundState();
         }
 
         private static System.Drawing.Icon LoadTrayIcon()
@@ -125,7 +140,9 @@ namespace SensorPulse
             if (_trayIcon == null)
                 return;
 
+            LocalizationService.LanguageChanged -= OnTrayLanguageChanged;
             _trayIcon.Visible = false;
+            _trayIcon.ContextMenuStrip?.Dispose();
             _trayIcon.Dispose();
             _trayIcon = null;
         }
