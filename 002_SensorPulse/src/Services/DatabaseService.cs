@@ -75,8 +75,17 @@ namespace SensorPulse.Services
                 db.Initialize();
         }
 
-        public static DatabaseService CreateFromConfig() =>
-            new DatabaseService(DatabaseProviderConfigStore.Load());
+        /// <summary>
+        /// The saved provider, but never a remote database without a licence (screenshot mode leaves
+        /// a saved remote provider in the file): then the local SQLite database is opened.
+        /// </summary>
+        public static DatabaseService CreateFromConfig()
+        {
+            var config = DatabaseProviderConfigStore.Load();
+            return config.Provider == DatabaseProviderKind.Sqlite || SensorPulse.Helpers.LicenseCapabilities.CanUseRemoteDatabase
+                ? new DatabaseService(config)
+                : new DatabaseService(config.SqlitePath);
+        }
 
         public DatabaseService(string databasePath = null)
             : this(CreateSqliteConfig(databasePath))

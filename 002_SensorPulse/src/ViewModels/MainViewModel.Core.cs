@@ -1737,6 +1737,8 @@ namespace SensorPulse.ViewModels
         /// an update: alert evaluation, alert actions, readings to store and history seeds for new
         /// sensors. Runs on a worker thread; it touches no bound state.
         /// </summary>
+        private static readonly object AnomalyDetectionSync = new object();
+
         private PollCycleResult CollectPollCycle(
             bool showInactive,
             bool lightweight,
@@ -1793,6 +1795,9 @@ namespace SensorPulse.ViewModels
 
                 if (hasReading && !update.SkipMonitoring)
                 {
+                    // The detector keeps unlocked state; the auto and manual polls may overlap.
+                    lock (AnomalyDetectionSync)
+                        LocalAnomalyDetectionService.Observe(id, update.Value, info.SensorType, DateTime.UtcNow);
                     update.LoggedAlert = ProcessSensorSample(info, update.Value, update.Timestamp, out var severity);
                     update.Severity = severity;
                     if (update.LoggedAlert != null && !_alerts.IsMuted(id))

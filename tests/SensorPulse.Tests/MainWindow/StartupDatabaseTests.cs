@@ -32,5 +32,31 @@ namespace SensorPulse.Tests.MainWindow
                 File.Delete(DatabaseProviderConfigStore.ConfigPath);
             }
         }
+
+        [Fact]
+        public void CreateFromConfig_OpensLocalSqlite_ForASavedRemoteProviderWithoutALicence()
+        {
+            // Screenshot mode leaves a saved remote provider in the file; the program still opens SQLite.
+            var sqlitePath = Path.Combine(TestEnvironment.DataRoot, "config-" + Guid.NewGuid().ToString("N") + ".db");
+            DatabaseProviderConfigStore.Save(new DatabaseProviderConfig
+            {
+                Provider = DatabaseProviderKind.Oracle,
+                SqlitePath = sqlitePath
+            });
+            try
+            {
+                using (var db = DatabaseService.CreateFromConfig())
+                {
+                    db.Initialize();
+                    db.SetSetting("StartupDatabaseTests", "local");
+                }
+
+                Assert.True(File.Exists(sqlitePath));
+            }
+            finally
+            {
+                File.Delete(DatabaseProviderConfigStore.ConfigPath);
+            }
+        }
     }
 }
