@@ -6,7 +6,7 @@ namespace SensorPulse.Helpers
     {
         public static Settings Load(DatabaseService database)
         {
-            var settings = JsonSettingsStore.Read<Settings>(database, SettingKey) ?? new Settings();
+            var settings = SettingsJson.Read<Settings>(database, SettingKey) ?? new Settings();
             settings.IntervalSeconds = ClampInterval(settings.IntervalSeconds);
             return settings;
         }
@@ -16,7 +16,7 @@ namespace SensorPulse.Helpers
             if (settings == null)
                 return;
             settings.IntervalSeconds = ClampInterval(settings.IntervalSeconds);
-            JsonSettingsStore.Write(database, SettingKey, settings);
+            SettingsJson.Write(database, SettingKey, settings);
         }
     }
 }

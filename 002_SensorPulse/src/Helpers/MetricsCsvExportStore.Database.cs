@@ -6,7 +6,7 @@ namespace SensorPulse.Helpers
     {
         public static Settings Load(DatabaseService database)
         {
-            var settings = JsonSettingsStore.Read<Settings>(database, SettingKey) ?? new Settings();
+            var settings = SettingsJson.Read<Settings>(database, SettingKey) ?? new Settings();
             // The serializer skips initializers, so missing or out-of-range values are settled here.
             settings.IntervalMinutes = ClampInterval(settings.IntervalMinutes);
             if (string.IsNullOrWhiteSpace(settings.Path))
@@ -19,7 +19,7 @@ namespace SensorPulse.Helpers
             if (settings == null)
                 return;
             settings.IntervalMinutes = ClampInterval(settings.IntervalMinutes);
-            JsonSettingsStore.Write(database, SettingKey, settings);
+            SettingsJson.Write(database, SettingKey, settings);
         }
     }
 }

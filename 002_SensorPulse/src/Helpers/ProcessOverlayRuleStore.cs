@@ -14,7 +14,7 @@ namespace SensorPulse.Helpers
 
         public static Settings Load(DatabaseService database)
         {
-            var dto = JsonSettingsStore.Read<Settings>(database, SettingKey);
+            var dto = SettingsJson.Read<Settings>(database, SettingKey);
             if (dto == null)
                 return new Settings();
 
@@ -26,7 +26,7 @@ namespace SensorPulse.Helpers
 
         public static void Save(DatabaseService database, Settings settings)
         {
-            JsonSettingsStore.Write(database, SettingKey, settings);
+            SettingsJson.Write(database, SettingKey, settings);
         }
 
         [DataContract]
