@@ -2,6 +2,7 @@ using System;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -37,6 +38,7 @@ namespace SensorPulse
             GroupExpanderBehavior.StatePersister = viewModel.SetGroupExpanded;
             SystemReportSection.Attach(viewModel);
             viewModel.PropertyChanged += OnViewModelPropertyChanged;
+            viewModel.SystemReportRefreshRequested += OnSystemReportRefreshRequested;
             viewModel.Alerts.CollectionChanged += OnAlertsChanged;
 
             WindowPlacementHelper.AttachSaveOnClose(this, PlacementId);
@@ -79,6 +81,7 @@ namespace SensorPulse
         private void OnClosed(object sender, EventArgs e)
         {
             _viewModel.PropertyChanged -= OnViewModelPropertyChanged;
+            _viewModel.SystemReportRefreshRequested -= OnSystemReportRefreshRequested;
             _viewModel.Alerts.CollectionChanged -= OnAlertsChanged;
             SystemReportSection.Detach();
             ToolsSection.Detach();
@@ -101,10 +104,23 @@ namespace SensorPulse
                         () => TaskManagerSection.Attach(_viewModel.TaskManagerViewModel, this),
                         TaskManagerSection.OnSectionActivated, TaskManagerSection.OnSectionDeactivated);
                     break;
+                case nameof(MainViewModel.ShowSystemReportSection):
+                    if (_viewModel.ShowSystemReportSection)
+                        _ = RefreshSystemReportAsync();
+                    break;
                 case nameof(MainViewModel.TrayStatusText):
                     UpdateTrayText();
                     break;
             }
+        }
+
+        private void OnSystemReportRefreshRequested(object sender, EventArgs e) => _ = RefreshSystemReportAsync();
+
+        /// <summary>The report is built from fresh data on each visit and when the section is chosen again.</summary>
+        private async Task RefreshSystemReportAsync()
+        {
+            await _viewModel.RefreshSystemReportSourceAsync();
+            await SystemReportSection.EnsureReportDisplayedAsync();
         }
 
         /// <summary>An embedded section gets its view model on the first visit and is told when it shows or hides.</summary>

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Windows;
@@ -33,6 +34,10 @@ namespace SensorPulse.Helpers
             if (window == null)
             {
                 window = new HelpWindow();
+                var help = window;
+                EventHandler refreshChrome = (_, _) => help.RefreshLocalizedChrome();
+                LocalizationService.LanguageChanged += refreshChrome;
+                window.Closed += (_, _) => LocalizationService.LanguageChanged -= refreshChrome;
                 if (owner != null && owner.IsVisible)
                     window.Owner = owner;
             }

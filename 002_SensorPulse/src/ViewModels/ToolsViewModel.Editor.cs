@@ -129,8 +129,6 @@ namespace SensorPulse.ViewModels
         public ICommand EditorGoToLineCommand { get; private set; }
         public ICommand EditorDuplicateLineCommand { get; private set; }
         public ICommand EditorToggleCommentCommand { get; private set; }
-        public ICommand EditorSetSyntaxCommand { get; private set; }
-        public ICommand EditorSetFontFamilyCommand { get; private set; }
         public ICommand EditorSetFontSizeCommand { get; private set; }
         public ICommand EditorBoldCommand { get; private set; }
         public ICommand EditorItalicCommand { get; private set; }
@@ -164,8 +162,6 @@ namespace SensorPulse.ViewModels
             EditorGoToLineCommand = new RelayCommand(p => EditorGoToLine(p?.ToString() ?? EditorGoToLineText), hasDocument);
             EditorDuplicateLineCommand = new RelayCommand(_ => ActiveEditorDocument?.DuplicateLine(), hasDocument);
             EditorToggleCommentCommand = new RelayCommand(_ => ActiveEditorDocument?.ToggleLineComment(), hasDocument);
-            EditorSetSyntaxCommand = new RelayCommand(SetEditorSyntax, hasDocument);
-            EditorSetFontFamilyCommand = new RelayCommand(p => ActiveEditorDocument?.ApplyFontFamily(p as FontFamily ?? new FontFamily(p?.ToString() ?? "Consolas")), hasDocument);
             EditorSetFontSizeCommand = new RelayCommand(SetEditorFontSize, hasDocument);
             EditorBoldCommand = new RelayCommand(_ => ActiveEditorDocument?.ToggleBold(), hasDocument);
             EditorItalicCommand = new RelayCommand(_ => ActiveEditorDocument?.ToggleItalic(), hasDocument);
@@ -216,7 +212,7 @@ namespace SensorPulse.ViewModels
                      {
                          SaveEditorDocumentCommand, SaveEditorDocumentAsCommand, EditorFindNextCommand, EditorFindPreviousCommand,
                          EditorReplaceCommand, EditorReplaceAllCommand, EditorGoToLineCommand, EditorDuplicateLineCommand,
-                         EditorToggleCommentCommand, EditorSetSyntaxCommand, EditorSetFontFamilyCommand, EditorSetFontSizeCommand,
+                         EditorToggleCommentCommand, EditorSetFontSizeCommand,
                          EditorBoldCommand, EditorItalicCommand, EditorUnderlineCommand, EditorApplyColorCommand,
                          EditorSplitHorizontalCommand, EditorSplitVerticalCommand, EditorCloseSplitCommand, OpenEditorLocationCommand
                      })
@@ -483,14 +479,6 @@ namespace SensorPulse.ViewModels
             }
 
             ActiveEditorDocument?.GoToLine(line);
-        }
-
-        private void SetEditorSyntax(object parameter)
-        {
-            if (ActiveEditorDocument == null)
-                return;
-            if (parameter is TextSyntaxMode mode || Enum.TryParse(parameter?.ToString(), out mode))
-                ActiveEditorDocument.SyntaxMode = mode;
         }
 
         private void SetEditorFontSize(object parameter)

@@ -90,7 +90,6 @@ namespace SensorPulse.ViewModels
         private string _storageStatus;
         private bool _isLargeFileScanRunning;
         private NetworkAdapterRow _selectedNetworkAdapter;
-        private int _networkSpeedTestDurationSeconds = 15;
 
         private GpuStressGlControl _gpu3DControl;
         private int _benchmarkRunSerial;
@@ -386,7 +385,6 @@ namespace SensorPulse.ViewModels
 
         // ---- Commands --------------------------------------------------------------------
 
-        public ICommand RefreshThresholdsCommand { get; private set; }
         public ICommand SaveThresholdsCommand { get; private set; }
         public ICommand ResetThresholdsCommand { get; private set; }
         public ICommand EditThresholdCommand { get; private set; }
@@ -406,7 +404,6 @@ namespace SensorPulse.ViewModels
         public ICommand SaveFanCurvesCommand { get; private set; }
         public ICommand RefreshCpuInfoCommand { get; private set; }
         public ICommand RefreshGpuInfoCommand { get; private set; }
-        public ICommand RefreshNetworkAdaptersCommand { get; private set; }
         public ICommand StartBenchmarkCommand { get; private set; }
         public ICommand StopBenchmarkCommand { get; private set; }
         public ICommand SelectBenchmarkCommand { get; private set; }
@@ -430,11 +427,9 @@ namespace SensorPulse.ViewModels
         public ICommand ClearLogsCommand { get; private set; }
         public ICommand ExportLogsCommand { get; private set; }
         public ICommand OpenLogFolderCommand { get; private set; }
-        public ICommand SetLogVerbosityCommand { get; private set; }
 
         private void CreateCommands()
         {
-            RefreshThresholdsCommand = new RelayCommand(_ => RefreshThresholds());
             SaveThresholdsCommand = new RelayCommand(_ => SaveThresholds());
             ResetThresholdsCommand = new RelayCommand(_ => ResetThresholds());
             EditThresholdCommand = new RelayCommand(p => EditThreshold(p as ThresholdItemViewModel), p => p is ThresholdItemViewModel);
@@ -454,7 +449,6 @@ namespace SensorPulse.ViewModels
             SaveFanCurvesCommand = new RelayCommand(_ => SaveFanCurveSettings(), _ => Fans.Count > 0);
             RefreshCpuInfoCommand = new RelayCommand(_ => RefreshCpuInfo());
             RefreshGpuInfoCommand = new RelayCommand(_ => RefreshGpuInfo());
-            RefreshNetworkAdaptersCommand = new RelayCommand(_ => RefreshNetworkAdapters());
             StartBenchmarkCommand = new RelayCommand(_ => _ = StartBenchmarkAsync(), _ => !IsBenchmarkStopping);
             StopBenchmarkCommand = new RelayCommand(_ => StopBenchmark(), _ => IsBenchmarkRunning && !IsBenchmarkStopping);
             SelectBenchmarkCommand = new RelayCommand(SelectBenchmark, _ => !IsBenchmarkRunning);
@@ -480,7 +474,6 @@ namespace SensorPulse.ViewModels
             ClearLogsCommand = new RelayCommand(_ => ClearLogs(), _ => !IsWindowsLogSection);
             ExportLogsCommand = new RelayCommand(_ => ExportLogs());
             OpenLogFolderCommand = new RelayCommand(_ => OpenLogFolder());
-            SetLogVerbosityCommand = new RelayCommand(SetLogVerbosity);
             CreateEditorCommands();
         }
 
@@ -860,12 +853,6 @@ namespace SensorPulse.ViewModels
         {
             get => _selectedNetworkAdapter;
             set => SetProperty(ref _selectedNetworkAdapter, value);
-        }
-
-        public int NetworkSpeedTestDurationSeconds
-        {
-            get => _networkSpeedTestDurationSeconds;
-            set => SetProperty(ref _networkSpeedTestDurationSeconds, value);
         }
 
         private void RefreshNetworkAdapters()
@@ -1519,7 +1506,11 @@ namespace SensorPulse.ViewModels
             set => SetProperty(ref _logsAutoRefresh, value);
         }
 
-        public ApplicationLogger.Verbosity LogVerbosity => ApplicationLogSettings.Current;
+        public string LogVerbosity
+        {
+            get => ApplicationLogSettings.Current.ToString();
+            set => SetLogVerbosity(value);
+        }
 
         private bool PickCustomLogRange()
         {
