@@ -42,7 +42,7 @@ namespace SensorPulse
                     }
                 }
 
-                using (var settings = new DatabaseService())
+                using (var settings = DatabaseService.CreateFromConfig())
                     LocalizationService.ApplyFromSetting(settings.GetSetting(MainViewModel.LanguageSettingKey));
             }
             catch (Exception ex)
@@ -56,11 +56,14 @@ namespace SensorPulse
                 return;
             }
 
-            // Elevated, the bundled PawnIO driver is installed once without a prompt; it may take a while.
+            // Elevated, the bundled PawnIO driver is installed once without a prompt; it may take a while,
+            // and the hardware access hint is refreshed when it is done.
             var elevated = ProcessElevationHelper.IsElevated();
-            _ = System.Threading.Tasks.Task.Run(() => PawnIoSetupHelper.TryEnsureInstalled(elevated));
+            var pawnIoInstall = System.Threading.Tasks.Task.Run(() => PawnIoSetupHelper.TryEnsureInstalled(elevated));
             StartupPerformanceCache.BeginWarmup();
-            _viewModel = new MainViewModel();
+            var viewModel = _viewModel = new MainViewModel();
+            pawnIoInstall.ContinueWith(_ => viewModel.RefreshHardwareAccessState(),
+                System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext());
             WindowPlacementHelper.Configure(_viewModel.Database.GetSetting, _viewModel.Database.SetSetting);
 
             var mainWindow = new MainWindow(_viewModel);

@@ -96,12 +96,12 @@ namespace SensorPulse
             {
                 case nameof(MainViewModel.ShowToolsSection):
                     SyncEmbeddedSection(_viewModel.ShowToolsSection, ref _toolsAttached,
-                        () => ToolsSection.Attach(_viewModel.ToolsViewModel, this),
+                        () => { ToolsSection.Attach(_viewModel.ToolsViewModel, this); _ = _viewModel.ToolsViewModel.InitializeAsync(); },
                         ToolsSection.OnSectionActivated, ToolsSection.OnSectionDeactivated);
                     break;
                 case nameof(MainViewModel.ShowTaskManagerSection):
                     SyncEmbeddedSection(_viewModel.ShowTaskManagerSection, ref _taskManagerAttached,
-                        () => TaskManagerSection.Attach(_viewModel.TaskManagerViewModel, this),
+                        () => { TaskManagerSection.Attach(_viewModel.TaskManagerViewModel, this); _ = _viewModel.TaskManagerViewModel.InitializeAsync(); },
                         TaskManagerSection.OnSectionActivated, TaskManagerSection.OnSectionDeactivated);
                     break;
                 case nameof(MainViewModel.ShowSystemReportSection):
@@ -123,7 +123,7 @@ namespace SensorPulse
             await SystemReportSection.EnsureReportDisplayedAsync();
         }
 
-        /// <summary>An embedded section gets its view model on the first visit and is told when it shows or hides.</summary>
+        /// <summary>An embedded section gets its view model, and loads it, on the first visit and is told when it shows or hides.</summary>
         private static void SyncEmbeddedSection(bool shown, ref bool attached, Action attach, Action activate, Action deactivate)
         {
             if (shown)
@@ -144,7 +144,7 @@ namespace SensorPulse
             var ctrl = (Keyboard.Modifiers & ModifierKeys.Control) != 0;
             if (e.Key == Key.F1)
                 HelpService.ShowHelp(GetHelpTopic(), this);
-            else if (ctrl && e.Key == Key.H)
+            else if (ctrl && e.Key == Key.H && !_viewModel.ShowToolsSection) // the tools editor uses Ctrl+H for replace
                 OpenHistory(null);
             else if (ctrl && e.Key == Key.F && _viewModel.ShowSensorsSection)
                 SensorSearchBox.Focus();

@@ -377,7 +377,9 @@ namespace SensorPulse.Controls
             {
                 Header = columnName,
                 SortMemberPath = columnName,
-                Binding = new Binding(columnName)
+                // The row's indexer takes any column name, also COUNT(*) or names with dots and
+                // spaces, which a property path would misread; ^ escapes the indexer's own marks.
+                Binding = new Binding("[" + columnName.Replace("^", "^^").Replace(",", "^,").Replace("]", "^]") + "]")
                 {
                     Mode = BindingMode.OneWay,
                     NotifyOnTargetUpdated = false,

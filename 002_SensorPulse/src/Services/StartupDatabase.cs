@@ -23,7 +23,9 @@ namespace SensorPulse.Services
             else if (!DatabaseProviderLicenseGuard.EnforceLocalSqliteIfRequired(out _, out forcedLocalMessage))
                 DatabaseService.EnsureReadyAtStartup();
 
-            ApplicationLogSettings.LoadFromDatabase();
+            // The log level is read from the database the program saves it to.
+            using (var database = DatabaseService.CreateFromConfig())
+                ApplicationLogSettings.LoadFromDatabase(database);
             return forcedLocalMessage;
         }
     }

@@ -524,6 +524,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         UpdateSummary();
         OnPropertyChanged(nameof(SearchEmptyMessage));
         OnPropertyChanged(nameof(SeverityFilterHint));
+        OnPropertyChanged(nameof(ActiveFilterHint));
         OnPropertyChanged(nameof(RefreshIntervalText));
         OnPropertyChanged(nameof(RetentionText));
         RebuildRetentionPresets();

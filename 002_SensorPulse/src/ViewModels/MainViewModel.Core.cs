@@ -1215,7 +1215,11 @@ namespace SensorPulse.ViewModels
             set => UpdateMetricsCsvExport(s => s.IntervalMinutes = MetricsCsvExportStore.ClampInterval(value), nameof(MetricsCsvExportIntervalMinutes));
         }
 
-        public string MetricsCsvExportPath => _metricsCsvExportSettings.Path;
+        public string MetricsCsvExportPath
+        {
+            get => _metricsCsvExportSettings.Path;
+            set => UpdateMetricsCsvExport(s => s.Path = value?.Trim(), nameof(MetricsCsvExportPath));
+        }
 
         public bool MetricsCsvExportUseLoggingSet
         {

@@ -102,6 +102,8 @@ namespace SensorPulse.ViewModels
             get => _selectedTable;
             set
             {
+                if (IsClearedByOtherList(value, _selectedTable))
+                    return;
                 if (SetProperty(ref _selectedTable, value) && !string.IsNullOrWhiteSpace(value))
                     SqlText = BuildSelectSql(value);
             }
@@ -320,7 +322,7 @@ namespace SensorPulse.ViewModels
             get => _selectedStructureObject;
             set
             {
-                if (!SetProperty(ref _selectedStructureObject, value))
+                if (IsClearedByOtherList(value, _selectedStructureObject) || !SetProperty(ref _selectedStructureObject, value))
                     return;
 
                 LoadStructure();
@@ -329,6 +331,13 @@ namespace SensorPulse.ViewModels
                 RaiseStructureCommands();
             }
         }
+
+        /// <summary>
+        /// Tables and views are two lists bound to one selection: the list that does not hold the
+        /// pick clears its own selection, and that null is ignored while the pick is still listed.
+        /// </summary>
+        private bool IsClearedByOtherList(string value, string current) =>
+            value == null && current != null && (TableNames.Contains(current) || ViewNames.Contains(current));
 
         public bool IsStructureView => SelectedStructureObject != null && ViewNames.Contains(SelectedStructureObject);
         public bool IsStructureTable => SelectedStructureObject != null && !IsStructureView;

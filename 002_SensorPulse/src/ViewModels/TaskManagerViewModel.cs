@@ -913,6 +913,9 @@ namespace SensorPulse.ViewModels
             TotalPhysicalMemoryMb = snapshot.TotalPhysicalMemoryMb;
             LogicalProcessors = snapshot.LogicalProcessors;
             ProcessCount = _allProcesses.Count;
+            // An open performance window shows the same counts as the list.
+            if (_performanceWindow?.DataContext is TaskManagerPerformanceShellViewModel performanceShell)
+                performanceShell.Cpu.UpdateProcessStats(_allProcesses.Count, _allProcesses.Sum(p => p.ThreadCount), _allProcesses.Sum(p => p.HandleCount));
             var physicalTotal = snapshot.TotalPhysicalMemoryMb;
             // Memory bars are scaled against the snapshot's total physical memory. Example: 842 MB
             // of 32768 MB gives a bar of about 2.6 percent.

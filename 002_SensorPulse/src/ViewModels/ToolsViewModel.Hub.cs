@@ -708,7 +708,7 @@ namespace SensorPulse.ViewModels
             var selected = SelectedStorageDrive?.Name;
             ReplaceAll(StorageDrives, rows);
             SelectedStorageDrive = rows.FirstOrDefault(r => r.Name == selected) ?? rows.FirstOrDefault();
-            SelectedBenchmarkDiskDrive ??= SelectedStorageDrive;
+            SelectedBenchmarkDiskDrive = rows.FirstOrDefault(r => r.Name == SelectedBenchmarkDiskDrive?.Name) ?? SelectedStorageDrive;
         }
 
         private static StorageDriveRow CreateDriveRow(DriveInfo drive)
@@ -1055,13 +1055,13 @@ namespace SensorPulse.ViewModels
                 TaskScheduler.FromCurrentSynchronizationContext());
         }
 
-        /// <summary>The GPU list of the benchmark follows the panels' names ("Name" key).</summary>
+        /// <summary>The GPU list of the benchmark follows the panels' names (the Gpu.Field.Name key).</summary>
         private void ApplyGpuPanels(IReadOnlyList<IReadOnlyDictionary<string, string>> panels)
         {
             ReplaceAll(GpuPanels, panels);
             var selected = SelectedBenchmarkGpu?.HardwareName;
             var rows = (panels ?? Array.Empty<IReadOnlyDictionary<string, string>>())
-                .Select(p => p.TryGetValue("Name", out var name) ? name : p.Values.FirstOrDefault())
+                .Select(p => p.TryGetValue(Loc.Get("Gpu.Field.Name"), out var name) ? name : p.Values.FirstOrDefault())
                 .Where(name => !string.IsNullOrWhiteSpace(name))
                 .Select((name, i) => new GpuBenchmarkRow { Ordinal = i, HardwareName = name, DisplayLabel = name })
                 .ToList();

@@ -54,6 +54,24 @@ namespace SensorPulse.Tests.History
         }
 
         [Fact]
+        public async Task Structure_ShowsThePickedTable_AndKeepsItWhenTheOtherListClearsItsSelection()
+        {
+            using (var db = TestDatabase.Create(out _))
+            using (var vm = new SqlAdminViewModel(db, null))
+            {
+                await vm.InitializeAsync();
+                vm.SelectedStructureObject = "readings_cpu";
+                Assert.True(vm.IsStructureTable);
+                Assert.Contains(vm.StructureColumns, c => c.Name == "Value");
+
+                // The views list, which does not hold the table, pushes null back.
+                vm.SelectedStructureObject = null;
+                Assert.Equal("readings_cpu", vm.SelectedStructureObject);
+                Assert.Contains(vm.StructureColumns, c => c.Name == "Value");
+            }
+        }
+
+        [Fact]
         public async Task Automation_AddsATaskInTheEditor_PersistsItAndRunsIt()
         {
             using (var db = TestDatabase.Create(out _))
