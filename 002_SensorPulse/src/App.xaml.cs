@@ -33,7 +33,19 @@ namespace SensorPulse
                 return;
             }
 
-            StartProgram(e);
+            try
+            {
+                StartProgram(e);
+            }
+            catch (Exception ex)
+            {
+                // Without this the handled UI-thread exception would leave a process with no window.
+                ApplicationLogger.LogError(ex, "The program could not start.", nameof(App));
+                MessageBox.Show(Loc.Format("Main.StartupError.Message", ex.Message, AppPaths.DataFolder),
+                    Loc.Get("Main.StartupError.Title"), MessageBoxButton.OK, MessageBoxImage.Error);
+                MainWindow = null;
+            }
+
             if (MainWindow == null)
             {
                 // The start ended early (an error, or a restart took over): nothing is shown.
