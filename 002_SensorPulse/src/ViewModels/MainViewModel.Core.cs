@@ -1761,6 +1761,9 @@ namespace SensorPulse.ViewModels
             else
                 samples = _hardware.ReadSensors(knownIds);
             samples ??= new List<SensorSample>();
+            // The first full read is audited once in the log (why tabs may show few values).
+            if (fullScan && !visibleGroupsOnly)
+                HardwareSensorPopulationReport.LogOnce(samples, IsRunningElevated);
             if (!visibleGroupsOnly)
                 SnmpSensorProvider.AppendSamples(samples, timestamp);
 

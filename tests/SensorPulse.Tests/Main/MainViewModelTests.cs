@@ -101,6 +101,11 @@ namespace SensorPulse.Tests.Main
             _package.Reading = 50f;
             Assert.True(PumpUntil(() => _vm.Alerts.Count == 0 && _vm.CriticalCount == 0));
             Assert.Equal(50, Package.Value);
+
+            // The first full read of the run was audited once in the log.
+            ApplicationLogger.FlushPendingEntries();
+            var log = string.Concat(Directory.GetFiles(ApplicationLogger.LogFolder, "SensorPulse-*.log").Select(File.ReadAllText));
+            Assert.Contains("Cpu | Intel Core i5-12400 | total=2 | with value=2", log);
         }
 
         [Fact]

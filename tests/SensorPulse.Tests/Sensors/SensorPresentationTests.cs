@@ -107,11 +107,6 @@ namespace SensorPulse.Tests.Sensors
                 Sample(Info("/intelcpu/0/temperature/1", "Core #1", "Cpu", "Intel Core i7", "Temperature", "°C"), double.NaN),
             };
             Assert.True(HardwareSensorPopulationReport.HasSparseTemperatureReadings(samples));
-            HardwareSensorPopulationReport.LogOnce(samples, isElevated: false);
-            ApplicationLogger.FlushPendingEntries();
-            var log = string.Concat(Directory.GetFiles(ApplicationLogger.LogFolder, "SensorPulse-*.log").Select(File.ReadAllText));
-            Assert.Contains("Sensor population audit (elevated=no)", log);
-            Assert.Contains("Cpu | Intel Core i7 | total=2 | with value=1 | without=1", log);
         }
     }
 }
