@@ -866,6 +866,13 @@ namespace SensorPulse.ViewModels
         /// Reuses one row object per pid across snapshots, so bindings and selection survive a
         /// refresh. Rows whose pid is no longer reported are dropped from the lookup.
         /// </summary>
+        /// <summary>An open performance window shows the same counts as the list.</summary>
+        private void UpdatePerformanceWindowCounts()
+        {
+            if (_performanceWindow?.DataContext is TaskManagerPerformanceShellViewModel performanceShell)
+                performanceShell.Cpu.UpdateProcessStats(_allProcesses.Count, _allProcesses.Sum(p => p.ThreadCount), _allProcesses.Sum(p => p.HandleCount));
+        }
+
         private void ApplySnapshot(TaskManagerSnapshot snapshot, int? keepPid, bool resort)
         {
             var processes = snapshot.Processes ?? Array.Empty<TaskManagerProcessMetrics>();
@@ -913,9 +920,8 @@ namespace SensorPulse.ViewModels
             TotalPhysicalMemoryMb = snapshot.TotalPhysicalMemoryMb;
             LogicalProcessors = snapshot.LogicalProcessors;
             ProcessCount = _allProcesses.Count;
-            // An open performance window shows the same counts as the list.
-            if (_performanceWindow?.DataContext is TaskManagerPerformanceShellViewModel performanceShell)
-                performanceShell.Cpu.UpdateProcessStats(_allProcesses.Count, _allProcesses.Sum(p => p.ThreadCount), _allProcesses.Sum(p => p.HandleCount));
+            if (_performanceWindow != null)
+                UpdatePerformanceWindowCounts();
             var physicalTotal = snapshot.TotalPhysicalMemoryMb;
             // Memory bars are scaled against the snapshot's total physical memory. Example: 842 MB
             // of 32768 MB gives a bar of about 2.6 percent.
