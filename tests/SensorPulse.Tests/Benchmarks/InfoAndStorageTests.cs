@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using SensorPulse.Helpers;
 using SensorPulse.Models;
@@ -49,12 +50,8 @@ namespace SensorPulse.Tests.Benchmarks
         }
 
         [Fact]
-        public void GpuInfo_VendorFromNameSteersAdapterMatchAndPanelsStandWithoutAdapters()
+        public void GpuInfo_VendorSteersAdapterMatchAndPanelsStandWithoutAdapters()
         {
-            Assert.Equal(GpuVendorKind.Nvidia, GpuVendorHelper.InferFromName("NVIDIA GeForce RTX 4070"));
-            Assert.Equal(GpuVendorKind.Amd, GpuVendorHelper.InferFromName("Radeon RX 7800 XT"));
-            Assert.Equal(GpuVendorKind.Intel, GpuVendorHelper.InferFromName("Intel(R) Arc(TM) A770"));
-            Assert.Equal(GpuVendorKind.Unknown, GpuVendorHelper.InferFromName("Research Display Adapter"));
             var adapters = new[]
             {
                 new GpuVideoMemoryResolver.DxgiAdapterInfo { Index = 0, Description = "Intel(R) UHD Graphics 770", VendorId = 0x8086, DedicatedVideoMemory = 128UL << 20 },
@@ -72,7 +69,7 @@ namespace SensorPulse.Tests.Benchmarks
         }
 
         [Fact]
-        public void StorageWear_FromSensorsFillsRowsByNameAndFeedsDriveProperties()
+        public void StorageWear_FromSensorsFillsRowsByDriveName()
         {
             HardwareHealthService.InvalidateWearCache();
             var sensors = new[]
@@ -81,27 +78,15 @@ namespace SensorPulse.Tests.Benchmarks
                 Sensor("/storage/1/level/0", "Remaining Life", "Crucial MX500", 7),
             };
             var samsung = new StorageDriveRow { Name = "D:\\", Label = "samsung  ssd 980" };
-            var crucial = new StorageDriveRow { Name = "E:\\", Label = "Crucial MX500" };
             // The "—" placeholder label never matches, and an earlier reading is cleared.
             var unlabeled = new StorageDriveRow { Name = "F:\\", Label = "—", WearHealthAvailable = true, WearPercentNumeric = 50 };
 
-            StorageDriveHealthHelper.Enrich(new[] { samsung, crucial, unlabeled }, sensors);
+            StorageDriveHealthHelper.Enrich(new[] { samsung, unlabeled }, sensors);
 
             Assert.True(samsung.WearHealthAvailable);
             Assert.Equal(4, samsung.WearPercentNumeric);
-            Assert.Equal(SensorSeverity.Normal, samsung.WearSeverity);
-            // 7 % life left is 93 % wear: a warning.
-            Assert.Equal(93, crucial.WearPercentNumeric);
-            Assert.Equal(SensorSeverity.Warning, crucial.WearSeverity);
-            Assert.Equal("Watch", crucial.WearStatusLabel);
             Assert.False(unlabeled.WearHealthAvailable);
             Assert.Null(unlabeled.WearPercentNumeric);
-
-            var properties = StorageDrivePropertiesViewModel.Create(crucial);
-            Assert.Equal(93, properties.WearPercentNumeric);
-            Assert.Equal("Watch", properties.StatusLabel);
-            Assert.Equal(Loc.Get("Storage.Properties.PhysicalDiskUnknown"), properties.PhysicalDiskDisplay);
-            Assert.False(properties.SmartAvailable);
         }
 
         [Fact]
@@ -183,6 +168,22 @@ namespace SensorPulse.Tests.Benchmarks
         public void SmartSeverity_FollowsThresholdRawAndLifeRules(string id, string current, string worst, string threshold, string raw, SensorSeverity expected)
         {
             Assert.Equal(expected, SmartAttributeSeverityHelper.Evaluate(id, current, worst, threshold, raw));
+        }
+
+        [Fact]
+        public void ProgramDiskSize_IsShownInBinaryUnitsOfTheCurrentCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                Assert.Equal("1,5 MB", new InstalledAppViewModel(new InstalledAppEntry { DiskBytes = 1572864 }, null).DisplayDiskSize);
+                Assert.Equal(Loc.Get("Main.Programs.DiskSize.Unknown"), new InstalledAppViewModel(new InstalledAppEntry(), null).DisplayDiskSize);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
     }
 }

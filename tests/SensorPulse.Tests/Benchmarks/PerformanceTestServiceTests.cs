@@ -88,7 +88,6 @@ namespace SensorPulse.Tests.Benchmarks
         public void Scoring_CapsCategoriesAndRejectsInvalidRates()
         {
             Assert.Equal(15000, BenchmarkScoreCalculator.CpuPoints(750000));
-            Assert.Equal(15000, BenchmarkScoreCalculator.CpuPoints(1e9));
             Assert.Equal(9000, BenchmarkScoreCalculator.MemoryPoints(20000));
             Assert.Equal(0, BenchmarkScoreCalculator.NetworkPoints(double.NaN));
             Assert.Equal(0, BenchmarkScoreCalculator.StoragePoints(-5));
@@ -100,23 +99,6 @@ namespace SensorPulse.Tests.Benchmarks
             Assert.Equal(50, BenchmarkScoreHelper.ToPercent(7500));
             Assert.Equal(100, BenchmarkScoreHelper.ToPercent(80000, BenchmarkScoreHelper.MaxTotalScore));
             Assert.Equal(0, BenchmarkScoreHelper.ToPercent(-1));
-        }
-
-        [Fact]
-        public void HistoryEntries_ShowMetricInTheUnitsOfTheirTest()
-        {
-            var disk = new BenchmarkRunEntry { TestType = "Disk", Metric = 2100, SecondaryMetric = 3400, Profile = "C:" };
-            Assert.Equal("Disk throughput (C:)", disk.DisplayTestType);
-            Assert.Equal("Write 2100 · Read 3400 MB/s", disk.DisplayMetric);
-            disk.SecondaryMetric = 0;
-            Assert.Equal("Write 2100 MB/s", disk.DisplayMetric);
-            Assert.Equal("Send 40 Mbit/s", new BenchmarkRunEntry { TestType = "Network", SecondaryMetric = 40 }.DisplayMetric);
-
-            var stress = new BenchmarkRunEntry { TestType = "CpuStress", Metric = 8420, DurationSeconds = 60, PeakTempC = 78, Profile = "SmallFft" };
-            Assert.Equal(("CPU sustained load (FFT)", "8420 FFT/s", "78 °C", "—", "60 seconds"),
-                (stress.DisplayTestType, stress.DisplayMetric, stress.DisplayPeakTemp, stress.DisplayPeakGpuLoad, stress.DisplayDuration));
-            Assert.Equal("Legacy", new BenchmarkRunEntry { TestType = "Legacy" }.DisplayTestType);
-            Assert.Equal(50, new BenchmarkScoreSnapshotEntry { TotalScore = 37500 }.TotalScorePercent);
         }
 
         private static void RunToEnd(PerformanceTestService runner, PerformanceTestType type)

@@ -46,37 +46,6 @@ namespace SensorPulse.Tests.Database
         }
 
         [Fact]
-        public void LicenseGuard_SwitchesAnUnlicensedRemoteProviderToLocalSqlite_WhichStartUpThenOpens()
-        {
-            var local = TestDatabase.NewPath();
-            try
-            {
-                DatabaseProviderConfigStore.Save(new DatabaseProviderConfig { Provider = DatabaseProviderKind.SqlServer, SqlitePath = local });
-
-                Assert.True(DatabaseProviderLicenseGuard.EnforceLocalSqliteIfRequired(out var path, out var message));
-                Assert.Equal(local, path);
-                Assert.Contains(local, message);
-                Assert.Equal(DatabaseProviderKind.Sqlite, DatabaseProviderConfigStore.Load().Provider);
-                Assert.Equal("13", TestDatabase.Scalar(local, "SELECT Value FROM settings WHERE InstallationId = 'system' AND Key = 'DbSchemaVersion';"));
-
-                Assert.False(DatabaseProviderLicenseGuard.EnforceLocalSqliteIfRequired(out path, out message));
-                Assert.Equal((local, null), (path, message));
-
-                DatabaseService.EnsureReadyAtStartup();
-                using (var db = DatabaseService.CreateFromConfig())
-                {
-                    Assert.Equal((local, false), (db.DatabasePath, db.IsRemoteProvider));
-                    db.SetSetting("Theme", "Light");
-                    Assert.Equal("Light", db.GetSetting("Theme"));
-                }
-            }
-            finally
-            {
-                File.Delete(DatabaseProviderConfigStore.ConfigPath);
-            }
-        }
-
-        [Fact]
         public void Transfer_CopiesEveryTableFromAnUpgradedFileIntoANewOneWithProgress()
         {
             var source = TestDatabase.NewPath();

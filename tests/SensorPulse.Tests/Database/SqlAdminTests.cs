@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using SensorPulse.Helpers;
 using SensorPulse.Models;
 using Xunit;
 
@@ -49,6 +50,26 @@ namespace SensorPulse.Tests.Database
                 Assert.False(db.ApplySchemaView("v_x", "CREATE VIEW v_x AS SELECT 1; DROP TABLE alerts").Success);
                 Assert.Equal(1L, TestDatabase.Count(path, "SELECT COUNT(*) FROM sqlite_master WHERE name = 'alerts_fts_ai';"));
             }
+        }
+
+        [Fact]
+        public void GridLayout_IsSavedInDisplayOrderAndReadBackPerGrid()
+        {
+            DataGridColumnLayoutStore.SaveGrid("SqlAdmin.Tables", new[] { new DataGridColumnLayoutStore.ColumnLayoutDto { Key = "name", DisplayIndex = 0 } });
+            DataGridColumnLayoutStore.SaveGrid("SqlAdmin.Results", new[]
+            {
+                new DataGridColumnLayoutStore.ColumnLayoutDto { Key = "Value", DisplayIndex = 2, Width = 120 },
+                new DataGridColumnLayoutStore.ColumnLayoutDto { Key = " ", DisplayIndex = 0 },
+                new DataGridColumnLayoutStore.ColumnLayoutDto { Key = "Timestamp", DisplayIndex = 1, Visible = false },
+                new DataGridColumnLayoutStore.ColumnLayoutDto { Key = "Sensor", DisplayIndex = 3, Visible = true },
+            });
+
+            var results = DataGridColumnLayoutStore.LoadGrid("SqlAdmin.Results").Columns;
+            Assert.Equal(new[] { "Timestamp", "Value", "Sensor" }, results.Select(c => c.Key));
+            Assert.Equal(new bool?[] { false, null, null }, results.Select(c => c.Visible));
+            Assert.Equal(new[] { -1d, 120, -1 }, results.Select(c => c.Width));
+            Assert.Equal("name", DataGridColumnLayoutStore.LoadGrid("SqlAdmin.Tables").Columns.Single().Key);
+            Assert.Null(DataGridColumnLayoutStore.LoadGrid("SqlAdmin.Other"));
         }
     }
 }

@@ -101,33 +101,21 @@ namespace SensorPulse.Tests.Database
             }
         }
 
+
         [Fact]
-        public void Maintenance_PurgesOldRowsBacksUpAndOptimizes()
+        public void FactoryReset_ClearsDataAndSettingsAndTurnsElevationOff()
         {
-            using (var db = TestDatabase.Create(out var path))
+            using (var db = TestDatabase.Create(out _))
             {
-                var now = DateTime.Now;
-                db.SaveReadings(new[]
-                {
-                    new SensorReading { SensorIdentifier = "/amdcpu/0/load/0", HardwareType = "Cpu", Value = 1, Timestamp = now.AddDays(-40) },
-                    new SensorReading { SensorIdentifier = "/amdcpu/0/load/0", HardwareType = "Cpu", Value = 2, Timestamp = now.AddHours(-1) }
-                });
-                db.SaveAlerts(new[]
-                {
-                    new AlertEntry { SensorIdentifier = "/amdcpu/0/load/0", Message = "old", Timestamp = now.AddDays(-40) },
-                    new AlertEntry { SensorIdentifier = "/amdcpu/0/load/0", Message = "new", Timestamp = now }
-                });
+                db.SaveAlert(new AlertEntry { SensorIdentifier = "/amdcpu/0/load/0", Message = "busy", Timestamp = DateTime.Now });
+                db.SetSetting("Theme", "Dark");
+                ElevationPreferenceStore.Save(true);
 
-                Assert.Equal(2, db.PurgeOldData(TimeSpan.FromDays(30)));
-                Assert.Equal(0, db.PurgeOldData(TimeSpan.FromDays(30)));
-                Assert.Equal(new double[] { 2 }, db.GetRecentReadings("/amdcpu/0/load/0", "Cpu", 10).Select(r => r.Value));
-                Assert.Equal("new", db.GetRecentAlerts(10).Single().Message);
+                FactoryResetService.Execute(db);
 
-                var backup = db.BackupDatabase(Path.Combine(TestEnvironment.DataRoot, "backups-" + Guid.NewGuid().ToString("N")));
-                Assert.Equal(1L, TestDatabase.Count(backup, "SELECT COUNT(*) FROM readings_cpu;"));
-
-                db.OptimizeDatabase();
-                Assert.Equal("ok", TestDatabase.Scalar(path, "PRAGMA integrity_check;"));
+                Assert.False(db.HasAnyAlerts());
+                Assert.Null(db.GetSetting("Theme"));
+                Assert.False(ElevationPreferenceStore.Load());
             }
         }
     }

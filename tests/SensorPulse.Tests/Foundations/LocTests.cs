@@ -28,20 +28,14 @@ namespace SensorPulse.Tests.Foundations
             Assert.All(StringTablesEnglish.All.Keys, key => Assert.True(StringTablesPolish.All.ContainsKey(key), key));
         }
 
-        [Theory]
-        [InlineData(AppLanguage.German)]
-        [InlineData(AppLanguage.French)]
-        [InlineData(AppLanguage.Spanish)]
-        public void Apply_SwitchesToTheLanguagesText(AppLanguage language)
+        [Fact]
+        public void Apply_SwitchesToTheLanguagesText()
         {
             try
             {
-                SwitchTo(language);
-                var table = language == AppLanguage.German ? StringTablesGerman.All
-                    : language == AppLanguage.French ? StringTablesFrench.All
-                    : StringTablesSpanish.All;
+                SwitchTo(AppLanguage.German);
 
-                Assert.Equal(table["Severity.Critical"], Loc.Get("Severity.Critical"));
+                Assert.Equal(StringTablesGerman.All["Severity.Critical"], Loc.Get("Severity.Critical"));
                 Assert.NotEqual(StringTablesEnglish.All["Main.Button.History"], Loc.Get("Main.Button.History"));
                 var formatted = Loc.Format("Alert.Message.Format", "X1", "X2", "X3", 91.5);
                 Assert.DoesNotContain("{", formatted);

@@ -6,18 +6,13 @@ namespace SensorPulse.Tests.Foundations
     public class SensorThresholdTests
     {
         [Fact]
-        public void Evaluate_HigherIsWorse_AppliesLimitsAndHysteresis()
+        public void Evaluate_CriticalHoldsWithinItsOwnHysteresis_AndNaNIsUnknown()
         {
             var t = new SensorThreshold("Temperature", 80, 90) { WarningHysteresis = 3, CriticalHysteresis = 2 };
 
-            Assert.Equal(SensorSeverity.Normal, t.Evaluate(79.9, SensorSeverity.Normal));
-            Assert.Equal(SensorSeverity.Warning, t.Evaluate(80, SensorSeverity.Normal));
-            Assert.Equal(SensorSeverity.Critical, t.Evaluate(90, SensorSeverity.Warning));
-            // Falling back below a limit keeps the level until the hysteresis is passed.
+            // The warning hold and release are checked through AlertService (Sensors/AlertServiceTests).
             Assert.Equal(SensorSeverity.Critical, t.Evaluate(88.5, SensorSeverity.Critical));
             Assert.Equal(SensorSeverity.Warning, t.Evaluate(87.9, SensorSeverity.Critical));
-            Assert.Equal(SensorSeverity.Warning, t.Evaluate(77.5, SensorSeverity.Warning));
-            Assert.Equal(SensorSeverity.Normal, t.Evaluate(77, SensorSeverity.Warning));
             Assert.Equal(SensorSeverity.Unknown, t.Evaluate(double.NaN, SensorSeverity.Warning));
         }
 

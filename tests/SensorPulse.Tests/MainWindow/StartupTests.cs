@@ -1,6 +1,8 @@
 using System;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.Win32;
 using SensorPulse.Helpers;
 using Xunit;
 
@@ -8,6 +10,8 @@ namespace SensorPulse.Tests.MainWindow
 {
     public class StartupTests
     {
+        private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
+
         [Fact]
         public void SecondStart_SignalsTheRunningInstance_AndAReplacingStartTakesOverAfterHandoff()
         {
@@ -59,6 +63,34 @@ namespace SensorPulse.Tests.MainWindow
         public void ReplacePid_IsReadOnlyFromAWellFormedArgument(string[] args, int? expected)
         {
             Assert.Equal(expected, SingleInstanceGuard.ParseReplacePid(args));
+        }
+
+        [Fact]
+        public void WindowsAutostart_WritesTheRunCommandThatTheNextStartRecognises()
+        {
+            using (Registry.CurrentUser.CreateSubKey(RunKey))
+            {
+            }
+
+            try
+            {
+                WindowsStartupHelper.SetEnabled(true);
+                Assert.True(WindowsStartupHelper.IsEnabled());
+                using (var run = Registry.CurrentUser.OpenSubKey(RunKey))
+                {
+                    var command = (string)run.GetValue("SensorPulse");
+                    Assert.EndsWith(" " + AutostartMode.Argument, command);
+                    // What the next start is handed as its arguments (this executable path has no space).
+                    Assert.True(AutostartMode.TryActivate(command.Split(' ').Skip(1).ToArray()));
+                    Assert.True(AutostartMode.IsActive);
+                }
+            }
+            finally
+            {
+                WindowsStartupHelper.SetEnabled(false);
+            }
+
+            Assert.False(WindowsStartupHelper.IsEnabled());
         }
     }
 }

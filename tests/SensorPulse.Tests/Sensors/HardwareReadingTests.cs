@@ -200,5 +200,26 @@ namespace SensorPulse.Tests.Sensors
                 .SetValue(watchdog, DateTime.UtcNow.AddSeconds(-secondsSinceSuccess));
             typeof(HardwareReaderWatchdogService).GetMethod("OnTimer", flags).Invoke(watchdog, new object[] { null });
         }
+
+        [Fact]
+        public void PciBusMutex_KeepsOtherReadersOutUntilReleased()
+        {
+            Assert.True(PciBusMutexHelper.Wait());
+            try
+            {
+                Assert.False(Task.Run(() => PciBusMutexHelper.Wait(50)).Result);
+            }
+            finally
+            {
+                PciBusMutexHelper.Release();
+            }
+
+            Assert.True(Task.Run(() =>
+            {
+                var acquired = PciBusMutexHelper.Wait(50);
+                PciBusMutexHelper.Release();
+                return acquired;
+            }).Result);
+        }
     }
 }

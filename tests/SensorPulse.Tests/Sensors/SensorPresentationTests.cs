@@ -9,7 +9,7 @@ using Xunit;
 
 namespace SensorPulse.Tests.Sensors
 {
-    /// <summary>Health cards, SMART rows, display rules, engine coverage and the start-up report.</summary>
+    /// <summary>Health cards, display rules, engine coverage and the start-up report.</summary>
     public class SensorPresentationTests
     {
         internal static SensorInfo Info(string id, string name, string hardwareType, string hardwareName, string type, string unit) => new SensorInfo
@@ -42,17 +42,6 @@ namespace SensorPulse.Tests.Sensors
             Assert.Equal(new[] { SensorSeverity.Warning, SensorSeverity.Warning, SensorSeverity.Normal }, cards.Select(c => c.Severity).ToArray());
             Assert.Equal(93, cards[0].MetricValue);
             Assert.Equal(Loc.Format("Health.Battery.Headline.Warning", "Main Battery"), cards[1].Headline);
-        }
-
-        [Fact]
-        public void SmartRows_AreRatedByThresholdRawCountsTemperatureAndLifeLeft()
-        {
-            Assert.Equal(SensorSeverity.Critical, SmartAttributeSeverityHelper.Evaluate("05", "9", "9", "10", "0"));
-            Assert.Equal(SensorSeverity.Warning, SmartAttributeSeverityHelper.Evaluate("05", "100", "8", "10", "0"));
-            Assert.Equal(SensorSeverity.Critical, SmartAttributeSeverityHelper.Evaluate("C5", "100", "100", "—", "1,024"));
-            Assert.Equal(SensorSeverity.Warning, SmartAttributeSeverityHelper.Evaluate("C2", "40", "30", "0", "58"));
-            Assert.Equal(SensorSeverity.Critical, SmartAttributeSeverityHelper.Evaluate("E7", "4", "4", "0", "0"));
-            Assert.Equal(SensorSeverity.Normal, SmartAttributeSeverityHelper.Evaluate("09", "99", "99", "0", "12000"));
         }
 
         [Fact]

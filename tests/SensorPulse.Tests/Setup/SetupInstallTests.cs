@@ -88,6 +88,16 @@ namespace SensorPulse.Tests.Setup
             Assert.False(PawnIoSilentInstall.TryRun("", false, 1000));
         }
 
+        [Fact]
+        public void Shortcuts_WithoutComOrShellFolders_AreSkippedWithoutFailingTheInstall()
+        {
+            // Mono has no WScript.Shell (GetTypeFromProgID throws) and no Start-menu folder.
+            ShortcutService.CreateStartMenuShortcut(Path.Combine(_root, "SensorPulse.exe"), _root);
+            ShortcutService.CreateDesktopShortcut(Path.Combine(_root, "SensorPulse.exe"), _root);
+
+            Assert.Empty(Directory.EnumerateFileSystemEntries(_root));
+        }
+
         /// <summary>Each entry holds its own name; a name ending in "/" is a folder entry.</summary>
         private string CreateZip(params string[] entryNames)
         {

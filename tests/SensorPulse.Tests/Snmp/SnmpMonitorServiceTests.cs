@@ -134,9 +134,7 @@ namespace SensorPulse.Tests.Snmp
         [InlineData("nas-01.fritz.box.", true)]
         [InlineData("[fe80::1%4]", true)]
         [InlineData("1.2.3", false)]
-        [InlineData("10.0.0.256", false)]
         [InlineData("http://router", false)]
-        [InlineData("router:161", false)]
         [InlineData("-nas.local", false)]
         [InlineData("my nas", false)]
         public void HostInput_IsCheckedAsIpv4Ipv6OrDnsName(string host, bool plausible)

@@ -45,5 +45,13 @@ namespace SensorPulse.Tests.Tools
             });
             Assert.Contains("2026-05-01 10:00:00.000,ERROR,Db,7,,\"a,b\"", File.ReadAllText(logs));
         }
+
+        [Fact]
+        public void ExportFileName_MakesASensorNameSafeAndAddsTheDayFirstDate()
+        {
+            var day = new DateTime(2024, 3, 5);
+            Assert.Equal("CPU_GPU load_05-03-2024.csv", ExportFileNameHelper.BuildDatedFileName(" CPU/GPU load ", ".csv", day));
+            Assert.Equal("export_05-03-2024.json", ExportFileNameHelper.BuildDatedFileName("/..", "json", day));
+        }
     }
 }
