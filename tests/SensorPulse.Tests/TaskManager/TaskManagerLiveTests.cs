@@ -12,19 +12,16 @@ namespace SensorPulse.Tests.TaskManager
     /// <summary>The task manager on live processes, counters and the (Mono-emulated) Run key.</summary>
     public class TaskManagerLiveTests
     {
-        /// <summary>
-        /// A live snapshot can't be applied under Mono (ApplySnapshot names WPF's FrameworkElement),
-        /// so the row is selected as the grid would hand it over.
-        /// </summary>
         [Fact]
-        public void SetPriority_ChangesTheSelectedProcess()
+        public async Task SetPriority_ChangesTheSelectedProcess()
         {
             using (var child = Process.Start("sleep", "30"))
             using (var vm = new TaskManagerViewModel())
             {
                 try
                 {
-                    vm.SelectedProcess = new TaskManagerProcessRow { ProcessId = child.Id, Name = "sleep" };
+                    await vm.InitializeAsync();
+                    vm.SelectedProcess = vm.Processes.Single(p => p.ProcessId == child.Id);
 
                     vm.SetPriorityCommand.Execute(ProcessPriorityClass.BelowNormal);
 
