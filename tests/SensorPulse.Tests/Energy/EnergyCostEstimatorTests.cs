@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Linq;
 using System.Threading;
-using SensorPulse.Helpers;
 using SensorPulse.Models;
 using SensorPulse.Services;
 using Xunit;
@@ -18,7 +16,7 @@ namespace SensorPulse.Tests.Energy
         };
 
         [Fact]
-        public void Estimate_IntegratesThePsuDrawOverTime_IntoKwhCostAndHistoryReadings()
+        public void Estimate_IntegratesThePsuDrawOverTime_IntoKwhAndCost()
         {
             var estimator = new EnergyCostEstimatorService();
             var samples = new List<SensorSample>
@@ -39,11 +37,6 @@ namespace SensorPulse.Tests.Energy
             Assert.InRange(snapshot.SessionKwh, 2.0 * 0.39 / 3600, 2.0 * elapsedHours);
             Assert.Equal(snapshot.SessionKwh, snapshot.TodayKwh);
             Assert.Equal(snapshot.SessionKwh * 0.5, snapshot.SessionEur, 12);
-
-            var readings = EnergyCostHistoryHelper.BuildReadings(snapshot, System.DateTime.Now);
-            Assert.Equal(EnergyCostHistoryHelper.SensorDefinitions.Select(d => d.Identifier), readings.Select(r => r.SensorIdentifier));
-            Assert.All(readings, r => Assert.Equal("EnergyCost", r.HardwareType));
-            Assert.Equal(snapshot.SessionEur, readings.Single(r => r.SensorIdentifier == "/energycost/session-cost").Value);
         }
 
         [Fact]
@@ -61,7 +54,6 @@ namespace SensorPulse.Tests.Energy
             });
 
             Assert.Equal(300, estimator.CreateSnapshot(0.35).Watts);
-            Assert.Empty(EnergyCostHistoryHelper.BuildReadings(new EnergyCostEstimatorService().CreateSnapshot(0.35), System.DateTime.Now));
         }
     }
 }

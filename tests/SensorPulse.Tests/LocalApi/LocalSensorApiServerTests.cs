@@ -64,6 +64,10 @@ namespace SensorPulse.Tests.LocalApi
             var port = FreePort();
             var root = "http://127.0.0.1:" + port;
 
+            var remoteActivity = 0;
+            EventHandler onActivity = (_, __) => remoteActivity++;
+            LocalSensorApiActivityTracker.ActivityRecorded += onActivity;
+
             using (var server = new LocalSensorApiServer())
             using (var client = new HttpClient { Timeout = TimeSpan.FromSeconds(10) })
             {
@@ -99,6 +103,13 @@ namespace SensorPulse.Tests.LocalApi
                 Assert.False(server.IsRunning);
                 Assert.ThrowsAny<Exception>(() => Get(client, root + "/api/health"));
             }
+
+            // Calls from this PC are no remote activity; a client on the LAN is.
+            Assert.Equal(0, remoteActivity);
+            LocalSensorApiActivityTracker.RecordRequest("/api/companion", IPAddress.Parse("192.168.1.50"));
+            LocalSensorApiActivityTracker.ActivityRecorded -= onActivity;
+            Assert.Equal(1, remoteActivity);
+            Assert.Equal("192.168.1.50", LocalSensorApiActivityTracker.LastRemoteClient);
         }
     }
 }
