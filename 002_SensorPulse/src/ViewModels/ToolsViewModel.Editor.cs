@@ -105,6 +105,19 @@ namespace SensorPulse.ViewModels
             set => SetProperty(ref _editorGoToLineText, value);
         }
 
+        /// <summary>Word wrap and line numbers of every open editor (the toolbar toggles).</summary>
+        public bool EditorWordWrap
+        {
+            get => _editorWordWrap;
+            set => SetProperty(ref _editorWordWrap, value);
+        }
+
+        public bool EditorShowLineNumbers
+        {
+            get => _editorShowLineNumbers;
+            set => SetProperty(ref _editorShowLineNumbers, value);
+        }
+
         public bool IsEditorFolderSearchRunning
         {
             get => _isEditorFolderSearchRunning;

@@ -129,6 +129,8 @@ namespace SensorPulse.ViewModels
         private string _editorFindSummary;
         private string _editorStatus;
         private string _editorGoToLineText;
+        private bool _editorWordWrap;
+        private bool _editorShowLineNumbers = true;
         private bool _isEditorFolderSearchRunning;
         private CancellationTokenSource _editorFolderSearchCancellation;
 
