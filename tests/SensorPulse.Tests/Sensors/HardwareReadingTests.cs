@@ -204,22 +204,33 @@ namespace SensorPulse.Tests.Sensors
         [Fact]
         public void PciBusMutex_KeepsOtherReadersOutUntilReleased()
         {
-            Assert.True(PciBusMutexHelper.Wait());
+            // Another thread of its own (a task's Result may run the task inline, on the owner).
+            bool OnOtherThread(Func<bool> wait)
+            {
+                var acquired = false;
+                var thread = new Thread(() => acquired = wait());
+                thread.Start();
+                thread.Join();
+                return acquired;
+            }
+
+            // Reader threads of earlier tests may still hold the mutex for a moment.
+            Assert.True(PciBusMutexHelper.Wait(5000));
             try
             {
-                Assert.False(Task.Run(() => PciBusMutexHelper.Wait(50)).Result);
+                Assert.False(OnOtherThread(() => PciBusMutexHelper.Wait(50)));
             }
             finally
             {
                 PciBusMutexHelper.Release();
             }
 
-            Assert.True(Task.Run(() =>
+            Assert.True(OnOtherThread(() =>
             {
-                var acquired = PciBusMutexHelper.Wait(50);
+                var acquired = PciBusMutexHelper.Wait(5000);
                 PciBusMutexHelper.Release();
                 return acquired;
-            }).Result);
+            }));
         }
     }
 }
