@@ -34,8 +34,7 @@ namespace SensorPulse.Helpers
             if (window == null)
             {
                 window = new HelpWindow();
-                var help = window;
-                EventHandler refreshChrome = (_, _) => help.RefreshLocalizedChrome();
+                EventHandler refreshChrome = (_, _) => window.RefreshLocalizedChrome();
                 LocalizationService.LanguageChanged += refreshChrome;
                 window.Closed += (_, _) => LocalizationService.LanguageChanged -= refreshChrome;
                 if (owner != null && owner.IsVisible)

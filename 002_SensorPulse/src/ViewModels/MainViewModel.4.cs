@@ -291,12 +291,7 @@ namespace SensorPulse.ViewModels
             _alertActions.Reload();
             _ruleEngine.Reload();
             ReloadAlertSettings();
-            _energyCostSettings = EnergyCostStore.Load(_database);
-            _localApiSettings = LocalSensorApiStore.Load(_database);
-            _aktivhalterSettings = AktivhalterStore.Load(_database);
-            _metricsCsvExportSettings = MetricsCsvExportStore.Load(_database);
-            _processOverlaySettings = ProcessOverlayRuleStore.Load(_database);
-            _activeMonitoringProfile = MonitoringProfileService.LoadActiveProfile(_database);
+            LoadFeatureSettingStores();
             RebuildMonitoringProfileOptions();
             SyncLocalApi();
             SyncAktivhalter();

@@ -266,8 +266,8 @@ namespace SensorPulse.ViewModels
             EnsureSensorsMonitoringStarted();
         }
 
-        /// <summary>Reads the stored dashboard, polling and feature settings (before _settingsReady).</summary>
-        private void LoadSettings()
+        /// <summary>The feature settings kept in their own stores; read at start and after a settings import.</summary>
+        private void LoadFeatureSettingStores()
         {
             _energyCostSettings = EnergyCostStore.Load(_database);
             _localApiSettings = LocalSensorApiStore.Load(_database);
@@ -275,6 +275,12 @@ namespace SensorPulse.ViewModels
             _metricsCsvExportSettings = MetricsCsvExportStore.Load(_database);
             _processOverlaySettings = ProcessOverlayRuleStore.Load(_database);
             _activeMonitoringProfile = MonitoringProfileService.LoadActiveProfile(_database);
+        }
+
+        /// <summary>Reads the stored dashboard, polling and feature settings (before _settingsReady).</summary>
+        private void LoadSettings()
+        {
+            LoadFeatureSettingStores();
             _disabledSensorIds = DisabledSensorsSerializer.Deserialize(ReadSetting(DisabledSensorsSettingKey, null));
 
             _selectedRefreshOption = new RefreshOption(string.Empty,

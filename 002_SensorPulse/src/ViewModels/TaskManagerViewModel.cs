@@ -740,16 +740,7 @@ namespace SensorPulse.ViewModels
                 return;
             }
 
-            // The thread and handle totals are taken from the last snapshot, not read again from
-            // the system.
-            var threads = 0;
-            var handles = 0;
-            foreach (var process in _allProcesses)
-            {
-                threads += process.ThreadCount;
-                handles += process.HandleCount;
-            }
-
+            var (threads, handles) = SumThreadsAndHandles();
             var shell = _performanceFactory(_allProcesses.Count, threads, handles, page, _screenshotDemoMode);
             try
             {
@@ -866,11 +857,31 @@ namespace SensorPulse.ViewModels
         /// Reuses one row object per pid across snapshots, so bindings and selection survive a
         /// refresh. Rows whose pid is no longer reported are dropped from the lookup.
         /// </summary>
+        /// <summary>
+        /// The thread and handle totals are taken from the last snapshot, not read again from
+        /// the system.
+        /// </summary>
+        private (int Threads, int Handles) SumThreadsAndHandles()
+        {
+            var threads = 0;
+            var handles = 0;
+            foreach (var process in _allProcesses)
+            {
+                threads += process.ThreadCount;
+                handles += process.HandleCount;
+            }
+
+            return (threads, handles);
+        }
+
         /// <summary>An open performance window shows the same counts as the list.</summary>
         private void UpdatePerformanceWindowCounts()
         {
-            if (_performanceWindow?.DataContext is TaskManagerPerformanceShellViewModel performanceShell)
-                performanceShell.Cpu.UpdateProcessStats(_allProcesses.Count, _allProcesses.Sum(p => p.ThreadCount), _allProcesses.Sum(p => p.HandleCount));
+            if (_performanceWindow.DataContext is TaskManagerPerformanceShellViewModel performanceShell)
+            {
+                var (threads, handles) = SumThreadsAndHandles();
+                performanceShell.Cpu.UpdateProcessStats(_allProcesses.Count, threads, handles);
+            }
         }
 
         private void ApplySnapshot(TaskManagerSnapshot snapshot, int? keepPid, bool resort)
