@@ -38,6 +38,16 @@ namespace SensorPulse
                 WindowPlacementHelper.TryRestore(this, PlacementId);
                 WindowThemeHelper.Attach(this);
             };
+
+            RefreshLanguagePacks();
+            EventHandler refreshLanguagePacks = (_, _) => RefreshLanguagePacks();
+            LanguagePackService.PacksChanged += refreshLanguagePacks;
+            LocalizationService.LanguageChanged += refreshLanguagePacks;
+            Closed += (_, _) =>
+            {
+                LanguagePackService.PacksChanged -= refreshLanguagePacks;
+                LocalizationService.LanguageChanged -= refreshLanguagePacks;
+            };
         }
 
         /// <summary>Shows the page with the key ("monitoring", "data", "app" …); an unknown or empty key shows the first.</summary>
@@ -89,6 +99,35 @@ namespace SensorPulse
             SetupGuideService.ShowGuide((string)((FrameworkElement)sender).Tag, this);
 
         private void OnOpenLanguagePackPageClick(object sender, RoutedEventArgs e) => MainWindow.OpenUrl(DownloadPageUrl);
+
+        /// <summary>The six languages with the status of their help; each item's tag is the language folder.</summary>
+        private void RefreshLanguagePacks()
+        {
+            LanguagePackList.Items.Clear();
+            foreach (AppLanguage language in Enum.GetValues(typeof(AppLanguage)))
+            {
+                var folder = LocalizationService.GetLanguageFolder(language);
+                LanguagePackList.Items.Add(new ListBoxItem { Tag = folder, Content = LanguagePackConfig.GetDisplayName(folder) + " – " + LanguagePackService.GetStatusText(folder) });
+            }
+        }
+
+        private void OnInstallLanguagePackClick(object sender, RoutedEventArgs e)
+        {
+            var dialog = new Microsoft.Win32.OpenFileDialog { Filter = Loc.Get("Main.LanguagePack.FileFilter"), Title = Loc.Get("Main.LanguagePack.FileDialogTitle") };
+            if (dialog.ShowDialog(this) == true)
+                LanguagePackStatusText.Text = LanguagePackService.InstallFromZip(dialog.FileName);
+        }
+
+        /// <summary>Removes the selected language's pack; the removing note is drawn before the folder goes.</summary>
+        private async void OnUninstallLanguagePackClick(object sender, RoutedEventArgs e)
+        {
+            if (!(LanguagePackList.SelectedItem is ListBoxItem { Tag: string folder }))
+                return;
+
+            LanguagePackStatusText.Text = Loc.Get("Main.LanguagePack.Uninstalling");
+            await System.Windows.Threading.Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Background);
+            LanguagePackStatusText.Text = LanguagePackService.Uninstall(folder);
+        }
 
         private void OnSnmpMonitorClick(object sender, RoutedEventArgs e) =>
             new SnmpMonitorWindow(_viewModel.CreateSnmpMonitorViewModel()) { Owner = this }.Show();

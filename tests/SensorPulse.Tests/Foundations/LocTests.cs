@@ -51,7 +51,7 @@ namespace SensorPulse.Tests.Foundations
         /// Apply switches the table first; its next step (culture of open WPF windows) needs
         /// PresentationCore, which Mono lacks.
         /// </summary>
-        private static void SwitchTo(AppLanguage language)
+        internal static void SwitchTo(AppLanguage language)
         {
             try
             {

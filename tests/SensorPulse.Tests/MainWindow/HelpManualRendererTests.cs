@@ -1,4 +1,7 @@
+using System.IO;
 using SensorPulse.Helpers;
+using SensorPulse.Localization;
+using SensorPulse.Tests.Foundations;
 using Xunit;
 
 namespace SensorPulse.Tests.MainWindow
@@ -23,6 +26,32 @@ namespace SensorPulse.Tests.MainWindow
 
             Assert.Contains("Contents", HelpManualRenderer.BuildDocument(Manual, "no-such-topic", string.Empty));
             Assert.Contains("After", HelpManualRenderer.BuildDocument(Manual, "overview", string.Empty));
+        }
+
+        /// <summary>The manuals shipped beside the program hold each topic F1 opens, headed by its title.</summary>
+        [Fact]
+        public void ShippedManuals_ShowEachF1Topic_InEnglishAndGerman()
+        {
+            try
+            {
+                foreach (var language in new[] { AppLanguage.English, AppLanguage.German })
+                {
+                    LocTests.SwitchTo(language);
+                    Assert.False(LanguagePackService.CurrentLanguageNeedsLanguagePack());
+                    var manual = File.ReadAllText(HelpService.GetManualFilePath());
+                    foreach (var topic in new[] { "main-dashboard", "main-programs", "main-settings", "tools", "task-manager", "system-report" })
+                    {
+                        var page = HelpManualRenderer.BuildDocument(manual, topic, string.Empty);
+                        Assert.Contains("<body><section id=\"" + topic + "\">", page);
+                        Assert.Contains("<h2>" + Loc.Get("Help.Topic." + topic).Replace("&", "&amp;") + "</h2>", page);
+                        Assert.EndsWith("</section></body></html>", page);
+                    }
+                }
+            }
+            finally
+            {
+                LocTests.SwitchTo(AppLanguage.English);
+            }
         }
     }
 }
