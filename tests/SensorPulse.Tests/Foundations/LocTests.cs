@@ -47,6 +47,21 @@ namespace SensorPulse.Tests.Foundations
             }
         }
 
+        [Fact]
+        public void Polish_TextsHoldNoGarbledCharacters()
+        {
+            try
+            {
+                SwitchTo(AppLanguage.Polish);
+
+                Assert.All(StringTablesPolish.All.Keys, key => Assert.DoesNotMatch(@"\?[?.,""fT]|……", Loc.Get(key)));
+            }
+            finally
+            {
+                SwitchTo(AppLanguage.English);
+            }
+        }
+
         /// <summary>
         /// Apply switches the table first; its next step (culture of open WPF windows) needs
         /// PresentationCore, which Mono lacks.
