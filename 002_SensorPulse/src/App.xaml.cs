@@ -24,7 +24,19 @@ namespace SensorPulse
             AutostartMode.TryActivate(e.Args);
             ScreenshotMode.TryActivate(e.Args);
 
-            _singleInstance = new SingleInstanceGuard(SingleInstanceGuard.DefaultName);
+            try
+            {
+                _singleInstance = new SingleInstanceGuard(SingleInstanceGuard.DefaultName);
+            }
+            catch (Exception ex)
+            {
+                // The slot's objects exist but this start may not open them (another token's
+                // instance): it ends rather than staying without a window.
+                ApplicationLogger.LogError(ex, "The single-instance check could not open its objects.", nameof(App));
+                Shutdown();
+                return;
+            }
+
             if (!_singleInstance.TryAcquire(e.Args))
             {
                 // Another instance runs: it is brought to the front and this start ends.

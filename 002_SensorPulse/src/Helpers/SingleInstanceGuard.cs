@@ -1,5 +1,7 @@
 using System;
 using System.Globalization;
+using System.Security.AccessControl;
+using System.Security.Principal;
 using System.Threading;
 
 namespace SensorPulse.Helpers
@@ -23,10 +25,32 @@ namespace SensorPulse.Helpers
         private readonly EventWaitHandle _activateSignal;
         private volatile bool _disposed;
 
+        /// <summary>
+        /// The user's own SID gets what the guard uses, so an elevated and a normal start of one user
+        /// open each other's objects (the event's constructor opens an existing event with full
+        /// access). Mono has no Windows SIDs: there both keep default security.
+        /// </summary>
         public SingleInstanceGuard(string name)
         {
-            _mutex = new Mutex(false, @"Local\" + name);
-            _activateSignal = new EventWaitHandle(false, EventResetMode.AutoReset, @"Local\" + name + ".Activate");
+            var user = CurrentUser();
+            var mutexSecurity = user == null ? null : new MutexSecurity();
+            mutexSecurity?.AddAccessRule(new MutexAccessRule(user, MutexRights.Synchronize | MutexRights.Modify, AccessControlType.Allow));
+            var eventSecurity = user == null ? null : new EventWaitHandleSecurity();
+            eventSecurity?.AddAccessRule(new EventWaitHandleAccessRule(user, EventWaitHandleRights.FullControl, AccessControlType.Allow));
+            _mutex = new Mutex(false, @"Local\" + name, out _, mutexSecurity);
+            _activateSignal = new EventWaitHandle(false, EventResetMode.AutoReset, @"Local\" + name + ".Activate", out _, eventSecurity);
+        }
+
+        private static SecurityIdentifier CurrentUser()
+        {
+            try
+            {
+                return WindowsIdentity.GetCurrent().User;
+            }
+            catch (NotImplementedException)
+            {
+                return null;
+            }
         }
 
         public bool IsOwner { get; private set; }

@@ -311,6 +311,9 @@ namespace SensorPulse.ViewModels
             OnPropertyChanged(nameof(MetricsCsvExportPath));
             OnPropertyChanged(nameof(ProcessOverlayRuleEnabled));
             OnPropertyChanged(nameof(ProcessOverlayImageName));
+            OnPropertyChanged(nameof(OllamaEnabled));
+            OnPropertyChanged(nameof(OllamaEndpoint));
+            OnPropertyChanged(nameof(OllamaModel));
         }
 
         public void ApplyMonitoringProfile(MonitoringProfileId profileId)

@@ -151,6 +151,7 @@ namespace SensorPulse.ViewModels
         private string _localApiLanActionResultText = string.Empty;
         private string _engineCoverageSummary;
         private string _energyCostSummary;
+        private string _startupSettingsStatusText;
         private string _trayStatusText;
         private string _initializationProgressText;
 
@@ -185,6 +186,7 @@ namespace SensorPulse.ViewModels
         private AktivhalterStore.Settings _aktivhalterSettings;
         private MetricsCsvExportStore.Settings _metricsCsvExportSettings;
         private ProcessOverlayRuleStore.Settings _processOverlaySettings;
+        private OllamaSettingsStore.Settings _ollamaSettings;
         private SnmpMonitoringSettings _snmpSettings;
 
         private SystemReportSourceData _systemReportSource;
@@ -274,6 +276,7 @@ namespace SensorPulse.ViewModels
             _aktivhalterSettings = AktivhalterStore.Load(_database);
             _metricsCsvExportSettings = MetricsCsvExportStore.Load(_database);
             _processOverlaySettings = ProcessOverlayRuleStore.Load(_database);
+            _ollamaSettings = OllamaSettingsStore.Load(_database);
             _activeMonitoringProfile = MonitoringProfileService.LoadActiveProfile(_database);
         }
 
@@ -1315,6 +1318,39 @@ namespace SensorPulse.ViewModels
                 ? "null"
                 : "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
 
+        // ---- Local AI (Ollama), saved with the startup page's button ---------------------
+
+        public bool OllamaEnabled
+        {
+            get => _ollamaSettings.Enabled;
+            set => _ollamaSettings.Enabled = value;
+        }
+
+        public string OllamaEndpoint
+        {
+            get => _ollamaSettings.Endpoint;
+            set => _ollamaSettings.Endpoint = value;
+        }
+
+        /// <summary>Blank: the first model the server lists.</summary>
+        public string OllamaModel
+        {
+            get => _ollamaSettings.Model;
+            set => _ollamaSettings.Model = value;
+        }
+
+        public string StartupSettingsStatusText
+        {
+            get => _startupSettingsStatusText;
+            private set => SetProperty(ref _startupSettingsStatusText, value);
+        }
+
+        private void SaveStartupSettings()
+        {
+            OllamaSettingsStore.Save(_database, _ollamaSettings);
+            StartupSettingsStatusText = Loc.Get("Startup.Saved");
+        }
+
         // ---- Energy cost -------------------------------------------------------------------
 
         /// <summary>Electricity price in EUR per kWh.</summary>
@@ -1382,6 +1418,7 @@ namespace SensorPulse.ViewModels
         public ICommand ExportSettingsCommand { get; private set; }
         public ICommand ImportSettingsCommand { get; private set; }
         public ICommand FactoryResetCommand { get; private set; }
+        public ICommand SaveStartupSettingsCommand { get; private set; }
         public ICommand OpenLocalApiEndpointCommand => _openLocalApiEndpointCommand;
         public ICommand OpenLocalApiLanEndpointCommand => _openLocalApiLanEndpointCommand;
         public ICommand CopyHubPairingCommand => _copyHubPairingCommand;
@@ -1425,6 +1462,7 @@ namespace SensorPulse.ViewModels
             ExportSettingsCommand = new RelayCommand(_ => ExportSettingsBundle());
             ImportSettingsCommand = new RelayCommand(_ => ImportSettingsBundle());
             FactoryResetCommand = new RelayCommand(_ => PerformFactoryReset());
+            SaveStartupSettingsCommand = new RelayCommand(_ => SaveStartupSettings());
             _openLocalApiEndpointCommand = new RelayCommand(_ => OpenUrl(LocalApiEndpointUrl), _ => ShowLocalApiEndpoint);
             _openLocalApiLanEndpointCommand = new RelayCommand(_ => OpenUrl(LocalApiLanEndpointUrl),
                 _ => ShowLocalApiLanEndpoint && !string.IsNullOrEmpty(LocalApiLanEndpointUrl));

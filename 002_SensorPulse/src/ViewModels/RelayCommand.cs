@@ -4,13 +4,15 @@ using System.Windows.Input;
 namespace SensorPulse.ViewModels
 {
     /// <summary>
-    /// Command over delegates. CanExecuteChanged is raised by RaiseCanExecuteChanged, not through
-    /// CommandManager, so callers refresh bound buttons after the state that gates them changes.
+    /// Command over delegates. CanExecuteChanged is raised by RaiseCanExecuteChanged and, for a
+    /// subscriber (a bound button), by CommandManager's requery. CommandManager (PresentationCore,
+    /// absent under Mono) is named only in the event accessors, so nothing else loads it.
     /// </summary>
     public sealed class RelayCommand : ICommand
     {
         private readonly Action<object> _execute;
         private readonly Func<object, bool> _canExecute;
+        private EventHandler _canExecuteChanged;
 
         public RelayCommand(Action<object> execute, Func<object, bool> canExecute = null)
         {
@@ -18,7 +20,11 @@ namespace SensorPulse.ViewModels
             _canExecute = canExecute;
         }
 
-        public event EventHandler CanExecuteChanged;
+        public event EventHandler CanExecuteChanged
+        {
+            add { _canExecuteChanged += value; CommandManager.RequerySuggested += value; }
+            remove { _canExecuteChanged -= value; CommandManager.RequerySuggested -= value; }
+        }
 
         public bool CanExecute(object parameter)
         {
@@ -32,7 +38,7 @@ namespace SensorPulse.ViewModels
 
         public void RaiseCanExecuteChanged()
         {
-            CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+            _canExecuteChanged?.Invoke(this, EventArgs.Empty);
         }
     }
 }

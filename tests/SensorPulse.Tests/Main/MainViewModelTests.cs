@@ -12,6 +12,7 @@ using LibreHardwareMonitor.StandIn;
 using SensorPulse.Helpers;
 using SensorPulse.Models;
 using SensorPulse.Services;
+using SensorPulse.Tests.ReadingDetail;
 using SensorPulse.ViewModels;
 using Xunit;
 
@@ -237,6 +238,27 @@ namespace SensorPulse.Tests.Main
             Assert.Equal(42, _vm.EnergyCostPerKwhCents);
             Assert.True(_vm.AktivhalterEnabled);
             Assert.Equal(10, _vm.AktivhalterIntervalSeconds);
+        }
+
+        [Fact]
+        public void OllamaSettings_AreSavedForTheNextStart_AndTheReadingAnalysisAsksThatServerAndModel()
+        {
+            using (var ollama = new OllamaReadingInsightServiceTests.FakeOllama("\"Fine.\""))
+            {
+                _vm.OllamaEndpoint = ollama.Endpoint;
+                _vm.OllamaModel = "qwen";
+                _vm.SaveStartupSettingsCommand.Execute(null);
+                Assert.Equal(Loc.Get("Startup.Saved"), _vm.StartupSettingsStatusText);
+
+                Restart();
+
+                Assert.Equal(ollama.Endpoint, _vm.OllamaEndpoint);
+                // The service as the reading detail creates it (the detail view model itself needs WPF's dispatcher).
+                var insight = new OllamaReadingInsightService(_vm.Database).TryAnalyzeAsync(
+                    _vm.CreateHistoryViewModel(PackageId).SelectedSensor, new SensorReading { Value = 60 }, null, null, null, null, CancellationToken.None);
+                Assert.True(insight.Result.IsAvailable);
+                Assert.Contains("\"model\":\"qwen\"", ollama.GenerateRequest);
+            }
         }
 
         [Fact]

@@ -21,7 +21,7 @@ namespace SensorPulse.Tests.ReadingDetail
         };
 
         /// <summary>Test stand-in for a local Ollama server on 127.0.0.1: answers /api/tags and /api/generate.</summary>
-        private sealed class FakeOllama : IDisposable
+        internal sealed class FakeOllama : IDisposable
         {
             private readonly HttpListener _listener = new HttpListener();
 
