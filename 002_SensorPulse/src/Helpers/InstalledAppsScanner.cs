@@ -136,13 +136,13 @@ namespace SensorPulse.Helpers
         }
 
         /// <summary>
-        /// Only the first folder below the root names the category. For example, "Games\Arcade"
-        /// gives "Games", and "Tools\Extra" gives "Tools". Shortcuts directly under the root get
-        /// "General".
+        /// Only the first folder below the root's Programs folder names the category. For example,
+        /// "Programs\Games\Arcade" gives "Games", and "Programs\Tools\Extra" gives "Tools".
+        /// Shortcuts directly under the root or under Programs get "General".
         /// </summary>
         private static string ResolveCategoryKey(string root, string directory)
         {
-            var relative = GetRelativePath(root, directory);
+            var relative = GetRelativePath(Path.Combine(root, "Programs"), directory);
             if (string.IsNullOrWhiteSpace(relative))
             {
                 return "General";

@@ -72,6 +72,25 @@ namespace SensorPulse.Tests.History
         }
 
         [Fact]
+        public void Automation_PickingARowWhileAddingATask_LeavesThatTaskAlone()
+        {
+            using (var db = TestDatabase.Create(out _))
+            using (var service = new ScheduledTaskService(db))
+            using (var vm = new SqlAdminViewModel(db, service))
+            {
+                var scheduler = vm.Scheduler;
+                scheduler.AddTaskCommand.Execute(null);
+                scheduler.SaveTaskCommand.Execute(null);
+                scheduler.AddTaskCommand.Execute(null);
+                // The tasks grid hands its selection over as the row is picked.
+                scheduler.UpdateSelectedTasks(scheduler.Tasks);
+                scheduler.SaveTaskCommand.Execute(null);
+
+                Assert.Equal(2, db.LoadScheduledTasks().Count);
+            }
+        }
+
+        [Fact]
         public async Task Automation_AddsATaskInTheEditor_PersistsItAndRunsIt()
         {
             using (var db = TestDatabase.Create(out _))

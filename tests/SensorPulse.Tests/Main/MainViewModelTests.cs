@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows.Threading;
 using LibreHardwareMonitor.Hardware;
@@ -198,6 +199,28 @@ namespace SensorPulse.Tests.Main
             Assert.Equal(new[] { false, false, true, false, false }, Shown());
             _vm.ShowSensorsSectionCommand.Execute(null);
             Assert.Equal(new[] { true, false, false, false, false }, Shown());
+        }
+
+        [Fact]
+        public void ProgramsSection_TakesTheCategoryFromTheFolderBelowStartMenuPrograms()
+        {
+            var startMenu = Path.Combine(TestEnvironment.DataRoot, "Start Menu");
+            Directory.CreateDirectory(Path.Combine(startMenu, "Programs", "Tools"));
+            File.WriteAllText(Path.Combine(startMenu, "Programs", "Tools", "Pulse Tool.lnk"), string.Empty);
+            // Mono has no Start Menu folder, so the scan's first root is pointed at this one.
+            var roots = (string[])typeof(InstalledAppsScanner).GetField("StartMenuRoots", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var saved = roots[0];
+            roots[0] = startMenu;
+            try
+            {
+                _vm.ShowProgramsSectionCommand.Execute(null);
+                Assert.True(PumpUntil(() => _vm.FilteredPrograms.Count > 0));
+                Assert.Equal("Tools", _vm.FilteredPrograms.Single().CategoryDisplayName);
+            }
+            finally
+            {
+                roots[0] = saved;
+            }
         }
 
         [Fact]
