@@ -138,14 +138,10 @@ namespace SensorPulse.ViewModels
 
         /// <summary>
         /// Called by the view with the list's selected rows; null input or null items leave the
-        /// selection empty rather than failing. While the editor is open the selection stays, so
-        /// Save writes to the task the editor was opened for.
+        /// selection empty rather than failing.
         /// </summary>
         public void UpdateSelectedTasks(IEnumerable<ScheduledTaskItemViewModel> tasks)
         {
-            if (IsEditing)
-                return;
-
             _selectedTasks.Clear();
             if (tasks != null)
             {

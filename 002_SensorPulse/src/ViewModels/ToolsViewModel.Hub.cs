@@ -1403,9 +1403,6 @@ namespace SensorPulse.ViewModels
         public ObservableCollection<LogViewerService.LogEntry> LogEntries { get; } = new ObservableCollection<LogViewerService.LogEntry>();
         public ObservableCollection<LogViewerService.LogEntry> WindowsLogEntries { get; } = new ObservableCollection<LogViewerService.LogEntry>();
 
-        public IReadOnlyList<LogViewerService.LogTypeFilter> LogTypeFilters { get; } =
-            (LogViewerService.LogTypeFilter[])Enum.GetValues(typeof(LogViewerService.LogTypeFilter));
-
         public IReadOnlyList<string> WindowsEventLogNames { get; } = new[] { "Application", "System", "Security" };
 
         public IReadOnlyList<string> WindowsLogLevels { get; } = new[] { "All", "Critical", "Error", "Warning", "Info" };

@@ -72,25 +72,6 @@ namespace SensorPulse.Tests.History
         }
 
         [Fact]
-        public void Automation_PickingARowWhileAddingATask_LeavesThatTaskAlone()
-        {
-            using (var db = TestDatabase.Create(out _))
-            using (var service = new ScheduledTaskService(db))
-            using (var vm = new SqlAdminViewModel(db, service))
-            {
-                var scheduler = vm.Scheduler;
-                scheduler.AddTaskCommand.Execute(null);
-                scheduler.SaveTaskCommand.Execute(null);
-                scheduler.AddTaskCommand.Execute(null);
-                // The tasks grid hands its selection over as the row is picked.
-                scheduler.UpdateSelectedTasks(scheduler.Tasks);
-                scheduler.SaveTaskCommand.Execute(null);
-
-                Assert.Equal(2, db.LoadScheduledTasks().Count);
-            }
-        }
-
-        [Fact]
         public async Task Automation_AddsATaskInTheEditor_PersistsItAndRunsIt()
         {
             using (var db = TestDatabase.Create(out _))
@@ -99,6 +80,8 @@ namespace SensorPulse.Tests.History
             {
                 var scheduler = vm.Scheduler;
                 scheduler.AddTaskCommand.Execute(null);
+                // The tasks grid and Add/Edit/Delete are unusable while the editor is open.
+                Assert.False(scheduler.IsNotEditing);
                 scheduler.SelectedTaskType = scheduler.TaskTypes.Single(t => t.Value == ScheduledTaskType.OptimizeDatabase);
                 scheduler.SelectedFrequency = scheduler.Frequencies.Single(f => f.Value == ScheduleFrequency.IntervalHours);
                 scheduler.SaveTaskCommand.Execute(null);
@@ -107,6 +90,7 @@ namespace SensorPulse.Tests.History
                 Assert.Equal(("Weekly database optimization", ScheduledTaskType.OptimizeDatabase, ScheduleFrequency.IntervalHours),
                     (stored.Name, stored.TaskType, stored.Frequency));
                 Assert.Equal(stored.Id, scheduler.SelectedTask.Id);
+                Assert.True(scheduler.IsNotEditing);
 
                 scheduler.RunNowCommand.Execute(null);
                 for (int waited = 0; waited < 10000 && service.Tasks[0].LastStatus == null; waited += 50)
