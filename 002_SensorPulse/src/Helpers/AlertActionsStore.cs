@@ -26,7 +26,7 @@ namespace SensorPulse.Helpers
             settings.PlaySoundOnWarning = dto.PlaySoundOnWarning;
             settings.PlaySoundOnCritical = dto.PlaySoundOnCritical;
             settings.SwitchProfileOnCritical = dto.SwitchProfileOnCritical;
-            // Unknown profile names leave None, which switches nothing.
+            // Unknown profile names leave Quiet, the profile the settings checkbox names.
             if (!string.IsNullOrWhiteSpace(dto.CriticalProfile)
                 && Enum.TryParse(dto.CriticalProfile, true, out MonitoringProfileId profile))
                 settings.CriticalProfile = profile;
@@ -70,7 +70,7 @@ namespace SensorPulse.Helpers
             public bool PlaySoundOnWarning { get; set; }
             public bool PlaySoundOnCritical { get; set; }
             public bool SwitchProfileOnCritical { get; set; }
-            public MonitoringProfileId CriticalProfile { get; set; }
+            public MonitoringProfileId CriticalProfile { get; set; } = MonitoringProfileId.Quiet;
         }
     }
 }

@@ -1986,8 +1986,8 @@ namespace SensorPulse.ViewModels
         // ---- Dashboard: summary, groups, filters -------------------------------------------
 
         /// <summary>
-        /// Counts every known sensor once: tiles by their own state, sensors without a tile by
-        /// their latest cached update.
+        /// Counts every known sensor once: tiles by their own state (an unpaused tile whose group is
+        /// collapsed by its newer deferred sample), sensors without a tile by their latest cached update.
         /// </summary>
         private void UpdateSummary()
         {
@@ -1996,7 +1996,11 @@ namespace SensorPulse.ViewModels
             foreach (var sensor in Sensors)
             {
                 if (counted.Add(sensor.Identifier))
-                    AccumulateSummaryBucket(ClassifySensor(sensor), ref warning, ref critical, ref monitored, ref paused);
+                    AccumulateSummaryBucket(
+                        _deferredPollSamples.TryGetValue(sensor.Identifier, out var deferred) && !IsSensorIndividuallyPaused(sensor)
+                            ? ClassifyUpdate(deferred)
+                            : ClassifySensor(sensor),
+                        ref warning, ref critical, ref monitored, ref paused);
             }
 
             foreach (var pair in _pollUpdateCache)

@@ -244,6 +244,10 @@ namespace SensorPulse.ViewModels
                 // Passing true when structure or metadata changed forces a full group reconcile;
                 // otherwise membership is updated in place where possible.
                 SyncSensorGroupCounts(structureChanged || sensorsChanged);
+                // Sensors first seen after the start are deferred like hidden ones; an expanded
+                // group loads them at once, as expanding it would.
+                foreach (var group in SensorGroups.Where(g => g.DeferredCount > 0 && GetGroupExpanded(g.ExpanderKey)).ToList())
+                    HydrateDeferredSensorsForExpanderKey(group.ExpanderKey);
                 UpdateSearchMatchState();
             }
 
@@ -771,7 +775,10 @@ namespace SensorPulse.ViewModels
 
             foreach (var deferred in GroupDeferredSamplesByExpanderKey())
             {
-                var existing = FilterDeferredForCurrentView(deferred.Value);
+                // Deferred samples of sensors that have a tile (a collapsed group) are counted by the tile.
+                var existing = FilterDeferredForCurrentView(deferred.Value)
+                    .Where(update => !_sensorMap.ContainsKey(update.Info.Identifier))
+                    .ToList();
                 if (existing.Count == 0)
                     continue;
 

@@ -29,6 +29,7 @@ namespace SensorPulse.Tests.Main
         private const string HotSpotId = "/gpu-nvidia/0/temperature/1";
         private readonly StandInSensor _package;
         private readonly StandInSensor _hotSpot;
+        private readonly StandInHardware _gpu;
         private MainViewModel _vm;
 
         public MainViewModelTests()
@@ -38,7 +39,7 @@ namespace SensorPulse.Tests.Main
             _package = cpu.AddSensor(SensorType.Temperature, "CPU Package", 0, 60f);
             cpu.AddSensor(SensorType.Load, "CPU Total", 0, 20f);
             cpu.AddSensor(SensorType.Temperature, "CPU Core #1", 1, 70f);
-            var gpu = new StandInHardware(HardwareType.GpuNvidia, "NVIDIA GeForce RTX 3060", "gpu-nvidia", "0");
+            var gpu = _gpu = new StandInHardware(HardwareType.GpuNvidia, "NVIDIA GeForce RTX 3060", "gpu-nvidia", "0");
             gpu.AddSensor(SensorType.Load, "GPU Core", 0, 35f);
             gpu.AddSensor(SensorType.Load, "D3D 3D", 1, 50f);
             gpu.AddSensor(SensorType.Temperature, "GPU Core", 0, 55f);
@@ -149,6 +150,49 @@ namespace SensorPulse.Tests.Main
             ApplicationLogger.FlushPendingEntries();
             var log = string.Concat(Directory.GetFiles(ApplicationLogger.LogFolder, "SensorPulse-*.log").Select(File.ReadAllText));
             Assert.Contains("Cpu | Intel Core i5-12400 | total=3 | with value=3", log);
+        }
+
+        /// <summary>Collapses the package's group and waits for a regular poll (a manual refresh reads only open groups).</summary>
+        private SensorGroupViewModel CollapseCpuGroupAndPoll()
+        {
+            var group = _vm.SensorGroups.Single(g => g.Sensors.Contains(Package));
+            _vm.SetGroupExpanded(group.ExpanderKey, false);
+            var lastUpdate = _vm.LastUpdate;
+            Assert.True(PumpUntil(() => _vm.LastUpdate != lastUpdate));
+            return group;
+        }
+
+        [Fact]
+        public void CollapsedGroup_CountsEachSensorOnce()
+        {
+            Assert.Equal(3, CollapseCpuGroupAndPoll().Count);
+        }
+
+        [Fact]
+        public void CollapsedGroupWarning_ReachesTheSummaryCards()
+        {
+            CollapseCpuGroupAndPoll();
+            _package.Reading = 85f;
+            Assert.True(PumpUntil(() => _vm.Alerts.Count == 1));
+            Assert.Equal(1, _vm.WarningCount);
+        }
+
+        [Fact]
+        public void SensorAppearingAfterTheStart_GetsATileInItsExpandedGroup()
+        {
+            _gpu.AddSensor(SensorType.Temperature, "GPU Memory Junction", 2, 70f);
+            // The next full catalog scan (every 30 s) finds it.
+            Assert.True(PumpUntil(() => _vm.SensorGroups.Any(g => g.Count == 5), 40000));
+            // On the poll that brings it.
+            Assert.Contains(_vm.Sensors, s => s.Identifier == "/gpu-nvidia/0/temperature/2");
+        }
+
+        [Fact]
+        public void CriticalAlert_SwitchesToQuiet_WhenTheSettingIsOn()
+        {
+            _vm.AlertSwitchProfileOnCritical = true;
+            HeatPackageToCritical();
+            Assert.True(PumpUntil(() => Profile == MonitoringProfileId.Quiet));
         }
 
         [Fact]
