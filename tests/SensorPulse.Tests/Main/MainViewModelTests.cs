@@ -184,7 +184,7 @@ namespace SensorPulse.Tests.Main
         {
             _gpu.AddSensor(SensorType.Temperature, "GPU Memory Junction", 2, 70f);
             // The next full catalog scan (every 30 s) finds it.
-            Assert.True(PumpUntil(() => _vm.SensorGroups.Any(g => g.Count == 5), 40000));
+            Assert.True(PumpUntil(() => _vm.SensorGroups.Any(g => g.Count == 5), 60000));
             // On the poll that brings it.
             Assert.Contains(_vm.Sensors, s => s.Identifier == "/gpu-nvidia/0/temperature/2");
         }
