@@ -213,6 +213,16 @@ namespace SensorPulse.Controls
                 Instances.Add(this);
                 EnsureRefreshTimerRunning();
             }
+            // Unloaded detached these, so they are attached again; detaching first avoids doubles.
+            DetachSampleSource(SampleSource);
+            AttachSampleSource(SampleSource);
+            if (Values is INotifyCollectionChanged observable)
+            {
+                observable.CollectionChanged -= OnCollectionChanged;
+                observable.CollectionChanged += OnCollectionChanged;
+            }
+            InvalidateRenderCache();
+            MarkDirty();
             // The theme subscription is made only if the performance style is on at load time.
             if (PerformanceAreaStyle)
                 ThemeChangeNotifier.Changed += OnThemeChangedForPerformanceArea;
@@ -228,7 +238,6 @@ namespace SensorPulse.Controls
             DetachSampleSource(SampleSource);
             if (Values is INotifyCollectionChanged observable)
                 observable.CollectionChanged -= OnCollectionChanged;
-            Values = null;
             _scratchData = null;
             InvalidateRenderCache();
             // Removal and the timer stop share the lock with the tick's snapshot, so the last
@@ -703,7 +712,7 @@ namespace SensorPulse.Controls
                 if (n < 2)
                     return false;
 
-                count = n;
+                count = requestedCount > 0 ? Math.Min(requestedCount, n) : n;
                 if (count < 2)
                     return false;
 
