@@ -316,6 +316,8 @@ public partial class TextEditorControl : UserControl
                 if (loadedPlainText.Length == 0 && plainText.Length > 0)
                 {
                     LoadPlainDocumentContent(plainText);
+                    UpdateCharacterCount();
+                    ScheduleLineNumbers();
                     return;
                 }
 
@@ -331,6 +333,8 @@ public partial class TextEditorControl : UserControl
                 // document just loaded. It falls back to the plain column when the document has no
                 // text, which can only happen here when both are empty.
                 SetValue(TextProperty, loadedPlainText.Length > 0 ? loadedPlainText : plainText);
+                UpdateCharacterCount();
+                ScheduleLineNumbers();
                 return;
             }
             else
@@ -517,8 +521,22 @@ public partial class TextEditorControl : UserControl
                     return 0;
                 }
 
-                string replaced = regex.Replace(text, replaceWith);
-                SetPlainText(replaced);
+                if (IsRichTextMode)
+                {
+                    var richEdits = new List<(int Index, int Length, string Text)>();
+                    foreach (System.Text.RegularExpressions.Match m in matches)
+                    {
+                        richEdits.Add((m.Index, m.Length, m.Result(replaceWith)));
+                    }
+
+                    ReplaceRichMatches(richEdits);
+                }
+                else
+                {
+                    string replaced = regex.Replace(text, replaceWith);
+                    SetPlainText(replaced);
+                }
+
                 return matches.Count;
             }
             catch (ArgumentException)
@@ -533,6 +551,7 @@ public partial class TextEditorControl : UserControl
         int count = 0;
         int searchFrom = 0;
         var result = new System.Text.StringBuilder(text.Length);
+        var edits = new List<(int Index, int Length, string Text)>();
         while (searchFrom <= text.Length)
         {
             int index = FindMatchIndex(text, query, searchFrom, matchCase, wholeWord, useRegex: false, regex: null, out int matchLength);
@@ -544,6 +563,7 @@ public partial class TextEditorControl : UserControl
 
             result.Append(text, searchFrom, index - searchFrom);
             result.Append(replaceWith);
+            edits.Add((index, matchLength, replaceWith));
             searchFrom = index + matchLength;
             count++;
         }
@@ -553,8 +573,41 @@ public partial class TextEditorControl : UserControl
             return 0;
         }
 
-        SetPlainText(result.ToString());
+        if (IsRichTextMode)
+        {
+            ReplaceRichMatches(edits);
+        }
+        else
+        {
+            SetPlainText(result.ToString());
+        }
+
         return count;
+    }
+
+    private void ReplaceRichMatches(List<(int Index, int Length, string Text)> edits)
+    {
+        _internalTextChange = true;
+        try
+        {
+            // From the last match backwards, so earlier offsets stay valid.
+            for (int i = edits.Count - 1; i >= 0; i--)
+            {
+                TextPointer? start = GetTextPointerAtOffset(edits[i].Index);
+                TextPointer? end = GetTextPointerAtOffset(edits[i].Index + edits[i].Length);
+                if (start != null && end != null)
+                {
+                    new TextRange(start, end).Text = edits[i].Text;
+                }
+            }
+        }
+        finally
+        {
+            _internalTextChange = false;
+        }
+
+        UpdateCharacterCount();
+        ScheduleLineNumbers();
     }
 
     public void GoToLine(int lineNumber)
@@ -578,7 +631,7 @@ public partial class TextEditorControl : UserControl
             {
                 EditorBox.Focus();
                 EditorBox.Select(i, 0);
-                EditorBox.ScrollToLine(GetLineIndexFromCharacterIndex(i));
+                EditorBox.ScrollToLine(Math.Max(0, EditorBox.GetLineIndexFromCharacterIndex(i)));
                 UpdateCaretPosition();
                 return;
             }
@@ -786,6 +839,7 @@ public partial class TextEditorControl : UserControl
         var control = (TextEditorControl)d;
         control.EditorBox.TextWrapping = control.WordWrap ? TextWrapping.Wrap : TextWrapping.NoWrap;
         control.ApplyRichTextWordWrap();
+        control.ApplyHighlightingIfNeeded(force: true);
     }
 
     private static void OnShowLineNumbersChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
@@ -1181,6 +1235,11 @@ public partial class TextEditorControl : UserControl
             try
             {
                 EditRichBox.Document = EditorRichTextHelper.CreateEmptyDocument(text);
+                EditRichBox.Document.FontFamily = EditorFontFamily;
+                EditRichBox.Document.FontSize = FontSize;
+                EditRichBox.Document.Background = Brushes.Transparent;
+                EditRichBox.Document.PagePadding = new Thickness(0);
+                ApplyRichTextWordWrap();
             }
             finally
             {
@@ -1252,13 +1311,13 @@ public partial class TextEditorControl : UserControl
         }
 
         string text = GetPlainText();
-        int selectionStart = IsRichTextMode ? 0 : EditorBox.SelectionStart;
-        int selectionLength = IsRichTextMode ? 0 : EditorBox.SelectionLength;
+        int selectionStart = IsRichTextMode ? GetPlainTextOffset(EditRichBox.Selection.Start) : EditorBox.SelectionStart;
+        int selectionLength = IsRichTextMode ? GetPlainTextOffset(EditRichBox.Selection.End) - selectionStart : EditorBox.SelectionLength;
         // Forward search starts after both the selection and the last match. For example, a
         // selection at 10 with length 3 and a last match at 10 with length 3 give a start of 13. A
         // zero-length last match still moves on by one. Backward search starts one character
-        // before the earlier of the two. In rich mode the selection counts as offset 0, so the
-        // forward start comes from the last match alone.
+        // before the earlier of the two. In rich mode the selection offsets are read from the
+        // document text.
         int startSearch = fromStart
             ? 0
             : forward
@@ -1329,16 +1388,16 @@ public partial class TextEditorControl : UserControl
 
         EditorBox.Focus();
         EditorBox.Select(index, length);
-        EditorBox.ScrollToLine(GetLineIndexFromCharacterIndex(index));
+        EditorBox.ScrollToLine(Math.Max(0, EditorBox.GetLineIndexFromCharacterIndex(index)));
         _lastSearchIndex = index;
         _lastSearchMatchLength = length;
         UpdateCaretPosition();
     }
 
     /// <summary>
-    /// Offsets count only characters inside text runs; element boundaries add nothing. An offset
-    /// past the last run resolves to the document end. An offset on a boundary between runs
-    /// resolves to the end of the earlier run.
+    /// Offsets count characters inside text runs plus a line break at each paragraph end; other
+    /// element boundaries add nothing. An offset past the last run resolves to the document end.
+    /// An offset on a boundary between runs resolves to the end of the earlier run.
     /// </summary>
     private TextPointer? GetTextPointerAtOffset(int offset)
     {
@@ -1360,6 +1419,19 @@ public partial class TextEditorControl : UserControl
                 }
 
                 currentOffset += run.Length;
+            }
+            else if (current.GetPointerContext(LogicalDirection.Forward) == TextPointerContext.ElementEnd
+                && current.GetAdjacentElement(LogicalDirection.Forward) is Paragraph)
+            {
+                currentOffset += Environment.NewLine.Length;
+                if (currentOffset >= offset)
+                {
+                    TextPointer? afterParagraph = current.GetNextContextPosition(LogicalDirection.Forward)?.GetInsertionPosition(LogicalDirection.Forward);
+                    if (afterParagraph != null)
+                    {
+                        return afterParagraph;
+                    }
+                }
             }
 
             current = current.GetNextContextPosition(LogicalDirection.Forward);
@@ -1565,14 +1637,14 @@ public partial class TextEditorControl : UserControl
             if (currentLine == lineNumber)
             {
                 EditRichBox.Focus();
-                EditRichBox.CaretPosition = pointer;
-                pointer.Paragraph?.BringIntoView();
+                EditRichBox.CaretPosition = pointer.GetInsertionPosition(LogicalDirection.Forward);
+                EditRichBox.CaretPosition.Paragraph?.BringIntoView();
                 UpdateRichCaretPosition();
                 return;
             }
 
-            // Only '\n' characters inside runs advance the count. The pointer then jumps just past
-            // that newline, so the next check sees the new line's start.
+            // '\n' characters inside runs and paragraph ends advance the count. After a '\n' the
+            // pointer jumps just past that newline, so the next check sees the new line's start.
             if (pointer.GetPointerContext(LogicalDirection.Forward) == TextPointerContext.Text)
             {
                 string run = pointer.GetTextInRun(LogicalDirection.Forward) ?? string.Empty;
@@ -1583,6 +1655,11 @@ public partial class TextEditorControl : UserControl
                     pointer = pointer.GetPositionAtOffset(newlineIndex + 1, LogicalDirection.Forward);
                     continue;
                 }
+            }
+            else if (pointer.GetPointerContext(LogicalDirection.Forward) == TextPointerContext.ElementEnd
+                && pointer.GetAdjacentElement(LogicalDirection.Forward) is Paragraph)
+            {
+                currentLine++;
             }
 
             pointer = pointer.GetNextContextPosition(LogicalDirection.Forward);
@@ -2006,10 +2083,5 @@ public partial class TextEditorControl : UserControl
         }
 
         return null;
-    }
-
-    private static int GetLineIndexFromCharacterIndex(int characterIndex)
-    {
-        return Math.Max(0, characterIndex / 64);
     }
 }
