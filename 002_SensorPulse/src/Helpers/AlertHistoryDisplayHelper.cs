@@ -116,6 +116,7 @@ namespace SensorPulse.Helpers
 
             // Sorting newest first means that within each window the newest entry survives and
             // older near-duplicates are dropped.
+            entries.RemoveAll(e => e == null);
             entries.Sort((a, b) => b.Timestamp.CompareTo(a.Timestamp));
             var deduped = new List<AlertEntry>(entries.Count);
             foreach (var entry in entries)
