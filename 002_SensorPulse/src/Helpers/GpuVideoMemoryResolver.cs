@@ -430,8 +430,8 @@ namespace SensorPulse.Helpers
 
                         try
                         {
-                            // Slot 13 of the IDXGIAdapter1 vtable is GetDesc1.
-                            var getDesc = GetVtableDelegate<GetDesc1Delegate>(adapterPtr, 13);
+                            // Slot 10 of the IDXGIAdapter1 vtable is GetDesc1.
+                            var getDesc = GetVtableDelegate<GetDesc1Delegate>(adapterPtr, 10);
                             if (getDesc == null || getDesc(adapterPtr, out DXGI_ADAPTER_DESC1 desc) != 0)
                                 continue;
 
