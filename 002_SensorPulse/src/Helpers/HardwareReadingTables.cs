@@ -390,8 +390,8 @@ FROM benchmark_runs;";
         /// </summary>
         public static IEnumerable<string> GetAlertFtsCreateStatements(AlertFtsEngine engine)
         {
-            // Both engines use the same table name, so only one can exist at a time; the triggers
-            // below work with either.
+            // Both engines use the same table name, so only one can exist at a time; each engine
+            // gets its own sync triggers below.
             if (engine == AlertFtsEngine.Fts5)
             {
                 yield return @"
@@ -421,14 +421,39 @@ CREATE VIRTUAL TABLE IF NOT EXISTS alerts_fts USING fts4(
                 yield break;
             }
 
-            foreach (var stmt in GetAlertFtsTriggerStatements())
+            foreach (var stmt in engine == AlertFtsEngine.Fts4 ? GetAlertFts4TriggerStatements() : GetAlertFtsTriggerStatements())
             {
                 yield return stmt;
             }
         }
 
         /// <summary>
-        /// Sync triggers. `old` / `new` rows are the before/after states of the row being deleted /
+        /// FTS4 sync triggers. FTS4 has no 'delete' insert command, so rows are removed with a plain
+        /// DELETE before the alerts row changes, while its old content is still readable.
+        /// </summary>
+        private static IEnumerable<string> GetAlertFts4TriggerStatements()
+        {
+            yield return "DROP TRIGGER IF EXISTS alerts_fts_ad;";
+            yield return "DROP TRIGGER IF EXISTS alerts_fts_au;";
+            yield return BuildAlertFtsInsertTriggerSql();
+            yield return BuildAlertFts4DeleteTriggerSql();
+            yield return @"CREATE TRIGGER IF NOT EXISTS alerts_fts_bu BEFORE UPDATE ON alerts BEGIN
+    DELETE FROM alerts_fts WHERE docid = old.Id;
+END;";
+            yield return @"CREATE TRIGGER IF NOT EXISTS alerts_fts_au AFTER UPDATE ON alerts BEGIN
+    INSERT INTO alerts_fts(docid, SensorName, HardwareName, Message)
+    VALUES (new.Id, new.SensorName, new.HardwareName, new.Message);
+END;";
+        }
+
+        /// <summary>FTS4 counterpart of <see cref="BuildAlertFtsDeleteTriggerSql"/>.</summary>
+        public static string BuildAlertFts4DeleteTriggerSql() =>
+            @"CREATE TRIGGER IF NOT EXISTS alerts_fts_ad BEFORE DELETE ON alerts BEGIN
+    DELETE FROM alerts_fts WHERE docid = old.Id;
+END;";
+
+        /// <summary>
+        /// FTS5 sync triggers. `old` / `new` rows are the before/after states of the row being deleted /
         /// inserted / updated. The FTS table is updated through its delete + insert API.
         /// </summary>
         private static IEnumerable<string> GetAlertFtsTriggerStatements()

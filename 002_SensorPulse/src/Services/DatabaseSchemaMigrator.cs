@@ -922,6 +922,7 @@ CREATE TABLE IF NOT EXISTS settings_v13 (
             Execute(connection, null, "DROP TRIGGER IF EXISTS alerts_fts_ai;");
             Execute(connection, null, "DROP TRIGGER IF EXISTS alerts_fts_ad;");
             Execute(connection, null, "DROP TRIGGER IF EXISTS alerts_fts_au;");
+            Execute(connection, null, "DROP TRIGGER IF EXISTS alerts_fts_bu;");
         }
 
         private static void DropAlertFtsArtifacts(SQLiteConnection connection)
