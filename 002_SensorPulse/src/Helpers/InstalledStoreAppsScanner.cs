@@ -158,7 +158,7 @@ foreach ($entry in Get-StartApps) {
         /// <summary>
         /// The bundled script file takes precedence over the embedded script when it exists.
         /// Otherwise the embedded script is written to a uniquely named temp file, because it is
-        /// run with -File, and the file is removed afterwards even if the run throws.
+        /// run from a file, and the file is removed afterwards even if the run throws.
         /// </summary>
         private static string RunPowerShellScript(string script)
         {
@@ -198,9 +198,10 @@ foreach ($entry in Get-StartApps) {
             var startInfo = new ProcessStartInfo
             {
                 FileName = "powershell.exe",
-                Arguments = "-NoProfile -NonInteractive -ExecutionPolicy Bypass -File \""
-                            + scriptPath
-                            + "\"",
+                Arguments = "-NoProfile -NonInteractive -ExecutionPolicy Bypass -Command \""
+                            + "[Console]::OutputEncoding = (New-Object System.Text.UTF8Encoding $false); & '"
+                            + scriptPath.Replace("'", "''")
+                            + "'\"",
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
                 UseShellExecute = false,
@@ -216,12 +217,10 @@ foreach ($entry in Get-StartApps) {
                     return string.Empty;
                 }
 
-                // Standard output is read to the end before standard error. A child that fills the
-                // stderr pipe while stdout is still open can therefore block both processes.
-                var stdout = process.StandardOutput.ReadToEnd();
-                var stderr = process.StandardError.ReadToEnd();
-                // The 120-second wait starts only after both streams have closed, so it bounds
-                // only the time the process takes to exit after its output has ended.
+                // Both streams are read concurrently, so neither pipe can fill and block the child.
+                var stdoutTask = process.StandardOutput.ReadToEndAsync();
+                var stderrTask = process.StandardError.ReadToEndAsync();
+                // The 120-second wait bounds the whole run of the script.
                 if (!process.WaitForExit(120000))
                 {
                     try
@@ -234,6 +233,9 @@ foreach ($entry in Get-StartApps) {
 
                     throw new TimeoutException("Get-StartApps timed out.");
                 }
+
+                var stdout = stdoutTask.Result;
+                var stderr = stderrTask.Result;
 
                 // A nonzero exit code is tolerated when some output arrived, so partial results
                 // are still used.
