@@ -201,6 +201,7 @@ internal sealed class OverlayFpsSampler : IDisposable
         public uint uiDenominator;
     }
 
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
     private struct DwmTimingInfo
     {
         public uint cbSize;
@@ -208,13 +209,41 @@ internal sealed class OverlayFpsSampler : IDisposable
         public ulong qpcRefreshPeriod;
         public UnsignedRatio rateCompose;
         public ulong qpcVBlank;
-        public uint cRefresh;
-        public uint cRefreshOutdated;
-        public uint cRefreshConfirmed;
-        public uint cFlipsOutstanding;
-        public uint cFrameCurrent;
-        public ulong qpcFrameCurrent;
+        public ulong cRefresh;
+        public uint cDXRefresh;
+        public ulong qpcCompose;
         public ulong cFrame;
+        public uint cDXPresent;
+        public ulong cRefreshFrame;
+        public ulong cFrameSubmitted;
+        public uint cDXPresentSubmitted;
+        public ulong cFrameConfirmed;
+        public uint cDXPresentConfirmed;
+        public ulong cRefreshConfirmed;
+        public uint cDXRefreshConfirmed;
+        public ulong cFramesLate;
+        public uint cFramesOutstanding;
+        public ulong cFrameDisplayed;
+        public ulong qpcFrameDisplayed;
+        public ulong cRefreshFrameDisplayed;
+        public ulong cFrameComplete;
+        public ulong qpcFrameComplete;
+        public ulong cFramePending;
+        public ulong qpcFramePending;
+        public ulong cFramesDisplayed;
+        public ulong cFramesComplete;
+        public ulong cFramesPending;
+        public ulong cFramesAvailable;
+        public ulong cFramesDropped;
+        public ulong cFramesMissed;
+        public ulong cRefreshNextDisplayed;
+        public ulong cRefreshNextPresented;
+        public ulong cRefreshesDisplayed;
+        public ulong cRefreshesPresented;
+        public ulong cRefreshStarted;
+        public ulong cPixelsReceived;
+        public ulong cPixelsDrawn;
+        public ulong cBuffersEmpty;
     }
 
     /// <summary>
