@@ -69,7 +69,7 @@ namespace SensorPulse.Helpers
                     continue;
                 }
 
-                int score = GpuTemperaturePickScore(sample.Info.HardwareType, sample.Info.HardwareName, sample.Info.Name);
+                int score = GpuTemperaturePickScore(sample.Info.HardwareType, sample.Info.HardwareName, sample.Info.Name ?? string.Empty);
                 // A higher score wins; on a tie the higher temperature wins.
                 if (score > bestScore || (score == bestScore && sample.Value > (best?.Value ?? 0)))
                 {
