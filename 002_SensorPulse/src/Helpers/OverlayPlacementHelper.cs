@@ -1,4 +1,5 @@
 using System.Windows;
+using System.Windows.Media;
 
 namespace SensorPulse.Helpers
 {
@@ -18,8 +19,7 @@ namespace SensorPulse.Helpers
             }
 
             // Falls back to a 1920x1080 area when there is no primary screen. WorkingArea is in
-            // device pixels while Left and Top are in WPF units, so the two differ on scaled
-            // displays.
+            // device pixels, so it is divided by the DPI scale below to get WPF units.
             var workArea = System.Windows.Forms.Screen.PrimaryScreen?.WorkingArea
                 ?? new System.Drawing.Rectangle(0, 0, 1920, 1080);
 
@@ -35,10 +35,11 @@ namespace SensorPulse.Helpers
             }
 
             window.WindowStartupLocation = WindowStartupLocation.Manual;
-            window.Left = workArea.Right - width - MarginRight;
+            var dpi = VisualTreeHelper.GetDpi(window);
+            window.Left = workArea.Right / dpi.DpiScaleX - width - MarginRight;
             // 44 keeps the overlay below the caption buttons of a maximized window in the
             // top-right corner.
-            window.Top = workArea.Top + BelowCaptionButtons;
+            window.Top = workArea.Top / dpi.DpiScaleY + BelowCaptionButtons;
         }
     }
 }
