@@ -1189,9 +1189,9 @@ namespace SensorPulse.Helpers
           speed = sample.Value;
       }
 
-      // Without any byte counter there is no fingerprint. Speed alone would equate every idle
+      // Without any byte traffic there is no fingerprint. Speed alone would equate every idle
       // adapter with the same link rate.
-      if (double.IsNaN(inBytes) && double.IsNaN(outBytes))
+      if ((double.IsNaN(inBytes) || Math.Abs(inBytes) < 0.5) && (double.IsNaN(outBytes) || Math.Abs(outBytes) < 0.5))
         return null;
 
       // Values are rounded to whole numbers, so readings that differ only in fractions yield the
