@@ -19,13 +19,18 @@ namespace SensorPulse.Helpers
 
         public static Dictionary<string, SensorThreshold> Load(DatabaseService database)
         {
+            return Load(database, false);
+        }
+
+        private static Dictionary<string, SensorThreshold> Load(DatabaseService database, bool throwOnReadError)
+        {
             // Ordinal keys; identifiers differing only in case are separate overrides.
             var result = new Dictionary<string, SensorThreshold>(StringComparer.Ordinal);
             if (database == null)
                 return result;
 
             string raw;
-            try { raw = database.GetSetting(SettingKey, null); } catch { return result; }
+            try { raw = database.GetSetting(SettingKey, null); } catch when (!throwOnReadError) { return result; }
             if (string.IsNullOrWhiteSpace(raw))
                 return result;
 
@@ -102,7 +107,7 @@ namespace SensorPulse.Helpers
         /// </summary>
         public static void SetOverride(DatabaseService database, string sensorIdentifier, SensorThreshold threshold)
         {
-            var current = Load(database);
+            var current = Load(database, true);
             if (threshold == null)
                 current.Remove(sensorIdentifier);
             else
