@@ -153,10 +153,10 @@ namespace SensorPulse.Models
         public ProcessPriorityClass PriorityClass { get => _priorityClass; set { if (SetField(ref _priorityClass, value))OnPropertyChanged(nameof(DisplayPriority)); } }
 
         private bool _isResponding;
-        public bool IsResponding { get => _isResponding; set { if (SetField(ref _isResponding, value))OnPropertyChanged(nameof(DisplayResponding)); } }
+        public bool IsResponding { get => _isResponding; set { if (SetField(ref _isResponding, value)) { OnPropertyChanged(nameof(DisplayResponding)); OnPropertyChanged(nameof(StatusSeverity)); } } }
 
         private bool _isSuspended;
-        public bool IsSuspended { get => _isSuspended; set { if (SetField(ref _isSuspended, value))OnPropertyChanged(nameof(DisplayStatus)); } }
+        public bool IsSuspended { get => _isSuspended; set { if (SetField(ref _isSuspended, value)) { OnPropertyChanged(nameof(DisplayStatus)); OnPropertyChanged(nameof(StatusSeverity)); } } }
 
         private bool _isWow64;
         public bool IsWow64 { get => _isWow64; set { if (SetField(ref _isWow64, value))OnPropertyChanged(nameof(DisplayArchitecture)); } }
@@ -249,6 +249,8 @@ namespace SensorPulse.Models
         private bool _dirtyDisplayStatus;
         private bool _dirtyDisplayTotalCpuTime;
         private bool _dirtyDisplayName;
+        private bool _dirtyThreadCount;
+        private bool _dirtyHandleCount;
 
         /// <summary>
         /// Aktualizace ze snapshotu bez události na každou property; UI notifikuje <see cref="FlushDisplayNotifications"/>.
@@ -277,8 +279,8 @@ namespace SensorPulse.Models
                 AssignMegabytes(ref _workingSetMb, source.WorkingSetMb, ref _dirtyDisplayWorkingSet);
                 AssignMegabytes(ref _privateMb, source.PrivateMb, ref _dirtyDisplayPrivate);
                 AssignMegabytes(ref _virtualMb, source.VirtualMb, ref _dirtyDisplayVirtual);
-                Assign(ref _threadCount, source.ThreadCount);
-                Assign(ref _handleCount, source.HandleCount);
+                Assign(ref _threadCount, source.ThreadCount, ref _dirtyThreadCount);
+                Assign(ref _handleCount, source.HandleCount, ref _dirtyHandleCount);
                 AssignEnum(ref _priorityClass, source.PriorityClass, ref _dirtyDisplayPriority);
                 Assign(ref _isResponding, source.IsResponding, ref _dirtyDisplayResponding);
                 // Suspension marks DisplayStatus, not a property of its own.
@@ -338,6 +340,7 @@ namespace SensorPulse.Models
                 // DisplayStatus also reads IsResponding. If both this flag and the status flag are
                 // set, it is raised twice.
                 OnPropertyChanged(nameof(DisplayStatus));
+                OnPropertyChanged(nameof(StatusSeverity));
                 _dirtyDisplayResponding = false;
             }
             if (_dirtyDisplayArchitecture) {
@@ -350,6 +353,7 @@ namespace SensorPulse.Models
             }
             if (_dirtyDisplayStatus) {
                 OnPropertyChanged(nameof(DisplayStatus));
+                OnPropertyChanged(nameof(StatusSeverity));
                 _dirtyDisplayStatus = false;
             }
             if (_dirtyDisplayTotalCpuTime) {
@@ -359,6 +363,14 @@ namespace SensorPulse.Models
             if (_dirtyDisplayName) {
                 OnPropertyChanged(nameof(DisplayNameIndented));
                 _dirtyDisplayName = false;
+            }
+            if (_dirtyThreadCount) {
+                OnPropertyChanged(nameof(ThreadCount));
+                _dirtyThreadCount = false;
+            }
+            if (_dirtyHandleCount) {
+                OnPropertyChanged(nameof(HandleCount));
+                _dirtyHandleCount = false;
             }
             // Raised on every flush regardless of flags, so the tooltip text is looked up again
             // after each snapshot.
@@ -426,7 +438,7 @@ namespace SensorPulse.Models
         }
 
         /// <summary>
-        /// Used for the bool and nullable DateTime fields. Equals on object boxes both values.
+        /// Used for the int, bool and nullable DateTime fields. Equals on object boxes both values.
         /// </summary>
         private static void Assign<T>(ref T field, T value, ref bool dirty)
         {
