@@ -49,6 +49,7 @@ namespace SensorPulse.Services
         /// </summary>
         public string GetSetting(string key, string defaultValue = null)
         {
+            lock (_sync)
             using (var cmd = OpenConnection().CreateCommand())
             {
                 cmd.CommandText = _config.Provider == DatabaseProviderKind.Oracle
@@ -63,6 +64,7 @@ namespace SensorPulse.Services
 
         public void SetSetting(string key, string value)
         {
+            lock (_sync)
             using (var cmd = OpenConnection().CreateCommand())
             {
                 cmd.CommandText = DatabaseSqlHelper.BuildUpsertSettingsSql(_config.Provider);
@@ -92,6 +94,7 @@ namespace SensorPulse.Services
             // An empty prefix returns nothing, instead of matching every key through "%".
             if (string.IsNullOrEmpty(prefix)) return results;
 
+            lock (_sync)
             using (var cmd = OpenConnection().CreateCommand())
             {
                 if (_config.Provider == DatabaseProviderKind.Oracle)
@@ -148,7 +151,7 @@ namespace SensorPulse.Services
 
             if (grouped.Count == 0) return;
 
-            // The lock serialises writes on the shared connection. Read methods do not take it.
+            // The lock serialises every command on the shared connection, reads included.
             lock (_sync)
             {
                 var connection = OpenConnection();
@@ -210,6 +213,7 @@ namespace SensorPulse.Services
             var result = new List<SensorReading>(System.Math.Min(limit, 64));
             var table = HardwareReadingTables.ResolveTable(hardwareType, sensorIdentifier);
 
+            lock (_sync)
             using (var cmd = OpenConnection().CreateCommand())
             {
                 var sql =
@@ -242,6 +246,7 @@ namespace SensorPulse.Services
         {
             var result = new List<SensorReading>();
             var table = HardwareReadingTables.ResolveTable(hardwareType, sensorIdentifier);
+            lock (_sync)
             using (var cmd = OpenConnection().CreateCommand())
             {
                 var sql =
@@ -278,6 +283,7 @@ namespace SensorPulse.Services
             if (alerts == null) return;
 
             var connection = OpenConnection();
+            lock (_sync)
             using (var tx = connection.BeginTransaction())
             using (var insert = connection.CreateCommand())
             {
@@ -322,6 +328,7 @@ namespace SensorPulse.Services
             // The window is at least one day, so a days value of 0 or less is treated as 1.
             var since = DateTime.UtcNow.AddDays(-Math.Max(1, days));
 
+            lock (_sync)
             using (var cmd = OpenConnection().CreateCommand())
             {
                 var sql =
@@ -352,6 +359,7 @@ namespace SensorPulse.Services
             var removed = 0;
             var connection = OpenConnection();
 
+            lock (_sync)
             foreach (var table in HardwareReadingTables.All.Concat(new[] { "alerts" }))
             {
                 using (var delete = connection.CreateCommand())
@@ -403,8 +411,9 @@ namespace SensorPulse.Services
             lock (_sync)
             {
                 if (_connection != null) return _connection;
-                _connection = DatabaseConnectionFactory.CreateConnection(_config);
-                _connection.Open();
+                var connection = DatabaseConnectionFactory.CreateConnection(_config);
+                connection.Open();
+                _connection = connection;
                 return _connection;
             }
         }
