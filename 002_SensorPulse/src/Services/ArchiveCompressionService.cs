@@ -123,6 +123,8 @@ namespace SensorPulse.Services
                 throw new ArgumentException("At least one source path is required.", nameof(sourcePaths));
 
             List<ArchiveFileItem> items = CollectFiles(sourcePaths);
+            string fullArchivePath = Path.GetFullPath(archivePath);
+            items.RemoveAll(item => string.Equals(Path.GetFullPath(item.SourcePath), fullArchivePath, StringComparison.OrdinalIgnoreCase));
             // Fails before touching the target when the sources hold no files, such as only empty
             // folders.
             if (items.Count == 0)
