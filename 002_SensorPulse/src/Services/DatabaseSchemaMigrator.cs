@@ -129,11 +129,13 @@ namespace SensorPulse.Services
             if (version < CurrentSchemaVersion)
                 MigrateV12ToV13(connection);
 
-            // Recorded before EnsureBaseTables. If that call throws, the version already says
-            // current, and the next start repairs the database through the version >= Current
-            // branch.
+            // Recorded before EnsureBaseTables when a settings table exists, and again after it,
+            // because that call creates settings when it is missing. If that call throws, the
+            // version already says current, and the next start repairs the database through the
+            // version >= Current branch.
             SetSchemaVersion(connection, CurrentSchemaVersion);
             EnsureBaseTables(connection);
+            SetSchemaVersion(connection, CurrentSchemaVersion);
         }
 
         /// <summary>
