@@ -353,17 +353,17 @@ namespace SensorPulse.Services
                 if (type == "Clock")
                 {
                     // The first matching clock wins because of SetIfMissing; a name that holds
-                    // both "gpu" and "memory" counts as a core clock, since that test comes first.
-                    if (name.IndexOf("core", StringComparison.OrdinalIgnoreCase) >= 0
-                        || name.IndexOf("gpu", StringComparison.OrdinalIgnoreCase) >= 0)
-                        SetIfMissing(panel, coreClockKey, FormatClock((float)row.Value));
-                    else if (name.IndexOf("memory", StringComparison.OrdinalIgnoreCase) >= 0
+                    // both "gpu" and "memory" counts as a memory clock, since that test comes first.
+                    if (name.IndexOf("memory", StringComparison.OrdinalIgnoreCase) >= 0
                         || name.IndexOf("vram", StringComparison.OrdinalIgnoreCase) >= 0)
                         SetIfMissing(panel, memClockKey, FormatClock((float)row.Value));
+                    else if (name.IndexOf("core", StringComparison.OrdinalIgnoreCase) >= 0
+                        || name.IndexOf("gpu", StringComparison.OrdinalIgnoreCase) >= 0)
+                        SetIfMissing(panel, coreClockKey, FormatClock((float)row.Value));
                 }
                 else if (type == "Data" || type == "SmallData")
                 {
-                    // Names with "free", "load" or "utilization" also pass this test, so whichever
+                    // Names with "load" or "utilization" also pass this test, so whichever
                     // matching data sensor comes first fills the used-memory field.
                     if (IsMemorySensorName(name) && IsUsedMemorySensorName(name))
                         SetIfMissing(panel, vramUsedKey, FormatEngineDataValue(row.Value, type));
@@ -505,17 +505,19 @@ namespace SensorPulse.Services
 
             switch (value)
             {
-                case "1": return "CGA";
-                case "2": return "EGA";
-                case "3": return "VGA";
-                case "4": return "SVGA";
-                case "5": return "MDA";
-                case "6": return "HGC";
-                case "7": return "MCGA";
-                case "8": return "8514/A";
-                case "9": return "XGA";
-                case "10": return "Linear Frame Buffer";
-                case "11": return "PCIRAM";
+                case "1": return "Other";
+                case "2": return "Unknown";
+                case "3": return "CGA";
+                case "4": return "EGA";
+                case "5": return "VGA";
+                case "6": return "SVGA";
+                case "7": return "MDA";
+                case "8": return "HGC";
+                case "9": return "MCGA";
+                case "10": return "8514/A";
+                case "11": return "XGA";
+                case "12": return "Linear Frame Buffer";
+                case "13": return "PCIRAM";
                 default: return value;
             }
         }
@@ -528,10 +530,10 @@ namespace SensorPulse.Services
 
         private static bool IsUsedMemorySensorName(string name)
         {
-            return name.IndexOf("used", StringComparison.OrdinalIgnoreCase) >= 0
-                || name.IndexOf("free", StringComparison.OrdinalIgnoreCase) >= 0
+            return name.IndexOf("free", StringComparison.OrdinalIgnoreCase) < 0
+                && (name.IndexOf("used", StringComparison.OrdinalIgnoreCase) >= 0
                 || name.IndexOf("load", StringComparison.OrdinalIgnoreCase) >= 0
-                || name.IndexOf("utilization", StringComparison.OrdinalIgnoreCase) >= 0;
+                || name.IndexOf("utilization", StringComparison.OrdinalIgnoreCase) >= 0);
         }
 
         private static void SetIfMissing(IDictionary<string, string> panel, string key, string value)
