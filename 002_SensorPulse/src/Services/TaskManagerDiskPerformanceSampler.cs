@@ -287,9 +287,9 @@ namespace SensorPulse.Services
             {
                 for (int i = 0; i < _disks.Length; i++)
                 {
-                    // Counter is checked for null because a failed WarmUp can leave the array
-                    // partly filled.
-                    _disks[i].Counter?.Dispose();
+                    // Each entry and its Counter are checked for null because a failed WarmUp can
+                    // leave the array partly filled.
+                    _disks[i]?.Counter?.Dispose();
                 }
 
                 _disks = null;
