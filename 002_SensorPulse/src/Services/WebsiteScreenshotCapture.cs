@@ -503,7 +503,15 @@ namespace SensorPulse.Services
                 vm.SelectedTable = tableName;
                 await SettleAsync(250);
                 vm.ExecuteCommand.Execute(null);
-                await WaitForSqlQueryRowsAsync(vm, timeoutMs);
+                try
+                {
+                    await WaitForSqlQueryRowsAsync(vm, timeoutMs);
+                }
+                catch (InvalidOperationException)
+                {
+                    continue;
+                }
+
                 if (vm.Results?.Rows.Count > 0)
                 {
                     return;
