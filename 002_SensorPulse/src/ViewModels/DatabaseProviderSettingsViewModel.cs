@@ -248,31 +248,32 @@ namespace SensorPulse.ViewModels
                 if (!SetProperty(ref _sqlServerIntegratedSecurity, value)) return;
                 OnPropertyChanged(nameof(SqlServerUseSqlAuth));
                 InvalidateCommands();
+                NotifySaveGate();
             }
         }
 
         public string SqlServerUser
         {
             get => _sqlServerUser;
-            set => SetProperty(ref _sqlServerUser, value ?? string.Empty);
+            set { if (SetProperty(ref _sqlServerUser, value ?? string.Empty)) NotifySaveGate(); }
         }
 
         public string SqlServerPassword
         {
             get => _sqlServerPassword;
-            set => SetProperty(ref _sqlServerPassword, value ?? string.Empty);
+            set { if (SetProperty(ref _sqlServerPassword, value ?? string.Empty)) NotifySaveGate(); }
         }
 
         public bool SqlServerEncrypt
         {
             get => _sqlServerEncrypt;
-            set => SetProperty(ref _sqlServerEncrypt, value);
+            set { if (SetProperty(ref _sqlServerEncrypt, value)) NotifySaveGate(); }
         }
 
         public bool SqlServerTrustServerCertificate
         {
             get => _sqlServerTrustServerCertificate;
-            set => SetProperty(ref _sqlServerTrustServerCertificate, value);
+            set { if (SetProperty(ref _sqlServerTrustServerCertificate, value)) NotifySaveGate(); }
         }
 
         public string OracleDataSource
@@ -290,7 +291,7 @@ namespace SensorPulse.ViewModels
         public string OraclePassword
         {
             get => _oraclePassword;
-            set => SetProperty(ref _oraclePassword, value ?? string.Empty);
+            set { if (SetProperty(ref _oraclePassword, value ?? string.Empty)) NotifySaveGate(); }
         }
 
         /// <summary>
