@@ -475,6 +475,7 @@ namespace SensorPulse.ViewModels
             // The settings snapshot is taken on the UI thread before Task.Run. This way the worker
             // never reads view model properties.
             var settings = BuildSelectedDeviceSettings()!;
+            var device = SelectedDevice;
             _ = Task.Run(() =>
             {
                 var interfaces = _snmp.DiscoverInterfaces(settings);
@@ -483,7 +484,7 @@ namespace SensorPulse.ViewModels
                 // result is dropped.
                 Application.Current?.Dispatcher?.BeginInvoke(new Action(() =>
                 {
-                    if (SelectedDevice == null)
+                    if (SelectedDevice == null || !ReferenceEquals(SelectedDevice, device))
                         return;
 
                     // The device's interface list is replaced, not merged. An empty discovery
