@@ -225,13 +225,11 @@ public sealed class TaskManagerNetworkConnectionsViewModel : ObservableObject
 
             LoadingOverlay.Report(20, "TaskManager.Network.LoadingStep");
 
-            // Flags are read on the UI thread before the background call so the worker never
-            // touches bound properties.
-            var includeTcp = ShowTcp;
-            var includeUdp = ShowUdp;
+            // Both protocols are always fetched; the view's filter applies the TCP and UDP flags,
+            // so turning a protocol back on shows its rows without a new fetch.
             // ConfigureAwait(true) resumes on the UI thread, which the ObservableCollection and
             // its view require for the updates below.
-            var rows = await Task.Run(() => NetworkConnectionService.ListConnections(includeTcp, includeUdp)).ConfigureAwait(true);
+            var rows = await Task.Run(() => NetworkConnectionService.ListConnections(true, true)).ConfigureAwait(true);
 
             _connections.Clear();
             foreach (var row in rows)
