@@ -17,6 +17,7 @@ public sealed class TaskManagerPerformanceShellViewModel : ObservableObject, IAs
     private ITaskManagerPerformancePageViewModel _currentPage;
     private readonly bool _screenshotDemoMode;
     private readonly HashSet<TaskManagerPerformancePage> _initializedPages = new();
+    private readonly HashSet<TaskManagerPerformancePage> _loadingPages = new();
 
     public TaskManagerPerformanceShellViewModel(
         TaskManagerPerformancePage initialPage,
@@ -99,9 +100,23 @@ public sealed class TaskManagerPerformanceShellViewModel : ObservableObject, IAs
             return;
         }
 
-        await _currentPage.InitializeAsync().ConfigureAwait(true);
-        _initializedPages.Add(_selectedPage);
-        _currentPage.OnActivated();
+        var page = _selectedPage;
+        var pageViewModel = _currentPage;
+        _loadingPages.Add(page);
+        try
+        {
+            await pageViewModel.InitializeAsync().ConfigureAwait(true);
+            _initializedPages.Add(page);
+        }
+        finally
+        {
+            _loadingPages.Remove(page);
+        }
+
+        if (_selectedPage == page)
+        {
+            pageViewModel.OnActivated();
+        }
     }
 
     public void OnActivated()
@@ -137,15 +152,15 @@ public sealed class TaskManagerPerformanceShellViewModel : ObservableObject, IAs
         {
             _currentPage.OnActivated();
         }
-        else
+        else if (_loadingPages.Add(page))
         {
             _ = InitializePageAsync(page);
         }
     }
 
     /// <summary>
-    /// Reads _currentPage after the await, so if the user navigates away mid-load the newly
-    /// selected page is the one activated or whose overlay is closed, not necessarily this one.
+    /// If the user navigates away mid-load, the loaded page is marked initialized but only
+    /// activated once it is selected again.
     /// </summary>
     private async Task InitializePageAsync(TaskManagerPerformancePage page)
     {
@@ -155,15 +170,23 @@ public sealed class TaskManagerPerformanceShellViewModel : ObservableObject, IAs
             return;
         }
 
+        var pageViewModel = _currentPage;
         try
         {
-            await _currentPage.InitializeAsync().ConfigureAwait(true);
+            await pageViewModel.InitializeAsync().ConfigureAwait(true);
             _initializedPages.Add(page);
-            _currentPage.OnActivated();
+            if (_selectedPage == page)
+            {
+                pageViewModel.OnActivated();
+            }
         }
         catch
         {
-            _currentPage.LoadingOverlay.Complete();
+            pageViewModel.LoadingOverlay.Complete();
+        }
+        finally
+        {
+            _loadingPages.Remove(page);
         }
     }
 
