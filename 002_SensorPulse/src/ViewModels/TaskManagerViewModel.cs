@@ -831,15 +831,15 @@ namespace SensorPulse.ViewModels
             finally
             {
                 _refreshInProgress = false;
-                // A waiting refresh runs in place of restarting the timer. That run sees the timer
-                // stopped, so its resumeTimer is false and the timer stays off after it unless
-                // something else starts it.
+                // The timer is restarted before a waiting refresh runs, so that run sees it
+                // running, holds it again and restarts it when it finishes.
                 if (_refreshPending)
                 {
                     _refreshPending = false;
                     runPending = true;
                 }
-                else if (AutoRefresh && resumeTimer)
+
+                if (AutoRefresh && resumeTimer)
                 {
                     _refreshTimer.Start();
                 }
