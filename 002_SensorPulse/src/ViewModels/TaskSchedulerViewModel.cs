@@ -159,7 +159,10 @@ namespace SensorPulse.ViewModels
             private set
             {
                 if (SetProperty(ref _isEditing, value))
+                {
                     OnPropertyChanged(nameof(IsNotEditing));
+                    OnPropertyChanged(nameof(EditorTitle));
+                }
             }
         }
 
@@ -501,6 +504,7 @@ namespace SensorPulse.ViewModels
             OnPropertyChanged(nameof(SelectedTaskCount));
             OnPropertyChanged(nameof(HasSelectedTasks));
             OnPropertyChanged(nameof(HasSelectedTask));
+            OnPropertyChanged(nameof(EditorTitle));
             ((RelayCommand)EditTaskCommand).RaiseCanExecuteChanged();
             ((RelayCommand)DeleteTaskCommand).RaiseCanExecuteChanged();
             ((RelayCommand)RunNowCommand).RaiseCanExecuteChanged();
