@@ -865,6 +865,7 @@ namespace SensorPulse.Services
             using (var transaction = connection.BeginTransaction())
             {
                 var hasFts = TableExists(connection, "alerts_fts");
+                var fts4 = hasFts && SqliteFtsHelper.DetectAlertFtsEngine(connection) == AlertFtsEngine.Fts4;
                 if (hasFts)
                 {
                     // Drop the delete trigger so DELETE FROM alerts inside this
@@ -880,10 +881,11 @@ namespace SensorPulse.Services
                     try
                     {
                         // 'delete-all' empties the FTS index in a single operation, which is
-                        // cheaper than per-row trigger deletes. If it throws SQLiteException, the
+                        // cheaper than per-row trigger deletes; FTS4 has no such command and is
+                        // emptied by a plain DELETE. If it throws SQLiteException, the
                         // DELETE still runs with the trigger already dropped, and the trigger is
                         // recreated below.
-                        using (var cmd = new SQLiteCommand("INSERT INTO alerts_fts(alerts_fts) VALUES('delete-all');", connection))
+                        using (var cmd = new SQLiteCommand(fts4 ? "DELETE FROM alerts_fts;" : "INSERT INTO alerts_fts(alerts_fts) VALUES('delete-all');", connection))
                         {
                             cmd.Transaction = transaction;
                             cmd.ExecuteNonQuery();
@@ -905,7 +907,10 @@ namespace SensorPulse.Services
                 {
                     // Recreated inside the same transaction, so a rollback also restores the
                     // original trigger and neither state can leak out.
-                    using (var cmd = new SQLiteCommand(HardwareReadingTables.BuildAlertFtsDeleteTriggerSql(), connection))
+                    var deleteTriggerSql = fts4
+                        ? HardwareReadingTables.BuildAlertFts4DeleteTriggerSql()
+                        : HardwareReadingTables.BuildAlertFtsDeleteTriggerSql();
+                    using (var cmd = new SQLiteCommand(deleteTriggerSql, connection))
                     {
                         cmd.Transaction = transaction;
                         cmd.ExecuteNonQuery();
