@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using SensorPulse.Helpers;
 using SensorPulse.Models;
 using Xunit;
 
@@ -85,6 +86,24 @@ namespace SensorPulse.Tests.Database
                 // Without the full-text table the search falls back to LIKE on the text columns.
                 TestDatabase.Execute(path, "DROP TRIGGER alerts_fts_ai; DROP TRIGGER alerts_fts_ad; DROP TRIGGER alerts_fts_au; DROP TABLE alerts_fts;");
                 Assert.Equal("CPU Package above critical", db.GetAlerts(since, null, "above crit").Single().Message);
+            }
+        }
+
+        [Fact]
+        public void Alerts_WithAnFts4Index_CanBeUpdatedAndDeleted()
+        {
+            using (var db = TestDatabase.Create(out var path))
+            {
+                TestDatabase.Execute(path, "DROP TRIGGER alerts_fts_ai; DROP TRIGGER alerts_fts_ad; DROP TRIGGER alerts_fts_au; DROP TABLE alerts_fts;");
+                foreach (var sql in HardwareReadingTables.GetAlertFtsCreateStatements(AlertFtsEngine.Fts4))
+                    TestDatabase.Execute(path, sql);
+                db.SaveAlert(new AlertEntry { SensorIdentifier = "/amdcpu/0/load/0", SensorName = "CPU Total", Message = "busy", Timestamp = DateTime.Now });
+                db.SaveAlert(new AlertEntry { SensorIdentifier = "/amdcpu/0/load/0", SensorName = "CPU Total", Message = "warm", Timestamp = DateTime.Now });
+
+                TestDatabase.Execute(path, "UPDATE alerts SET Message = 'idle' WHERE Message = 'busy'; DELETE FROM alerts WHERE Message = 'warm';");
+                Assert.Equal(1L, TestDatabase.Count(path, "SELECT COUNT(*) FROM alerts;"));
+                Assert.Equal(0L, TestDatabase.Count(path, "SELECT COUNT(*) FROM alerts_fts WHERE alerts_fts MATCH 'busy OR warm';"));
+                Assert.Equal(1L, TestDatabase.Count(path, "SELECT COUNT(*) FROM alerts_fts WHERE alerts_fts MATCH 'idle';"));
             }
         }
     }
