@@ -43,6 +43,14 @@ namespace SensorPulse.Tests.Tools
         }
 
         [Fact]
+        public void AlertHistory_SkipsNullStoredEntries()
+        {
+            var stored = new List<AlertEntry> { Stored("/cpu/temp", SensorSeverity.Warning, 1), null, Stored("/gpu/temp", SensorSeverity.Critical, 30) };
+            var list = AlertHistoryDisplayHelper.BuildList(stored, null, TimeSpan.FromMinutes(5), 0);
+            Assert.Equal(new[] { "/cpu/temp", "/gpu/temp" }, list.Select(e => e.SensorIdentifier));
+        }
+
+        [Fact]
         public void SystemReport_EachScopeHoldsItsParts_AndIsWrittenWithBom()
         {
             var source = new SystemReportSourceData
