@@ -42,5 +42,18 @@ namespace SensorPulse.Tests.Database
             Assert.Equal(0L, TestDatabase.Count(path, "SELECT COUNT(*) FROM readings_cpu WHERE InstallationId IS NULL OR InstallationId <> '" + InstallationIdentity.Id + "';"));
             Assert.Equal(0L, TestDatabase.Count(path, "SELECT COUNT(*) FROM sqlite_master WHERE type = 'table' AND name IN ('Readings','Sensors','Alerts_v2');"));
         }
+
+        [Fact]
+        public void Initialize_RecordsTheVersionOnALegacyDatabaseWithoutSettings()
+        {
+            var path = TestDatabase.NewPath();
+            LegacyDatabase.CreateVersion1(path);
+            TestDatabase.Execute(path, "DROP TABLE Settings;");
+
+            using (var db = new DatabaseService(path))
+                db.Initialize();
+
+            Assert.Equal("13", TestDatabase.Scalar(path, "SELECT Value FROM settings WHERE InstallationId = 'system' AND Key = 'DbSchemaVersion';"));
+        }
     }
 }
