@@ -44,6 +44,11 @@ namespace SensorPulse.Tests.Tools
             service.ExtractZipArchive(archive, target, null, CancellationToken.None);
             Assert.Equal("beta", File.ReadAllText(Path.Combine(target, "Logs", "Sub", "b.txt")));
             Assert.Equal("1,2", File.ReadAllText(Path.Combine(target, "report.csv")));
+
+            // Packing the folder again into the archive that already lies inside it.
+            service.CreateZipArchive(archive, new[] { root }, CompressionLevel.Fastest, null, CancellationToken.None);
+            using (var zip = ZipFile.OpenRead(archive))
+                Assert.DoesNotContain(zip.Entries, e => e.Name == "pack.zip");
         }
 
         [Fact]
