@@ -37,6 +37,27 @@ namespace SensorPulse.Tests.TaskManager
         }
 
         [Fact]
+        public async Task AutoRefresh_StaysOn_AfterARefreshRequestedDuringAnother()
+        {
+            using (var vm = new TaskManagerViewModel())
+            {
+                var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+                var timer = (System.Windows.Threading.DispatcherTimer)typeof(TaskManagerViewModel).GetField("_refreshTimer", flags).GetValue(vm);
+                var inProgress = typeof(TaskManagerViewModel).GetField("_refreshInProgress", flags);
+                vm.AutoRefresh = true;
+
+                // The second click waits for the first refresh and runs after it.
+                vm.RefreshCommand.Execute(null);
+                vm.RefreshCommand.Execute(null);
+
+                var watch = Stopwatch.StartNew();
+                while ((!timer.IsEnabled || (bool)inProgress.GetValue(vm)) && watch.Elapsed.TotalSeconds < 20)
+                    await Task.Delay(50);
+                Assert.True(timer.IsEnabled);
+            }
+        }
+
+        [Fact]
         public void MiniChartSample_ChartsMemoryAndDiskAsPercentages_AndSkipsAFailingGpuSource()
         {
             using (var sampler = new TaskManagerPerformanceSampler())
