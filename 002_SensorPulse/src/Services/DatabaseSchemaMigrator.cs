@@ -129,11 +129,13 @@ namespace SensorPulse.Services
             if (version < CurrentSchemaVersion)
                 MigrateV12ToV13(connection);
 
-            // Recorded before EnsureBaseTables. If that call throws, the version already says
-            // current, and the next start repairs the database through the version >= Current
-            // branch.
+            // Recorded before EnsureBaseTables when a settings table exists, and again after it,
+            // because that call creates settings when it is missing. If that call throws, the
+            // version already says current, and the next start repairs the database through the
+            // version >= Current branch.
             SetSchemaVersion(connection, CurrentSchemaVersion);
             EnsureBaseTables(connection);
+            SetSchemaVersion(connection, CurrentSchemaVersion);
         }
 
         /// <summary>
@@ -922,6 +924,7 @@ CREATE TABLE IF NOT EXISTS settings_v13 (
             Execute(connection, null, "DROP TRIGGER IF EXISTS alerts_fts_ai;");
             Execute(connection, null, "DROP TRIGGER IF EXISTS alerts_fts_ad;");
             Execute(connection, null, "DROP TRIGGER IF EXISTS alerts_fts_au;");
+            Execute(connection, null, "DROP TRIGGER IF EXISTS alerts_fts_bu;");
         }
 
         private static void DropAlertFtsArtifacts(SQLiteConnection connection)
