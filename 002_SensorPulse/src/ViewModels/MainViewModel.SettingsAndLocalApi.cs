@@ -581,13 +581,13 @@ namespace SensorPulse.ViewModels
             // The health probe blocks for up to the 4000 ms request timeout, so it runs on a
             // worker thread. The command state is refreshed both before and after, while the
             // running text is shown and once the result is in.
-            bool ok = await Task.Run(() => TestLocalApiHealthAsync()).ConfigureAwait(true);
+            bool ok = await Task.Run(() => TestLocalApiHealth()).ConfigureAwait(true);
             _localApiLanActionResultText = ok ? Loc.Get("LocalApi.Lan.Test.Ok") : Loc.Get("LocalApi.Lan.Test.Failed");
             OnPropertyChanged(nameof(LocalApiLanActionResultText));
             _testCompanionConnectionCommand?.RaiseCanExecuteChanged();
         }
 
-        private bool TestLocalApiHealthAsync()
+        private bool TestLocalApiHealth()
         {
             // When the API is not running, no request is sent and the test counts as failed.
             if (!_localApi.IsRunning)
