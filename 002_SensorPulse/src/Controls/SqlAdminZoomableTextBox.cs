@@ -15,7 +15,7 @@ namespace SensorPulse.Controls
         /// <summary>
         /// Matches the size Ctrl+0 restores in SqlAdminZoomInput.
         /// </summary>
-        private double _fontSize = 13;
+        private double _fontSize = SqlAdminFontSizeLimits.Default;
 
         public SqlAdminZoomableTextBox()
         {

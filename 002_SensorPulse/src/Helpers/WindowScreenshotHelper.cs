@@ -164,7 +164,7 @@ public static class WindowScreenshotHelper
     }
 
     public static void CaptureVisual(Visual visual, int sourceWidth, int sourceHeight, string path,
-        System.Windows.Media.Brush? backdrop = null, int canvasWidth = 1920, int canvasHeight = 1080)
+        System.Windows.Media.Brush? backdrop = null, int canvasWidth = TargetWidth, int canvasHeight = TargetHeight)
     {
         if (visual == null)
             throw new ArgumentNullException(nameof(visual));

@@ -602,8 +602,8 @@ namespace SensorPulse.Services
                 width,
                 height,
                 path,
-                canvasWidth: 1920,
-                canvasHeight: 1080);
+                canvasWidth: WindowScreenshotHelper.TargetWidth,
+                canvasHeight: WindowScreenshotHelper.TargetHeight);
             overlay.Close();
         }
 

@@ -105,14 +105,14 @@ namespace SensorPulse.ViewModels
 
         public int Port
         {
-            get { return _device != null ? _device.Port : 161; }
+            get { return _device != null ? _device.Port : SnmpSettingsStore.DefaultPort; }
             set
             {
                 if (_device == null)
                     return;
 
                 // Zero or negative ports fall back to 161; for example, entering 0 stores 161.
-                int next = value > 0 ? value : 161;
+                int next = value > 0 ? value : SnmpSettingsStore.DefaultPort;
                 if (_device.Port == next)
                     return;
 

@@ -246,7 +246,7 @@ namespace SensorPulse.ViewModels
                 Enabled = true,
                 TemplateId = templateId,
                 Host = host,
-                Port = 161,
+                Port = SnmpSettingsStore.DefaultPort,
                 Community = "public",
                 DeviceLabel = deviceLabel,
                 PingEnabled = true,
