@@ -577,7 +577,7 @@ internal static class SensorDuplicatePruner
         return name.IndexOf("total", StringComparison.OrdinalIgnoreCase) >= 0 ||
                name.IndexOf("gesamt", StringComparison.OrdinalIgnoreCase) >= 0
             ? "total"
-            : (string)null;
+            : null;
     }
 
     private static string NormalizeProcessorInstance(string instance)

@@ -86,7 +86,7 @@ namespace SensorPulse.Services
                 result.MaxMs = max;
                 // Integer division truncates, e.g. replies of 10, 11 and 12 ms total 33 and
                 // average 11, while 10 and 11 average 10.
-                result.AverageMs = (long)(totalMs / result.Received);
+                result.AverageMs = totalMs / result.Received;
             }
             else if (string.IsNullOrEmpty(result.Error))
             {

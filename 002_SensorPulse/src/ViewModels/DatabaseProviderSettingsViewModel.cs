@@ -513,7 +513,7 @@ namespace SensorPulse.ViewModels
                 {
                     // All failures are turned into a result tuple, so the continuation's t.Result
                     // never throws for a failed conversion.
-                    return (false, Loc.Format("Main.Settings.Database.Status.ConvertFailed", ex.Message), (DatabaseProviderConfig)null);
+                    return (false, Loc.Format("Main.Settings.Database.Status.ConvertFailed", ex.Message), null);
                 }
             }).ContinueWith(t =>
             {

@@ -350,7 +350,7 @@ namespace SensorPulse.ViewModels
                     work(cancellation.Token);
                     // Exceptions are turned into a result tuple so the continuation can always
                     // read task.Result without it throwing.
-                    return (Success: true, Message: (string)null);
+                    return (Success: true, Message: null);
                 }
                 catch (OperationCanceledException)
                 {
