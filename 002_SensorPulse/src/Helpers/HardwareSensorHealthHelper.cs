@@ -59,9 +59,8 @@ namespace SensorPulse.Helpers
             if (info == null)
                 return HealthCategory.None;
 
-            double wear;
             // Value 0 is passed only to reach the name checks; the computed wear is ignored.
-            if (TryGetStorageWearPercent(info, 0, out wear))
+            if (TryGetStorageWearPercent(info, 0, out _))
                 return HealthCategory.StorageWear;
 
             if (IsBatteryChargeSensor(info))

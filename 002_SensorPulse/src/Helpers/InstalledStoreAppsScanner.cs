@@ -262,11 +262,9 @@ foreach ($entry in Get-StartApps) {
                 }
             }
 
-            // Some stubs expose the AUMID GUID as display name.
-            Guid unusedGuid;
             // Some stubs have a GUID as their display name instead of a readable name, so such
             // rows are skipped.
-            if (Guid.TryParse(item.Name, out unusedGuid))
+            if (Guid.TryParse(item.Name, out _))
             {
                 return true;
             }

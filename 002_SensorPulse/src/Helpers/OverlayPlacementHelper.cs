@@ -28,7 +28,6 @@ namespace SensorPulse.Helpers
             // here).
             window.UpdateLayout();
             var width = window.ActualWidth > 0 ? window.ActualWidth : window.Width;
-            var height = window.ActualHeight > 0 ? window.ActualHeight : window.Height;
             if (width <= 0)
             {
                 width = 440;
