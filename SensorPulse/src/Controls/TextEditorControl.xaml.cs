@@ -298,7 +298,7 @@ public partial class TextEditorControl : UserControl
         // _loadingDocument keeps OnIsRichTextModeChanged and OnRichDocumentXamlChanged from
         // reloading the document while the properties below are set. _internalTextChange keeps the
         // Text callback and the text-changed handlers quiet. The finally block clears both on
-        // every return path, including the early returns.
+        // every return path, including the early return.
         _loadingDocument = true;
         _internalTextChange = true;
         try
@@ -333,9 +333,6 @@ public partial class TextEditorControl : UserControl
                 // document just loaded. It falls back to the plain column when the document has no
                 // text, which can only happen here when both are empty.
                 SetValue(TextProperty, loadedPlainText.Length > 0 ? loadedPlainText : plainText);
-                UpdateCharacterCount();
-                ScheduleLineNumbers();
-                return;
             }
             else
             {

@@ -114,18 +114,13 @@ namespace SensorPulse.Helpers
                 return;
             }
 
+            entries.RemoveAll(e => e == null);
             // Sorting newest first means that within each window the newest entry survives and
             // older near-duplicates are dropped.
-            entries.RemoveAll(e => e == null);
             entries.Sort((a, b) => b.Timestamp.CompareTo(a.Timestamp));
             var deduped = new List<AlertEntry>(entries.Count);
             foreach (var entry in entries)
             {
-                if (entry == null)
-                {
-                    continue;
-                }
-
                 if (HasRecentDuplicate(deduped, entry.SensorIdentifier, entry.Severity, entry.Timestamp, duplicateWindow))
                 {
                     continue;
