@@ -94,8 +94,11 @@ namespace SensorPulse.Helpers
             height = Math.Max(height, GetMinHeight(window));
 
             // Checked after the size clamp, so the enlarged rectangle is what must touch a screen;
-            // this avoids restoring onto a monitor that is no longer attached.
-            if (!IsVisibleOnAnyScreen(left, top, width, height))
+            // this avoids restoring onto a monitor that is no longer attached. Screen working areas
+            // are in device pixels, so the WPF units are scaled by the window's DPI first.
+            var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(window);
+            if (!IsVisibleOnAnyScreen(
+                    left * dpi.DpiScaleX, top * dpi.DpiScaleY, width * dpi.DpiScaleX, height * dpi.DpiScaleY))
             {
                 return false;
             }
