@@ -100,23 +100,8 @@ public sealed class TaskManagerPerformanceShellViewModel : ObservableObject, IAs
             return;
         }
 
-        var page = _selectedPage;
-        var pageViewModel = _currentPage;
-        _loadingPages.Add(page);
-        try
-        {
-            await pageViewModel.InitializeAsync().ConfigureAwait(true);
-            _initializedPages.Add(page);
-        }
-        finally
-        {
-            _loadingPages.Remove(page);
-        }
-
-        if (_selectedPage == page)
-        {
-            pageViewModel.OnActivated();
-        }
+        _loadingPages.Add(_selectedPage);
+        await LoadPageAsync(_selectedPage, _currentPage).ConfigureAwait(true);
     }
 
     public void OnActivated()
@@ -159,8 +144,7 @@ public sealed class TaskManagerPerformanceShellViewModel : ObservableObject, IAs
     }
 
     /// <summary>
-    /// If the user navigates away mid-load, the loaded page is marked initialized but only
-    /// activated once it is selected again.
+    /// A load error closes the page's loading overlay instead of reaching the caller.
     /// </summary>
     private async Task InitializePageAsync(TaskManagerPerformancePage page)
     {
@@ -173,20 +157,33 @@ public sealed class TaskManagerPerformanceShellViewModel : ObservableObject, IAs
         var pageViewModel = _currentPage;
         try
         {
-            await pageViewModel.InitializeAsync().ConfigureAwait(true);
-            _initializedPages.Add(page);
-            if (_selectedPage == page)
-            {
-                pageViewModel.OnActivated();
-            }
+            await LoadPageAsync(page, pageViewModel).ConfigureAwait(true);
         }
         catch
         {
             pageViewModel.LoadingOverlay.Complete();
         }
+    }
+
+    /// <summary>
+    /// Loads a page marked as loading. If the user navigates away mid-load, the loaded page is
+    /// marked initialized but only activated once it is selected again.
+    /// </summary>
+    private async Task LoadPageAsync(TaskManagerPerformancePage page, ITaskManagerPerformancePageViewModel pageViewModel)
+    {
+        try
+        {
+            await pageViewModel.InitializeAsync().ConfigureAwait(true);
+            _initializedPages.Add(page);
+        }
         finally
         {
             _loadingPages.Remove(page);
+        }
+
+        if (_selectedPage == page)
+        {
+            pageViewModel.OnActivated();
         }
     }
 
