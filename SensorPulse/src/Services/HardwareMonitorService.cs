@@ -323,7 +323,7 @@ namespace SensorPulse.Services
                 Task<List<SensorSample>>? sharedTask;
                 lock (_sharedReadLock)
                     sharedTask = _sharedNormalFullReadTask;
-                if (sharedTask != null)
+                if (sharedTask != null && !sharedTask.IsCompleted)
                     return WaitForReadTask(sharedTask, timeoutMs);
             }
 
