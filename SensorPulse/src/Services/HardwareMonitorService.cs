@@ -370,7 +370,8 @@ namespace SensorPulse.Services
         /// </summary>
         private static List<SensorSample> WaitForReadTask(Task<List<SensorSample>> task, int timeoutMs)
         {
-            if (!task.Wait(timeoutMs))
+            // WaitAny, unlike Wait, does not rethrow a reader fault, so the check below handles it.
+            if (Task.WaitAny(new Task[] { task }, timeoutMs) < 0)
             {
                 ApplicationLogger.LogWarning(
                     $"Hardware sensor read timed out after {timeoutMs} ms.",

@@ -86,6 +86,10 @@ namespace SensorPulse.Tests.Sensors
             Assert.Equal(("CPU Core #2", "cpu"), (beforeCatalog.Info.Name, beforeCatalog.Info.GroupKey));
             Assert.Equal(("CPU Core #2", "cpu", 44.0), (afterCatalog.Info.Name, afterCatalog.Info.GroupKey, afterCatalog.Value));
             Assert.Empty(hardware.ReadSensors(new string[0]));
+
+            // A hardware update that throws on the reader gives an empty read, not an exception.
+            _cpu.Updating = () => throw new InvalidOperationException("device gone");
+            Assert.Empty(hardware.ReadSensors(new[] { SecondCoreLoad }));
         }
 
         [Fact]
