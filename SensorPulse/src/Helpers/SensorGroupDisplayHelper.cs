@@ -585,11 +585,14 @@ namespace SensorPulse.Helpers
       foreach (KeyValuePair<string, string> pair in bySlug)
       {
         // Aliases are every remaining key whose representative name slugs the same as this
-        // adapter. Only those keys are remapped.
+        // adapter. Only those keys are remapped. Another interface key is another adapter (the
+        // slug drops the " #2" of a second port with the same model name), so it is no alias.
         List<string> aliases = netKeys.Where(key => string.Equals(
             GetRepresentativeHardwareSlug(samples, key),
             pair.Key,
-            StringComparison.OrdinalIgnoreCase)).ToList();
+            StringComparison.OrdinalIgnoreCase)
+            && (key == pair.Value || !key.StartsWith("net:if:", StringComparison.Ordinal)
+                || !pair.Value.StartsWith("net:if:", StringComparison.Ordinal))).ToList();
 
         if (aliases.Count <= 1)
           continue;

@@ -72,6 +72,15 @@ namespace SensorPulse.Tests.Sensors
             SensorDuplicatePruner.Prune(gpu);
             Assert.DoesNotContain(gpu, s => s.Info.Identifier.StartsWith("/gpu-direct/"));
 
+            // Two ports of one card stay two groups, though the second carries a " #2" suffix.
+            var ports = new List<SensorSample>
+            {
+                Sample(Info("/network/if5/throughput/0", "Upload Speed", "Network", "Intel I350 Gigabit", "Throughput", "B/s"), 100),
+                Sample(Info("/network/if6/throughput/0", "Upload Speed", "Network", "Intel I350 Gigabit #2", "Throughput", "B/s"), 200),
+            };
+            SensorGroupDisplayHelper.AssignGroupKeys(ports);
+            Assert.Equal(new[] { "net:if:5", "net:if:6" }, ports.Select(s => s.Info.GroupKey));
+
             var sensor = Sensor(Info("/amdcpu/0/temperature/0", "Core (Tctl)", "Cpu", "AMD Ryzen 7", "Temperature", "°C"), 61.25, SensorSeverity.Warning);
             var tooltip = SensorTooltipHelper.Build(sensor);
             Assert.Contains(Loc.Format("Main.Sensors.Tile.ToolTip.MinMax", sensor.DisplayMin, sensor.DisplayMax, "°C"), tooltip);
