@@ -2228,7 +2228,10 @@ namespace SensorPulse.Services
             for (var i = 0; i < reader.FieldCount; i++)
             {
                 var fieldType = reader.GetFieldType(i) ?? typeof(string);
-                table.Columns.Add(reader.GetName(i), Nullable.GetUnderlyingType(fieldType) ?? fieldType);
+                // A join can return one name twice (a.Id, b.Id); the repeat gets its position.
+                var name = reader.GetName(i);
+                table.Columns.Add(table.Columns.Contains(name) ? name + " (" + (i + 1) + ")" : name,
+                    Nullable.GetUnderlyingType(fieldType) ?? fieldType);
             }
 
             table.BeginLoadData();

@@ -19,6 +19,8 @@ namespace SensorPulse.Tests.Database
                 Assert.Equal("cpu", db.ExecuteAdminSql("/* @SensorPulse AllSensorReadings limit=5 */").ResultTable.Rows[0]["Component"]);
                 Assert.Contains(db.ExecuteAdminSql("PRAGMA table_info(alerts)").ResultTable.Rows.Cast<System.Data.DataRow>(), r => (string)r["name"] == "Message");
                 Assert.Equal(2, db.ExecuteAdminSql("VALUES (1), (2)").ResultTable.Rows.Count);
+                var joined = db.ExecuteAdminSql("SELECT a.Value, b.Value FROM readings_cpu a JOIN readings_cpu b ON b.Id = a.Id");
+                Assert.Equal(new object[] { 7.0, 7.0 }, joined.ResultTable?.Rows[0].ItemArray);
                 Assert.Equal(1, db.ExecuteAdminSql("UPDATE readings_cpu SET Unit = 'x;y'").RowsAffected);
                 Assert.Equal(1, db.ExecuteAdminSql("truncate table readings_cpu").RowsAffected);
 
