@@ -253,7 +253,7 @@ public class AlertService
                 ? levelThreshold.Evaluate(value, previousSeverity)
                 : HardwareSensorHealthHelper.EvaluateBatteryCharge(value);
         }
-        else if (_thresholds.TryGetValue(info.SensorType ?? string.Empty, out var t))
+        else if (GetThreshold(info.SensorType) is { } t)
         {
             baseSeverity = t.Evaluate(value, previousSeverity);
         }
