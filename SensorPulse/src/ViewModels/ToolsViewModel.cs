@@ -219,13 +219,14 @@ namespace SensorPulse.ViewModels
                 return;
             }
 
+            var progress = CreateCompressionProgressReporter();
             RunCompressionOperation(
                 Loc.Get("Compression.Status.Creating"),
                 token => _archiveCompression.CreateZipArchive(
                     dialog.FileName,
                     selectedPaths,
                     level,
-                    CreateCompressionProgressReporter(),
+                    progress,
                     token),
                 Loc.Format("Compression.Status.Created", dialog.FileName));
         }
@@ -299,12 +300,13 @@ namespace SensorPulse.ViewModels
             // Captured now so later browsing during extraction does not change the target folder
             // or the success message.
             var destination = CompressionCurrentPath;
+            var progress = CreateCompressionProgressReporter();
             RunCompressionOperation(
                 Loc.Get("Compression.Status.Extracting"),
                 token => _archiveCompression.ExtractZipArchive(
                     dialog.FileName,
                     destination,
-                    CreateCompressionProgressReporter(),
+                    progress,
                     token),
                 Loc.Format("Compression.Status.Extracted", destination));
         }
