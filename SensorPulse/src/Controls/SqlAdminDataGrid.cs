@@ -202,14 +202,15 @@ namespace SensorPulse.Controls
         /// </summary>
         private async void OnResultsSorting(object sender, DataGridSortingEventArgs e)
         {
-            // Clicks while a sort is running, or when the source is not a DataView, fall through
-            // to the default handling.
-            if (_sortInProgress || !(ItemsSource is DataView dataView))
+            // Clicks when the source is not a DataView fall through to the default handling.
+            if (!(ItemsSource is DataView dataView))
                 return;
 
-            // Set before the column checks, so the built-in DataGrid sort never runs for results
-            // bound here.
+            // Set before the column checks and while a sort is running, so the built-in DataGrid
+            // sort never runs for results bound here; a click during a sort is ignored.
             e.Handled = true;
+            if (_sortInProgress)
+                return;
 
             string sortColumn = e.Column?.SortMemberPath;
             if (string.IsNullOrWhiteSpace(sortColumn) || SqlAdminGridLayout.IsFillerColumn(e.Column))
