@@ -936,6 +936,9 @@ public partial class TextEditorControl : UserControl
 
         // The step is taken from the base size even when a selection is being resized.
         double delta = e.Delta > 0 ? GetZoomStep(FontSize) : -GetZoomStep(FontSize);
+        // The wheel acts in the editor itself, so only a live selection is resized; a range kept
+        // for menu actions after the user clicked elsewhere no longer counts.
+        ClearFormattingSelectionCache();
         AdjustFontSize(delta);
         // The event is marked handled so the wheel does not also scroll the text.
         e.Handled = true;
