@@ -34,7 +34,10 @@ namespace SensorPulse.Helpers
         private static readonly Dictionary<string, SensorInfo> InfoByIdentifier =
             new Dictionary<string, SensorInfo>(StringComparer.Ordinal);
 
-        /// <summary>False also while SensorPulse.Engine.dll or its entry point is missing.</summary>
+        /// <summary>
+        /// False also while SensorPulse.Engine.dll or its entry point is missing, or the DLL is
+        /// built for the other bitness.
+        /// </summary>
         public static bool IsAvailable
         {
             get
@@ -43,7 +46,7 @@ namespace SensorPulse.Helpers
                 {
                     return Native.SpEngineIsAvailable() != 0;
                 }
-                catch (Exception ex) when (ex is DllNotFoundException || ex is EntryPointNotFoundException)
+                catch (Exception ex) when (ex is DllNotFoundException || ex is EntryPointNotFoundException || ex is BadImageFormatException)
                 {
                     return false;
                 }
